@@ -2,7 +2,6 @@ namespace ShieldGolf
 {
 	using System;
 	using ShieldGolf.Core;
-	using ShieldGolf.PlayerPatches;
 	using UnityEngine;
 
 	// The aim readout: tilt, how many degrees off the nose points, and which way the ball

@@ -53,11 +53,11 @@ namespace ShieldGolf
         private static void TickTee(Player p)
         {
             Card card = TournamentClient.State?.Mine;
-            // The tee shows only while the card is waiting, or playing with no hole open. The hole
+            // The tee shows only while the card is idle, or playing with no hole open. The hole
             // index must also be inside the list and that hole must have a tee; the index check
             // guards the list lookup below.
             bool show = p != null && !p.IsDead() && TournamentClient.On && card != null
-                && (card.Status == CardStatus.Waiting || card.Status == CardStatus.Playing && !card.HoleOpen)
+                && (card.Status == CardStatus.Idle || card.Status == CardStatus.Playing && !card.HoleOpen)
                 && card.HoleIndex < card.Holes.Count && card.Holes[card.HoleIndex].HasTee;
             if (!show)
             {

@@ -83,7 +83,7 @@ namespace ShieldGolf
         public float TiltDeg => _tilt * Mathf.Rad2Deg;
         public int Glances => _glances;
         /// <summary>
-        /// Holds the final landing kind: Stuck for a stall, Water, Ground or Wall, or the kind that
+        /// Holds the final landing kind: Stuck for a stall, Water, Ground or Hit, or the kind that
         /// ContactKinds.From maps from a ground landing outcome.
         /// </summary>
         public ContactKind FirstContact => _landing;
@@ -310,7 +310,7 @@ namespace ShieldGolf
             // The roll rate comes back through the out parameter, and both results use the tilt
             // from before this step's update.
             V3 a = FlightModel.AeroAccel(
-                UnityV3.ToV3(_body.linearVelocity), _class, _disc, _tilt, _attitude, UnityV3.ToV3(wind), Plugin.Flight, UnityV3.ToV3(_line), out float roll);
+                UnityV3.ToV3(_body.linearVelocity), _class, _disc, _tilt, _attitude, UnityV3.ToV3(wind), Plugin.Flight, out float roll, UnityV3.ToV3(_line));
             // The roll rate is scaled by the ramp for the current time, integrated over dt and
             // clamped; for example a rate of 0.4, a ramp of 0.5 and a dt of 0.02 add 0.004 rad.
             _tilt = FlightModel.ClampTilt(_tilt + roll * FlightModel.RollRamp(_t, Plugin.Flight) * dt);
@@ -434,9 +434,9 @@ namespace ShieldGolf
             // Only the first real contact ends the flight.
             if (Plugin.TuningLog.Value)
                 Plugin.Log.LogInfo($"[shieldgolf] contact t={_t:0.00} with={collision.collider.name} layer={layerName} pos={transform.position:F2}");
-            // Terrain gives Ground, and anything else gives Wall with the collider name kept;
+            // Terrain gives Ground, and anything else gives Hit with the collider name kept;
             // Landing.Outcome may still refine a Ground landing below.
-            _landing = isTerrain ? ContactKind.Ground : ContactKind.Wall;
+            _landing = isTerrain ? ContactKind.Ground : ContactKind.Hit;
             if (!isTerrain) _hitCollider = collision.collider.name;
             _impact = new Impact { Time = _t, TiltDeg = _tilt * Mathf.Rad2Deg, Position = transform.position, VelocityIn = _lastVel, Normal = collision.contactCount > 0 ? collision.GetContact(0).normal : Vector3.up, VelocityOut = _body.linearVelocity, Kind = _landing };
             // Terrain costs 1 durability and any other surface 3, the same values as
@@ -573,10 +573,10 @@ namespace ShieldGolf
         void Slide(float dt)
         {
             // The slide state receives the steps since contact, whether the resting normal is too
-            // steep at the 38 threshold, and the position; any verdict other than Hold ends the
+            // steep at the 38 threshold, and the position; any verdict other than Push ends the
             // slide.
             SlideVerdict verdict = _slide.Step(dt, _sinceContact, Landing.TooSteep(UnityV3.ToV3(_restNormal), 38f), UnityV3.ToV3(transform.position));
-            if (verdict != SlideVerdict.Hold)
+            if (verdict != SlideVerdict.Push)
             {
                 // A blocking verdict stops another slide from starting, so the disc cannot cycle
                 // between rest and slide.

@@ -177,7 +177,7 @@ namespace ShieldGolf
             };
             // The flight model then refines the speed for this disc's mass, stability, the
             // thrower's skill and the putt spin.
-            speed = FlightModel.TapInSpeed(c, body, s.Skill, inp.PuttSpin, atFlat.magnitude, atAim.y, pitch, speed, Plugin.Flight);
+            speed = FlightModel.TapInSpeed(c, body.Mass, body.Stability, s.Skill, inp.PuttSpin, atFlat.magnitude, atAim.y, pitch, speed, Plugin.Flight);
             s.TapIn = true;
             // Setting ReleaseAt makes Release launch from this point instead of computing one with
             // ReleasePoint.

@@ -608,7 +608,7 @@ namespace ShieldGolf
             // offered.
             bool free = m.MineName == null;
             // Anything but the open list carries only its reason.
-            if (m.Kind != MenuKind.Open)
+            if (m.Kind != RoundMenuKind.Courses)
             {
                 // Without a reason, such a list shows nothing above the player's own round.
                 if (m.Reason != null) { rows.Add(Line(m.Reason, Body)); }

@@ -8,7 +8,7 @@ namespace ShieldGolf
 {
     public static class UnityV3
     {
-        public static V3 ToV3(Vector3 v) { return new V3(v.x, v.y, v.z); }
-        public static Vector3 ToUnity(V3 v) { return new Vector3(v.X, v.Y, v.Z); }
+        public static V3 ToV3(this Vector3 v) { return new V3(v.x, v.y, v.z); }
+        public static Vector3 ToUnity(this V3 v) { return new Vector3(v.X, v.Y, v.Z); }
     }
 }

@@ -123,4 +123,25 @@ namespace ShieldGolf.Core
             }
         }
     }
+
+    /// The commands Parse tells apart; Unknown is an empty or unrecognised line.
+    public enum AdminKind
+    {
+        Unknown,
+        Create, Join, Leave, List, Close, Scores, Lost,
+        Tee, Hole, Void,
+        CourseList, CourseNew, CourseEdit, CourseRename,
+    }
+
+    /// One parsed console line. Error is null when the line is well formed; Course, Number and
+    /// Par are 0 where the kind takes none.
+    public struct AdminCommand
+    {
+        public AdminKind Kind;
+        public string    Name;
+        public string    Error;
+        public int       Course;
+        public int       Number;
+        public int       Par;
+    }
 }

@@ -24,6 +24,64 @@ namespace ShieldGolf.Core
         public V3 Size   { get { return Max - Min; } }
     }
 
+    /// <summary>One placed piece: its prefab, its pivot in basket space, its yaw and its pitch, in degrees.</summary>
+    public struct BasketPart
+    {
+        public string Prefab;
+        public V3 Pivot;
+        public float Yaw, Pitch;
+    }
+
+    /// <summary>
+    /// A sloped piece's two edges, the centres of its lowest and highest snap points, and how far
+    /// its snap points reach from the low edge along X or Z.
+    /// </summary>
+    public struct Roof
+    {
+        public V3 LowEdge, HighEdge;
+        public float Reach;
+    }
+
+    // Each basket's pieces: the prefab for every role and the box it measures.
+    public struct TrayBasketPieces
+    {
+        public string Pole, Tray, Rim, Crown;
+        public Box PoleBox, TrayBox, RimBox, CrownBox;
+    }
+
+    public struct FunnelBasketPieces
+    {
+        /// <summary>Rim may be empty; RimBox is then left at its default.</summary>
+        public string Pole, Roof, Crown, Hanger, Rim;
+        public Box PoleBox, CrownBox, HangerBox, RimBox;
+        public Roof RoofEdges;
+    }
+
+    public struct GallowsPieces
+    {
+        public string Post, Beam, Hanger, Tray, Rim;
+        public Box PostBox, BeamBox, HangerBox, TrayBox, RimBox;
+    }
+
+    public struct BackboardPieces
+    {
+        public string Pole, Post, Roof, Wall, Beam;
+        public Box PoleBox, PostBox, WallBox, BeamBox;
+        public Roof RoofEdges;
+    }
+
+    public struct RingBasketPieces
+    {
+        public string Pole, Crown, Hanger, Beam, Tile, LongHanger;
+        public Box PoleBox, CrownBox, HangerBox, BeamBox, TileBox, LongHangerBox;
+        /// <summary>
+        /// For slanted pieces, the long hanger's collider axis (Y at or above 0) and length, and
+        /// how far the tray sinks below a third of the slant. SlantAxis.Y 0 means upright pieces.
+        /// </summary>
+        public V3 SlantAxis;
+        public float SlantLength, SlantSink;
+    }
+
     /// <summary>
     /// The framed baskets (tray, funnel, gallows, target wall, ring) worked out as numbers, no Unity in
     /// them: every piece's position, yaw and pitch, from the sizes of the pieces it is built of.

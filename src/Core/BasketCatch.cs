@@ -11,6 +11,16 @@ using System;
 namespace ShieldGolf.Core
 {
     /// <summary>
+    /// A basket's catch volume in basket space: a cylinder of Radius when Round, else a box of
+    /// half sizes HalfX and HalfZ, either one running from Low to High.
+    /// </summary>
+    public struct Catch
+    {
+        public bool  Round;
+        public float Radius, HalfX, HalfZ, Low, High;
+    }
+
+    /// <summary>
     /// Where a ball drops in, <b>from the pieces' own boxes</b> (<see cref="BasketLayout"/>), not from
     /// scaled estimates.
     /// </summary>

@@ -207,4 +207,26 @@ namespace ShieldGolf.Core
             _blockDown = false;
         }
     }
+
+    // What the middle-button handling did. MiddleAction.None means no reaction.
+    public enum MiddleAction { None, Armed, Backhand, Putt, Forehand, Exited }
+
+    // One fixed step of the platform's input: the buttons, whether the shield is wielded alone and
+    // can putt, stamina, whether a shield is already out, and the step length.
+    public struct ControlsFrame
+    {
+        public bool ShieldAlone, CanPutt;
+        public bool Attack, AttackHold, Block, BlockHold;
+        public bool HasStamina, InputBlocked, ShieldOut;
+        public float Dt;
+    }
+
+    // A released wind-up: what the throw is to be, and what it costs.
+    public struct ThrowRequest
+    {
+        public float Power, TiltDeg, NoseDeg;
+        public bool Forehand, Putt;
+        public float StaminaCost;
+        public float HoldSec;
+    }
 }

@@ -1,58 +1,34 @@
 namespace ShieldGolf.Core
 {
-    public sealed class FlightConstants
+    // One throw as the model flies it: speed in m/s, angles in degrees, the release height above
+    // the origin, the disc's stability and mass, and the wind.
+    public struct Launch
     {
-        [Doc("Launch speed in m/s at full power and Blocking 100, the same for every disc. Carry grows about as speed^1.7.")]
-        public float ArmSpeed;
-        [Doc("Fraction of the arm speed a throw gets at Blocking 0; Blocking 100 gets all of it.")]
-        public float SpeedAtZeroSkill;
-        [Doc("Scales the disc's lift curve. Lower flies lower and shorter; 1 is a perfect real disc.")]
-        public float LiftScale;
-        [Doc("Zero-lift drag of a speed 0 disc. Each speed point of the class takes off drag_per_speed, so drivers slice the air better.")]
-        public float Drag0;
-        [Doc("Drag taken off drag0 per speed point of the disc class.")]
-        public float DragPerSpeed;
-        [Doc("Extra drag per radian squared of angle of attack: a disc flying nose-up or stalled slows faster.")]
-        public float DragAoa;
-        [Doc("Scales the pitching-moment slope with angle of attack, which the spin turns into roll: higher makes every disc fade harder at the end.")]
-        public float MomentAoa;
-        [Doc("Degrees the disc's nose sits below the launch direction at release, before the player's own nose angle.")]
-        public float NoseDownDeg;
-        [Doc("Angle of attack in degrees where the disc stalls: lift stops growing and drag climbs.")]
-        public float StallDeg;
-        [Doc("Rim speed over flight speed at release; sets the spin, and with it how fast the disc rolls over in flight.")]
-        public float AdvanceRatio;
-        [Doc("Wind speed in m/s at the game's full wind intensity. 0 removes the wind's push without turning it off.")]
-        public float WindScale;
-        [Doc("Spin per m/s at Blocking 0 as a fraction of Blocking 100: less spin turns and fades more (novices ~770 rpm at 20.5 m/s, advanced ~1120 rpm at 25.5 m/s, Koch et al. 2024).")]
-        public float SpinAtZeroSkill;
-        [Doc("Pitching-moment shift per point of stability. Stability runs from -1 (quality 1, understable: turns right) to +1 (max quality, overstable: fades hard).")]
-        public float StabilityMoment;
-        [Doc("Stability lost from full durability to none: a beat-in shield turns more, like a worn disc. Repairing restores it.")]
-        public float WearStability;
-        [Doc("Seconds over which the roll rate builds up after release. At 0 a disc snaps over right out of the hand.")]
-        public float RollRampSec;
-        [Doc("Degrees the path may bend away from the launch line before the disc's tilt and nose stop following it. Up to here they are held against the current heading (the tuned turn and fade); past it they stay put, so a long fade dives instead of curling back toward the thrower.")]
-        public float MaxFrameTurnDeg;
-        [Doc("Descent angle in degrees where the disc's held nose angle starts easing toward level. A nose-up disc falling steeply would otherwise be braked to a stop and pushed back by its own lift.")]
-        public float DescentEaseStartDeg;
-        [Doc("Descent angle in degrees where the held nose angle has eased all the way to level, so a falling disc glides forward and downhill throws gain distance. Equal to descent_ease_start_deg (or 90) turns the easing off.")]
-        public float DescentLevelDeg;
+        public float Speed, YawDeg, PitchDeg, TiltDeg, NoseDeg, ReleaseHeight;
+        public float Stability, Mass;
+        public bool Forehand;
+        // Blocking 0-1; null counts as full skill.
+        public float? Skill;
+        // The putter's share of the spin; null is full spin.
+        public float? SpinFactor;
+        public V3 Wind;
+    }
 
-        public static FlightConstants Default
-        {
-            get
-            {
-                return new FlightConstants
-                {
-                    ArmSpeed = 34f, SpeedAtZeroSkill = 0.85f, LiftScale = 0.55f, Drag0 = 0.11f,
-                    DragPerSpeed = 0.007f, DragAoa = 3.3f, MomentAoa = 0.5f, NoseDownDeg = 2f,
-                    StallDeg = 20f, AdvanceRatio = 0.5f, WindScale = 4.5f, SpinAtZeroSkill = 0.88f,
-                    StabilityMoment = 0.009f, WearStability = 1f, RollRampSec = 0.4f,
-                    MaxFrameTurnDeg = 15f, DescentEaseStartDeg = 20f, DescentLevelDeg = 60f
-                };
-            }
-        }
+    // The disc in flight: its mass in kg (0 takes the standard Mass), its stability and its
+    // signed spin in rad/s.
+    public struct DiscBody
+    {
+        public float Mass, Stability, Spin;
+    }
+
+    // Where a simulated flight ended: carry and lateral on the ground, the highest point, the
+    // farthest drift toward +X, and the tilt, velocity and time at the end. Terminated is false
+    // when the time ran out in the air.
+    public struct FlightResult
+    {
+        public float Carry, Lateral, MaxHeight, MaxLateral, EndTiltDeg, Time;
+        public V3 EndVelocity;
+        public bool Terminated;
     }
 
     public static class FlightModel

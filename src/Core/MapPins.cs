@@ -9,6 +9,21 @@ using System.Collections.Generic;
 
 namespace ShieldGolf.Core
 {
+    // Which end of a hole a pin marks. The int values travel on the wire in SG1_Pins.
+    public enum MapMark
+    {
+        Tee,
+        Basket
+    }
+
+    // One pin on the map: its kind, where it stands and its label.
+    public struct MapPin
+    {
+        public MapMark Kind;
+        public V3 Pos;
+        public string Name;
+    }
+
     // What a merged course layout marks on the map table: tee boxes, where a hole is played from,
     // and baskets, where it ends. Each merged location stands for every hole that shares it.
     public static class MapPins

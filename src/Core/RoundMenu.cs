@@ -67,6 +67,15 @@ namespace ShieldGolf.Core
         public readonly List<MenuPlayer> Players = new List<MenuPlayer>();
     }
 
+    // What a look at a sign came to. The int values travel on the wire in SG1_MenuState.
+    public enum RoundMenuKind
+    {
+        NoTee,
+        LaterHole,
+        NotReady,
+        Courses
+    }
+
     // Everything one look at the sign offers. `MineName` and `MineWhere` describe the player's own
     // tracked round wherever that round lies.
     public sealed class RoundMenuView

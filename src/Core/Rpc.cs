@@ -93,6 +93,19 @@ namespace ShieldGolf.Core
     }
 
     /// <summary>
+    /// Where a basket stands and how it catches, as data for the wire: the part of a hole that
+    /// the basket sets.
+    /// </summary>
+    public struct HoleGeometry
+    {
+        public long  BasketId;
+        public V3    Origin;
+        public float YawDeg;
+        public int   Design;
+        public Catch Catch;
+    }
+
+    /// <summary>
     /// A pre-designed course: a name and its holes by number.
     /// </summary>
     public sealed class Course
@@ -112,6 +125,18 @@ namespace ShieldGolf.Core
                 return p;
             }
         }
+    }
+
+    /// <summary>
+    /// Where a card stands: Idle until a throw from tee 1, then Playing until it is Finished or
+    /// Void. The int values travel on the wire, so members are only ever added at the end.
+    /// </summary>
+    public enum CardStatus
+    {
+        Idle,
+        Playing,
+        Finished,
+        Void,
     }
 
     /// <summary>One player's line on the shared card.</summary>
@@ -172,11 +197,11 @@ namespace ShieldGolf.Core
             Card c;
             return !Closed
                 && Cards.TryGetValue(userId, out c)
-                && (c.Status == CardStatus.NotStarted || c.Status == CardStatus.Playing);
+                && (c.Status == CardStatus.Idle || c.Status == CardStatus.Playing);
         }
 
         /// <summary>
-        /// True only when there is at least one card, no card is NotStarted, and every Playing card
+        /// True only when there is at least one card, no card is Idle, and every Playing card
         /// already holds a score; cards in any other status never hold it back. For example, a
         /// Finished card plus a Playing card with scores [3] gives true, but adding a Playing card
         /// with no scores gives false.
@@ -186,7 +211,7 @@ namespace ShieldGolf.Core
             if (Cards.Count == 0) { return false; }
             foreach (var c in Cards.Values)
             {
-                if (c.Status == CardStatus.NotStarted) { return false; }
+                if (c.Status == CardStatus.Idle) { return false; }
                 if (c.Status == CardStatus.Playing && c.Scores.Count == 0) { return false; }
             }
             return true;
@@ -222,6 +247,41 @@ namespace ShieldGolf.Core
         }
 
         public List<int> Pars() { return Hole.Pars(Holes); }
+    }
+
+    /// <summary>
+    /// A player's name and the scores of the holes finished so far.
+    /// </summary>
+    public sealed class CardSummary
+    {
+        public string    Name;
+        public List<int> Scores;
+    }
+
+    /// <summary>
+    /// What a verdict is about, which decides who hears it and whether the state is saved.
+    /// </summary>
+    public enum VerdictKind
+    {
+        Say,
+        Casual,
+        Started,
+        Stroke,
+        Fault,
+        Water,
+        Lost,
+        Card,
+        Finished,
+        Void,
+    }
+
+    /// <summary>
+    /// One finished hole's figures, sent to its player as SG1_Card.
+    /// </summary>
+    public struct HoleCard
+    {
+        public int  Hole, Strokes, Par, Total, ToPar;
+        public bool Finished;
     }
 
     /// <summary>

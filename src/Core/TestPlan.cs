@@ -8,6 +8,60 @@
  */
 namespace ShieldGolf.Core
 {
+    // What stands in a test throw's lane: nothing, a wall 20° off the lane, or a wall across it.
+    public enum Obstacle { None, Glance, Wall }
+
+    // One named test throw: the class (and, if given, the shield), power, blocking, the aim, the
+    // shield's quality and durability, the wind, what stands in the lane, whether it lands in water
+    // and the contact it is built to end in (None when it is built for none).
+    public sealed class TestCase
+    {
+        public string Name, Class, Shield;
+        public float Power;
+        public int Blocking;
+        public float LoftDeg, TiltDeg, NoseDeg;
+        public bool Forehand, Putt;
+        public int Quality;
+        public float Durability01;
+        public V3 Wind;
+        public Obstacle Obstacle;
+        public bool Water;
+        public ContactKind Expect;
+    }
+
+    // One point of a path: seconds since release, position and tilt in degrees.
+    public struct FlightSample
+    {
+        public float T;
+        public V3 Pos;
+        public float TiltDeg;
+    }
+
+    // The state TraceFrom starts from: position, velocity, tilt and attitude in radians, the time,
+    // and the launch line (null takes the start's flat velocity).
+    public struct TraceStart
+    {
+        public V3 Pos, Vel;
+        public float Tilt, Attitude, T;
+        public V3? Line;
+    }
+
+    // A roll-out on flat ground: the displacement from the landing point, the path length and the
+    // seconds it took.
+    public struct RollOut
+    {
+        public V3 End;
+        public float Distance, Time;
+    }
+
+    // A measured path against a simulated one: the largest and the RMS distance between them, and
+    // where, how far right and when the simulation crossed the landing height (NaN if never).
+    public struct FlightComparison
+    {
+        public float MaxDeviation, RmsDeviation;
+        public float SimCarry, SimLateral, SimTime;
+    }
+
     // The matrix of test throws as plain data, plus helpers that replay a throw through the
     // flight code and compare a measured path with a simulated one.
     //
@@ -224,7 +278,7 @@ namespace ShieldGolf.Core
                 // tilt moves by the ramp AeroAccel returns, scaled by RollRamp and dt, and is
                 // clamped. Velocity is updated before position, and time is rebuilt from the step
                 // count so it does not drift.
-                V3 a = FlightModel.AeroAccel(v, d, body, tilt, att, l.Wind, k, line, out ramp)
+                V3 a = FlightModel.AeroAccel(v, d, body, tilt, att, l.Wind, k, out ramp, line)
                     + new V3(0f, -9.81f, 0f);
                 tilt = FlightModel.ClampTilt(tilt + ramp * FlightModel.RollRamp(t, k) * dt);
                 v = v + a * dt;

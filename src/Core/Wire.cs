@@ -13,6 +13,30 @@ using System.Globalization;
 namespace ShieldGolf.Core
 {
     /// <summary>
+    /// Where a message's fields are written, one after another in the order of the calls.
+    /// </summary>
+    public interface IPacketWriter
+    {
+        void Int(int v);
+        void Long(long v);
+        void Float(float v);
+        void Bool(bool v);
+        void String(string s);
+    }
+
+    /// <summary>
+    /// Reads the fields back in the order they were written.
+    /// </summary>
+    public interface IPacketReader
+    {
+        int Int();
+        long Long();
+        float Float();
+        bool Bool();
+        string String();
+    }
+
+    /// <summary>
     /// The RPC names, one per message:
     ///   SG1_Hello     C -> S  who I am and what I speak
     ///   SG1_Throw     C -> S  my shield is away

@@ -24,10 +24,10 @@ namespace ShieldGolf.Server
         // calibrateOnly never declares a shot: it only reports what a throw looks like.
         public static IEnumerator Run(string userId, string shield, ZDOID id, double startedAt, Vector3 thrownFrom, bool calibrateOnly = false)
         {
-            var tracker = new SettleTracker(dryWorldRadius: 1d, waterLevel: 0.1f);
+            var tracker = new SettleTracker(stillSec: 1d, stillMetres: 0.1f);
             // Seeding with the throw point and start time gives the tracker an origin before the
             // first poll.
-            tracker.Feed(thrownFrom.ToV3(), inWater: false, at: startedAt);
+            tracker.Feed(thrownFrom.ToV3(), water: false, now: startedAt);
             var wait = new WaitForSeconds(Period);
             bool any = false;
             Vector3 last = thrownFrom;
@@ -46,7 +46,7 @@ namespace ShieldGolf.Server
                         TournamentServer.Log(Invariant.F("settle {0} shield {1}: gone before it lay still, judged at its last position {2:F1}", userId, shield, last));
                         // A shield seen at least once and then removed is judged at its last
                         // polled position rather than lost.
-                        TournamentServer.OnSettled(userId, shield, last.ToV3(), lastWater, tracker.HasDry ? tracker.LastDry : last.ToV3(), afterLeaving: false);
+                        TournamentServer.OnSettled(userId, shield, last.ToV3(), lastWater, tracker.HasDry ? tracker.LastDry : last.ToV3(), calibrateOnly: false);
                     }
                     else
                     {
@@ -64,7 +64,7 @@ namespace ShieldGolf.Server
                     // and polling continues, while a rest reported at 102.2 s is accepted.
                     if (now - startedAt >= MinFlightSec)
                     {
-                        TournamentServer.OnSettled(userId, shield, tracker.Point, tracker.Water, tracker.HasDry ? tracker.LastDry : tracker.Point, afterLeaving: calibrateOnly);
+                        TournamentServer.OnSettled(userId, shield, tracker.Point, tracker.Water, tracker.HasDry ? tracker.LastDry : tracker.Point, calibrateOnly: calibrateOnly);
                         yield break;
                     }
                     // a "rest" while it is still seated at the shooter's feet is the shield mid-throw, keep watching
@@ -75,7 +75,7 @@ namespace ShieldGolf.Server
                 if (now - startedAt > GiveUpSec)
                 {
                     TournamentServer.Log(Invariant.F("settle {0} shield {1}: still moving after {2} s at {3:F1}, taking that as the lie", userId, shield, GiveUpSec, pos));
-                    TournamentServer.OnSettled(userId, shield, pos.ToV3(), inWater, tracker.HasDry ? tracker.LastDry : pos.ToV3(), afterLeaving: calibrateOnly);
+                    TournamentServer.OnSettled(userId, shield, pos.ToV3(), inWater, tracker.HasDry ? tracker.LastDry : pos.ToV3(), calibrateOnly: calibrateOnly);
                     yield break;
                 }
             }
