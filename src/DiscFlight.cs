@@ -17,6 +17,12 @@ using UnityEngine;
 namespace ShieldGolf
 {
     /// <summary>
+    /// Where a disc's flight stands: not begun, in the air, landed, rolling, sliding, ended, or
+    /// watched while another client simulates it.
+    /// </summary>
+    public enum FlightPhase { Idle, Air, Landed, Rolling, Sliding, Ended, Watching }
+
+    /// <summary>
     /// Flies a thrown disc: aerodynamics in the air, glances off obstacles, the landing and any roll
     /// or slide after it. Only the owner of the ZDO steps the flight; the state is written to the ZDO
     /// so another client can take over from where the disc already is.
