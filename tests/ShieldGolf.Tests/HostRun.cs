@@ -1,0 +1,30 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace ShieldGolf.Tests
+{
+    // Starts the stand-in game program through its real entry, as the README does, feeds it lines
+    // and returns what it printed.
+    public sealed class HostRun
+    {
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "sg-" + Guid.NewGuid().ToString("N"));
+
+        public string Config => Path.Combine(Root, "BepInEx", "config");
+
+        public string Run(string args, params string[] lines)
+        {
+            var info = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "ShieldGolfHost.dll") + " --root " + Root + " " + args)
+            {
+                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+            };
+            using var p = Process.Start(info);
+            var err = p.StandardError.ReadToEndAsync();
+            var output = p.StandardOutput.ReadToEndAsync();
+            foreach (var l in lines) p.StandardInput.WriteLine(l);
+            p.StandardInput.Close();
+            if (!p.WaitForExit(120000)) { p.Kill(true); throw new TimeoutException(args); }
+            return output.Result + err.Result;
+        }
+    }
+}
