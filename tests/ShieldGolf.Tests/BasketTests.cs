@@ -10,7 +10,7 @@ namespace ShieldGolf.Tests
         public void BasketIsPaidBuiltRemovedAndRefundedByCommandAndHammer()
         {
             string output = new HostRun().Run("--world W --player Ann",
-                "devcommands", "discshields", "spawn Wood 44", "spawn RoundLog 18", "spawn Hammer",
+                "devcommands", "confirmcheats", "discshields", "spawn Wood 44", "spawn RoundLog 18", "spawn Hammer",
                 "discbasket 5 6", "discbasket 5 6", "discbasket remove",
                 // The refund drops where the pieces stood: walk there and pick it up.
                 "@move 0 6", "@wait 2", "discbasket 12",

@@ -200,6 +200,8 @@ public class Player : Humanoid
     public float m_staminaRegenDelay = 1f;
     public float m_maxPlaceDistance = 8f;
     public float m_autoPickupRange = 2f;
+    /// <summary>The character's cheat flag: set for good by the first cheat command it runs.</summary>
+    public bool m_usedCheats;
 
     internal float m_lookPitch;
     private int m_removeRayMask;

@@ -87,6 +87,13 @@ public class Terminal : MonoBehaviour
             m_cheat = !m_cheat;
             args.Context.AddString("Dev commands: " + m_cheat);
         });
+        new ConsoleCommand("confirmcheats", "- flags this character as one that used cheats, so cheat commands run", args =>
+        {
+            Player p = Player.m_localPlayer;
+            if (p == null) return;
+            p.m_usedCheats = true;
+            args.Context.AddString("Cheats confirmed: this character is flagged as one that used cheats");
+        });
         new ConsoleCommand("spawn", "[prefab] [amount] - items into your inventory, other things ahead of you", Spawn, true);
         new ConsoleCommand("nocost", "- build without paying", args =>
         {
@@ -159,9 +166,27 @@ public class Terminal : MonoBehaviour
             AddString("Cheats are not enabled (devcommands)");
             return;
         }
+        // A cheat flags the character: with the warning the player confirms it first (confirmcheats);
+        // where the warning is skipped, the first cheat flags the character without a word.
+        Player player = Player.m_localPlayer;
+        if (!skipAllowedCheck && cmd.IsCheat && player != null && !player.m_usedCheats)
+        {
+            if (!SkipCheatWarning())
+            {
+                AddString(CheatWarning);
+                return;
+            }
+            player.m_usedCheats = true;
+        }
         try { cmd.RunAction(args); }
         catch (Exception e) { AddString("Command " + cmd.Command + " failed: " + e.Message); }
     }
+
+    public const string CheatWarning = "Cheat commands mark this character for good as one that used cheats. Type confirmcheats to go on.";
+
+    /// <summary>The game skips the cheat warning whenever a plug-in is loaded.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static bool SkipCheatWarning() { return UnityEngine.Object.FindObjectsOfType<BepInEx.BaseUnityPlugin>().Length > 0; }
 
     public bool IsCheatsEnabled() { return m_cheat && ZNet.instance != null && ZNet.instance.IsServer(); }
 
