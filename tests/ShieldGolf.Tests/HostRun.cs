@@ -26,5 +26,26 @@ namespace ShieldGolf.Tests
             if (!p.WaitForExit(120000)) { p.Kill(true); throw new TimeoutException(args); }
             return output.Result + err.Result;
         }
+
+        /// <summary>Starts the program with the lines on its standard input, kept open until the returned call
+        /// closes it; that call returns what the program printed.</summary>
+        public Func<string> Start(string args, params string[] lines)
+        {
+            var info = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "ShieldGolfHost.dll") + " --root " + Root + " " + args)
+            {
+                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+            };
+            var p = Process.Start(info);
+            var err = p.StandardError.ReadToEndAsync();
+            var output = p.StandardOutput.ReadToEndAsync();
+            foreach (var l in lines) p.StandardInput.WriteLine(l);
+            p.StandardInput.Flush();
+            return () =>
+            {
+                p.StandardInput.Close();
+                if (!p.WaitForExit(120000)) { p.Kill(true); throw new TimeoutException(args); }
+                return output.Result + err.Result;
+            };
+        }
     }
 }
