@@ -233,6 +233,11 @@ namespace ShieldGolf
                 _cardAskPos = pos;
                 _cardAskAt = Time.time;
                 TournamentClient.AskMenu(pos);
+                // A hosted world answers within the ask, so the card is read again.
+                for (int i = 0; i < _cardCache.Count; i++)
+                {
+                    if (SamePlace(pos, _cardCache[i].Pos)) { face = _cardCache[i].Face; break; }
+                }
             }
             // Null while nothing has been heard for this place.
             return face;

@@ -182,8 +182,11 @@ public static class StandInPrefabs
             var face = new GameObject("text");
             face.transform.SetParent(go.transform, false);
             face.transform.localPosition = new Vector3(0f, 0.25f, -0.06f);
+            // The face is a world-space canvas, so the program prints what it reads.
+            face.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
             Sign sign = go.AddComponent<Sign>();
             sign.m_textWidget = face.AddComponent<TextMeshProUGUI>();
+            sign.m_textWidget.fontSharedMaterial = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = "sign font" };
             sign.m_defaultText = "";
         }
         return go;

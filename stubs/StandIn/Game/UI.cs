@@ -317,14 +317,12 @@ public class Hud : MonoBehaviour
 {
     public static Hud instance;
     public TMP_Text m_hoverName;
-    public TMP_Text m_hoverText;
     private string m_lastHover = "";
 
     private void Awake()
     {
         instance = this;
         m_hoverName = Child("hover_name").AddComponent<TextMeshProUGUI>();
-        m_hoverText = Child("hover_text").AddComponent<TextMeshProUGUI>();
         Child("HotKeyBar").AddComponent<HotkeyBar>();
     }
 
@@ -341,7 +339,13 @@ public class Hud : MonoBehaviour
 
     private void Update()
     {
-        if (Player.m_localPlayer != null) UpdateCrosshair(Player.m_localPlayer, 0f);
+        if (Player.m_localPlayer == null) return;
+        UpdateCrosshair(Player.m_localPlayer, 0f);
+        // Printed after UpdateCrosshair returns, so what its patches leave is what shows.
+        string now = m_hoverName.text.Trim();
+        if (now == m_lastHover) return;
+        m_lastHover = now;
+        if (now.Length > 0) StandIn.Out.Line("gui", "hover: " + now.Replace("\n", " | "));
     }
 
     /// <summary>Fills the hover texts from what the crosshair rests on.</summary>
@@ -351,12 +355,9 @@ public class Hud : MonoBehaviour
         GameObject hovered = GameCamera.GetHovered(player);
         Hoverable h = hovered != null ? hovered.GetComponentInParent<Hoverable>() : null;
         ItemDrop drop = hovered != null ? hovered.GetComponentInParent<ItemDrop>() : null;
-        m_hoverName.text = h != null ? h.GetHoverName() : drop != null && drop.m_itemData != null ? drop.m_itemData.m_shared.m_name : "";
-        m_hoverText.text = h != null ? h.GetHoverText() : drop != null ? "[E] Pick up" : "";
-        string now = (m_hoverName.text + " " + m_hoverText.text).Trim();
-        if (now == m_lastHover) return;
-        m_lastHover = now;
-        if (now.Length > 0) StandIn.Out.Line("gui", "hover: " + now.Replace("\n", " | "));
+        string name = h != null ? h.GetHoverName() : drop != null && drop.m_itemData != null ? drop.m_itemData.m_shared.m_name : "";
+        string text = h != null ? h.GetHoverText() : drop != null ? "[E] Pick up" : "";
+        m_hoverName.text = (name + " " + text).Trim();
     }
 }
 
