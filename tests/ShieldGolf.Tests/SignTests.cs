@@ -13,7 +13,7 @@ namespace ShieldGolf.Tests
         // sign at the tee, looked at.
         static readonly string[] CourseAndSign =
         {
-            "devcommands", "nocost", "course new Meadow", "spawn iron_floor_2x2", "@move 0 2", "@wait 0.2", "disctee 1",
+            "devcommands", "confirmcheats", "nocost", "course new Meadow", "spawn iron_floor_2x2", "@move 0 2", "@wait 0.2", "disctee 1",
             "@move 0 20", "discbasket", "@wait 0.2", "dischole 1 3", "@move 0 0.5", "@look 0 0", "spawn sign", "@look 0 35",
             "@wait 0.2", "@use",
         };
