@@ -557,25 +557,7 @@ public class PlayerProfile
 /// <summary>Skill levels 0-100; the factor is level / 100.</summary>
 public class Skills : MonoBehaviour
 {
-    public enum SkillType
-    {
-        None = 0,
-        Swords = 1,
-        Knives = 2,
-        Clubs = 3,
-        Polearms = 4,
-        Spears = 5,
-        Blocking = 6,
-        Axes = 7,
-        Bows = 8,
-        Unarmed = 11,
-        Pickaxes = 12,
-        WoodCutting = 13,
-        Jump = 100,
-        Sneak = 101,
-        Run = 102,
-        Swim = 103,
-    }
+    public enum SkillType { None, Blocking, Bows }
 
     public float m_raisePerUse = 0.1f;
     private readonly Dictionary<SkillType, float> m_levels = new Dictionary<SkillType, float>();

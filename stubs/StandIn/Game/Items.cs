@@ -10,25 +10,7 @@ public class ItemDrop : MonoBehaviour
     [Serializable]
     public class ItemData
     {
-        public enum ItemType
-        {
-            None = 0,
-            Material = 1,
-            Consumable = 2,
-            OneHandedWeapon = 3,
-            Bow = 4,
-            Shield = 5,
-            Helmet = 6,
-            Chest = 7,
-            Ammo = 9,
-            Legs = 11,
-            Trophy = 13,
-            TwoHandedWeapon = 14,
-            Torch = 15,
-            Misc = 16,
-            Utility = 18,
-            Tool = 19,
-        }
+        public enum ItemType { None, Material, OneHandedWeapon, Bow, Shield, Helmet, Chest, Legs, TwoHandedWeapon, Torch, Misc, Utility, Tool }
 
         [Serializable]
         public class SharedData

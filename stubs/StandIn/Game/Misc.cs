@@ -71,13 +71,7 @@ public class Version
 
 public class Talker : MonoBehaviour
 {
-    public enum Type
-    {
-        Whisper = 0,
-        Normal = 1,
-        Shout = 2,
-        Ping = 3,
-    }
+    public enum Type { Whisper, Normal, Shout }
 }
 
 /// <summary>Text lookup: $keys are replaced from a small table, others are left as they are.</summary>

@@ -268,11 +268,7 @@ public class Chat : Terminal
 /// <summary>Messages on screen: kept and printed as "[hud]". Create on a GameObject (AddComponent&lt;MessageHud&gt;).</summary>
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType
-    {
-        TopLeft = 1,
-        Center = 2,
-    }
+    public enum MessageType { TopLeft, Center }
 
     public static MessageHud instance;
     public readonly List<string> m_shown = new List<string>();
@@ -291,19 +287,7 @@ public class MessageHud : MonoBehaviour
 /// <summary>The map: pins are kept (m_pins). Create on a GameObject (AddComponent&lt;Minimap&gt;).</summary>
 public class Minimap : MonoBehaviour
 {
-    public enum PinType
-    {
-        Icon0 = 0,
-        Icon1 = 1,
-        Icon2 = 2,
-        Icon3 = 3,
-        Death = 4,
-        Bed = 5,
-        Icon4 = 6,
-        Shout = 7,
-        None = 8,
-        Ping = 12,
-    }
+    public enum PinType { Icon0, Icon3 }
 
     public class PinData
     {

@@ -49,12 +49,7 @@ public class WorldGenerator
     public float GetHeight(float wx, float wy) { return StandIn.World.GroundHeight(wx, wy); }
 }
 
-public enum GlobalKeys
-{
-    NoBuildCost = 0,
-    NoCraftCost = 1,
-    PlayerDamage = 2,
-}
+public enum GlobalKeys { NoBuildCost }
 
 /// <summary>Zones (all loaded), ground and solid heights, water level and the world's global keys.
 /// Create on a GameObject (AddComponent&lt;ZoneSystem&gt;); Awake sets instance and makes WorldGenerator.</summary>
@@ -98,12 +93,7 @@ public class ZoneSystem : MonoBehaviour
     public bool IsZoneLoaded(Vector3 p) { return true; }
 }
 
-public enum LiquidType
-{
-    Water = 0,
-    Tar = 1,
-    All = 10,
-}
+public enum LiquidType { Water, Tar, All }
 
 public class Floating : MonoBehaviour
 {
@@ -126,24 +116,10 @@ public class PrivateArea : MonoBehaviour
 /// <summary>A building piece: its name, cost and creator.</summary>
 public class Piece : MonoBehaviour
 {
-    public enum PieceCategory
-    {
-        Misc = 0,
-        Crafting = 1,
-        BuildingWorkbench = 2,
-        BuildingStonecutter = 3,
-        Furniture = 4,
-        All = 100,
-    }
+    public enum PieceCategory { Misc, BuildingWorkbench }
 
     [Flags]
-    public enum UsageTagFlags
-    {
-        None = 0,
-        Building = 1,
-        Crafting = 2,
-        Furniture = 4,
-    }
+    public enum UsageTagFlags { None = 0, Building = 1 }
 
     [Serializable]
     public class Requirement
@@ -315,13 +291,7 @@ public class Sign : MonoBehaviour, TextReceiver, Interactable, Hoverable
     }
 }
 
-public enum DestructibleType
-{
-    None = 0,
-    Default = 1,
-    Tree = 2,
-    Character = 4,
-}
+public enum DestructibleType { None, Default, Tree }
 
 /// <summary>Something that breaks when its health is spent.</summary>
 public class Destructible : MonoBehaviour

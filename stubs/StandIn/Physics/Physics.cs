@@ -8,10 +8,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction
-    {
-        Ignore = 1,
-    }
+    public enum QueryTriggerInteraction { Ignore }
 
     public struct RaycastHit
     {

@@ -5,16 +5,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ForceMode
-    {
-        Acceleration = 5,
-    }
+    public enum ForceMode { Acceleration }
 
-    public enum CollisionDetectionMode
-    {
-        Discrete = 0,
-        ContinuousDynamic = 2,
-    }
+    public enum CollisionDetectionMode { Discrete, ContinuousDynamic }
 
     public class Rigidbody : Component
     {

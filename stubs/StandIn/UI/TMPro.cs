@@ -4,17 +4,9 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions
-    {
-        Left = 513,
-        Center = 514,
-    }
+    public enum TextAlignmentOptions { Left, Center }
 
-    public enum TextWrappingModes
-    {
-        NoWrap = 0,
-        Normal = 1,
-    }
+    public enum TextWrappingModes { NoWrap, Normal }
 
     public class TMP_FontAsset : Object
     {
