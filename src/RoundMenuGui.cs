@@ -234,10 +234,7 @@ namespace ShieldGolf
                 _cardAskAt = Time.time;
                 TournamentClient.AskMenu(pos);
                 // A hosted world answers within the ask, so the card is read again.
-                for (int i = 0; i < _cardCache.Count; i++)
-                {
-                    if (SamePlace(pos, _cardCache[i].Pos)) { face = _cardCache[i].Face; break; }
-                }
+                return TeeNumber(pos);
             }
             // Null while nothing has been heard for this place.
             return face;
