@@ -13,7 +13,7 @@ namespace ShieldGolf.Tests
         // A course "Park": hole 1's tee is two floor pieces at z = 2, its basket 12 m north, par 3.
         static readonly string[] Course =
         {
-            "devcommands", "nocost", "course new Park",
+            "devcommands", "confirmcheats", "nocost", "course new Park",
             "spawn wood_floor_1x1 2", "@wait 0.2", "@move 0 2", "disctee 1",
             "@move 0 10", "discbasket", "@wait 0.2", "@move 0 8", "dischole 1 3",
         };
