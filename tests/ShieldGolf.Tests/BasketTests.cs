@@ -20,9 +20,9 @@ namespace ShieldGolf.Tests
             Assert.Contains("Given: ShieldBronzeBuckler, ShieldIronBuckler", output);
             Assert.Contains("discbasket: 31 pieces at (0.00, 31.00, 6.00)", output);
             Assert.Contains("Basket 5 built", output);
-            Assert.Contains("A basket needs 18 Core wood, 44 Wood more", output);
+            Assert.Contains("A basket needs 18 Round log, 44 Wood more", output);
             Assert.Contains("Basket removed (31 pieces)", output);
-            Assert.Equal(31, Regex.Matches(output, @"\[hud\] Added (Wood|Core wood)").Count);
+            Assert.Equal(31, Regex.Matches(output, @"\[hud\] Added (Wood|Round log)").Count);
             Assert.Contains("discbasket [design 1-9]", output);
             Assert.Matches(@"discbasket: 31 pieces at \(0\.00, 31\.\d\d, 8\.\d\d\)", output);
             Assert.Contains("hammer: basket removed (31 pieces)", output);

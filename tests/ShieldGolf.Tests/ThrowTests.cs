@@ -38,12 +38,12 @@ namespace ShieldGolf.Tests
                 "@move 0 2", "@wait 1.5");                                   // walk onto it: not picked up
             Assert.Contains("[hud] Putt", output);
             Assert.Contains("[gui] Tilt 10° right edge down", output);
-            Assert.Contains("[gui] hover: Bronze buckler [E] Pick up", output);
+            Assert.Contains("[gui] hover: Shield bronze buckler [E] Pick up", output);
             Match hud = Regex.Match(output, @"\[hud\] (\d+) m\n");
             Assert.True(hud.Success, output);
             Assert.InRange(int.Parse(hud.Groups[1].Value), 1, 4);
-            Assert.Contains("[chat] Ann: threw " + hud.Groups[1].Value + " m (Bronze buckler)", output);
-            Assert.DoesNotContain("Added Bronze buckler", output);
+            Assert.Contains("[chat] Ann: threw " + hud.Groups[1].Value + " m (Shield bronze buckler)", output);
+            Assert.DoesNotContain("Added Shield bronze buckler", output);
         }
 
         [Fact]

@@ -85,7 +85,7 @@ public class Localization
         ["piece_use"] = "Use",
         ["piece_sign_input"] = "Write",
         ["msg_invalidplacement"] = "Invalid placement",
-        ["msg_nobuildzone"] = "A mystical force stops you",
+        ["msg_nobuildzone"] = "No building here",
         ["msg_privatezone"] = "Private area",
         ["msg_missingrequirement"] = "Missing requirement",
         ["msg_noroom"] = "No room",
