@@ -16,7 +16,10 @@ namespace ShieldGolf.Tests
             foreach (var section in new[] { "controls", "debug", "visual", "tournament", "safety", "basket", "testrun" })
                 Assert.Contains("[" + section + "]", cfg);
             File.AppendAllText(Path.Combine(host.Config, "dorvaza.shieldgolf.cfg"), "\n[controls]\nmax_tilt_deg = 40\n");
-            Assert.Contains("removed from the file: [controls] max_tilt_deg", host.Run("--world W --player Ann"));
+            string again = host.Run("--world W --player Ann --version 1.0.30");
+            Assert.Contains("removed from the file: [controls] max_tilt_deg", again);
+            Assert.Contains("was built for", again);
+            Assert.DoesNotContain("was built for", output);
             Assert.DoesNotContain("max_tilt_deg", File.ReadAllText(Path.Combine(host.Config, "dorvaza.shieldgolf.cfg")));
         }
 
