@@ -69,14 +69,6 @@ public class Terminal : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void InitTerminal()
     {
-        new ConsoleCommand("help", "- lists the commands", args =>
-        {
-            var names = new List<string>(commands.Keys);
-            names.Sort(StringComparer.Ordinal);
-            foreach (string n in names)
-                if (!commands[n].IsSecret && (!commands[n].IsCheat || args.Context.IsCheatsEnabled()))
-                    args.Context.AddString(n + " " + commands[n].Description);
-        });
         new ConsoleCommand("devcommands", "- toggles cheats", args =>
         {
             if (ZNet.instance != null && !ZNet.instance.IsServer())
