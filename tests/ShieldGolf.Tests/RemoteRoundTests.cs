@@ -1,0 +1,56 @@
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using Xunit;
+
+namespace ShieldGolf.Tests
+{
+    // A round on a dedicated server, set up and played by a joined admin player whose character
+    // was equipped in a world it hosted (the character file carries what it holds).
+    public class RemoteRoundTests
+    {
+        static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        [Fact]
+        public void AJoinedAdminBuildsACourseAndPlaysARoundTheServerJudges()
+        {
+            var host = new HostRun();
+            host.Run("--world Home --player Ann",
+                "devcommands", "confirmcheats", "discshields", "spawn Wood 50", "spawn RoundLog 20", "spawn Hammer");
+            Assert.Contains("Hammer 1", File.ReadAllText(Path.Combine(host.Root, "characters", "Ann.txt")));
+
+            File.WriteAllText(Path.Combine(host.Root, "adminlist.txt"), "Ann\n");
+            int port = FreePort();
+            var server = host.Start("--server --world Srv --port " + port);
+            string ann = host.Run("--connect 127.0.0.1:" + port + " --player Ann",
+                "@wait 0.3", "devcommands", "course new Park",
+                // Two wood floors from the carried hammer and wood make the tee; the basket 12 m north is paid from the carried wood.
+                "@equip Hammer", "@piece wood_floor_1x1", "@look 0 70", "@press Attack", "@wait 0.2",
+                "@move 0 2", "@press Attack", "@wait 0.2", "disctee 1",
+                "@move 0 0", "@look 0 0", "discbasket 5 12", "@wait 0.3", "@move 0 9", "@look 0 20", "dischole 1 3",
+                "round create 1 Morning", "@wait 1.5",
+                // A putt from the tee lands short of the basket; pick it up from behind, then tap in from the lie.
+                "@unequip Hammer", "@move 0 2", "@look 0 40", "@equip ShieldBronzeBuckler", "@press SecondaryAttack",
+                "@hold Attack", "@wait 0.3", "@release Attack", "@wait 4", "@look 0 45",
+                "@move -0.5 8.2", "@wait 0.1", "@use", "@move -0.5 8.5", "@wait 0.1", "@use", "@move -0.5 8.8", "@wait 0.1", "@use",
+                "@move -0.5 9.1", "@wait 0.1", "@use", "@move -0.5 9.4", "@wait 0.1", "@use", "@wait 0.3",
+                "@move -0.5 10.9", "@look 0 20", "@wait 0.2", "@press Attack", "@wait 0.5");
+            string served = server();
+
+            Assert.Contains("devcommands only work in a world you host", ann);
+            Assert.Contains("disctee: hole 1's tee is 2 floor pieces", ann);
+            Assert.Contains("[hud] Basket 5 built", ann);
+            Assert.Contains("[chat] ShieldGolf: Park, hole 1: basket set, par 3", ann);
+            Assert.Matches(@"tournament: settle Ann shield \S+ at .* design=5 holds=False -> lie", served);
+            Assert.Contains("[hud] IN the basket! Hole 1: 2 (par 3) -1 · total 2 (-1)", ann);
+            Assert.Contains("[chat] ShieldGolf: Round finished: 2 (-1) · 1st of 1", ann);
+        }
+    }
+}
