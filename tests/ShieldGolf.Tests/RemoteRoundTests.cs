@@ -25,6 +25,7 @@ namespace ShieldGolf.Tests
             host.Run("--world Home --player Ann",
                 "devcommands", "confirmcheats", "discshields", "spawn Wood 50", "spawn RoundLog 20", "spawn Hammer");
             Assert.Contains("Hammer 1", File.ReadAllText(Path.Combine(host.Root, "characters", "Ann.txt")));
+            Assert.Contains("ShieldBronzeBuckler 1 cheated", File.ReadAllText(Path.Combine(host.Root, "characters", "Ann.txt")));
 
             File.WriteAllText(Path.Combine(host.Root, "adminlist.txt"), "Ann\n");
             int port = FreePort();
