@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 
 namespace ShieldGolf.Tests
 {
@@ -9,6 +11,16 @@ namespace ShieldGolf.Tests
     public sealed class HostRun
     {
         public readonly string Root = Path.Combine(Path.GetTempPath(), "sg-" + Guid.NewGuid().ToString("N"));
+
+        /// <summary>A loopback port nobody listens on now, for a server run.</summary>
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
 
         public string Config => Path.Combine(Root, "BepInEx", "config");
 

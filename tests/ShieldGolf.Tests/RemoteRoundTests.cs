@@ -1,6 +1,4 @@
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using Xunit;
 
 namespace ShieldGolf.Tests
@@ -9,15 +7,6 @@ namespace ShieldGolf.Tests
     // was equipped in a world it hosted (the character file carries what it holds).
     public class RemoteRoundTests
     {
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         [Fact]
         public void AJoinedAdminBuildsACourseAndPlaysARoundTheServerJudges()
         {
@@ -28,7 +17,7 @@ namespace ShieldGolf.Tests
             Assert.Contains("ShieldBronzeBuckler 1 cheated", File.ReadAllText(Path.Combine(host.Root, "characters", "Ann.txt")));
 
             File.WriteAllText(Path.Combine(host.Root, "adminlist.txt"), "Ann\n");
-            int port = FreePort();
+            int port = HostRun.FreePort();
             var server = host.Start("--server --world Srv --port " + port);
             string ann = host.Run("--connect 127.0.0.1:" + port + " --player Ann",
                 "@wait 0.3", "devcommands", "course new Park",

@@ -1,6 +1,4 @@
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using ShieldGolf.Core;
 using Xunit;
 
@@ -8,22 +6,13 @@ namespace ShieldGolf.Tests
 {
     public class RemoteTests
     {
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         [Fact]
         public void JoinedPlayersAreServedByTheirAdminRightsAndForgedSendersAreDropped()
         {
             var host = new HostRun();
             Directory.CreateDirectory(host.Root);
             File.WriteAllText(Path.Combine(host.Root, "adminlist.txt"), "Ann\n");
-            int port = FreePort();
+            int port = HostRun.FreePort();
             var server = host.Start("--server --world Srv --port " + port);
             string bob = host.Run("--connect 127.0.0.1:" + port + " --player Bob",
                 "@wait 0.5", "course new Alpha", "@forge SG1_Admin 12345", "@wait 0.5");
