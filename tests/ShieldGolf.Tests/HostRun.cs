@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using ShieldGolf.Core;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -21,6 +24,11 @@ namespace ShieldGolf.Tests
             l.Stop();
             return port;
         }
+
+        /// <summary>Use on the ground ahead from spots 0.9 to 2.5 m up the line x = 0: the shield putted from
+        /// the tee at z = 2 rests ahead of them.</summary>
+        public static IEnumerable<string> PickUpBehindTheTee() =>
+            Enumerable.Range(0, 9).SelectMany(i => new[] { Invariant.F("@move 0 {0:F1}", 0.9f + 0.2f * i), "@wait 0.1", "@use" });
 
         public string Config => Path.Combine(Root, "BepInEx", "config");
 

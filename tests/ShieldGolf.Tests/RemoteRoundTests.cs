@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace ShieldGolf.Tests
@@ -19,19 +20,19 @@ namespace ShieldGolf.Tests
             File.WriteAllText(Path.Combine(host.Root, "adminlist.txt"), "Ann\n");
             int port = HostRun.FreePort();
             var server = host.Start("--server --world Srv --port " + port);
-            string ann = host.Run("--connect 127.0.0.1:" + port + " --player Ann",
+            string ann = host.Run("--connect 127.0.0.1:" + port + " --player Ann", new[] {
                 "@wait 0.3", "devcommands", "course new Park",
-                // Two wood floors from the carried hammer and wood make the tee; the basket 12 m north is paid from the carried wood.
+                // Two wood floors from the carried hammer and wood make the tee; the basket 6.5 m north is paid from the carried wood.
                 "@equip Hammer", "@piece wood_floor_1x1", "@look 0 70", "@press Attack", "@wait 0.2",
                 "@move 0 2", "@press Attack", "@wait 0.2", "disctee 1",
-                "@move 0 0", "@look 0 0", "discbasket 5 12", "@wait 0.3", "@move 0 9", "@look 0 20", "dischole 1 3",
+                "@move 0 0", "@look 0 0", "discbasket 5 6.5", "@wait 0.3", "@move 0 4", "@look 0 20", "dischole 1 3",
                 "round create 1 Morning", "@wait 1.5",
-                // A putt from the tee lands short of the basket; pick it up from behind, then tap in from the lie.
-                "@unequip Hammer", "@move 0 2", "@look 0 40", "@equip ShieldBronzeBuckler", "@press SecondaryAttack",
-                "@hold Attack", "@wait 0.3", "@release Attack", "@wait 4", "@look 0 45",
-                "@move -0.5 8.2", "@wait 0.1", "@use", "@move -0.5 8.5", "@wait 0.1", "@use", "@move -0.5 8.8", "@wait 0.1", "@use",
-                "@move -0.5 9.1", "@wait 0.1", "@use", "@move -0.5 9.4", "@wait 0.1", "@use", "@wait 0.3",
-                "@move -0.5 10.9", "@look 0 20", "@wait 0.2", "@press Attack", "@wait 0.5");
+                // A putt from the tee at the ground 2 m ahead (a tap-in shot) rests short of the basket; pick it up
+                // from behind, then tap in from the lie.
+                "@unequip Hammer", "@move 0 2", "@look 0 30", "@equip ShieldBronzeBuckler", "@press SecondaryAttack", "@wait 0.2",
+                "@press SecondaryAttack", "@hold Attack", "@wait 0.3", "@release Attack", "@wait 5" }
+                .Concat(HostRun.PickUpBehindTheTee())
+                .Concat(new[] { "@wait 0.3", "@move 0 4.3", "@look 0 20", "@wait 0.2", "@press Attack", "@wait 0.5" }).ToArray());
             string served = server();
 
             Assert.Contains("devcommands only work in a world you host", ann);

@@ -10,12 +10,12 @@ namespace ShieldGolf.Tests
     // rules these rest on that CoreRulesTests does not cover.
     public class ScoredRoundTests
     {
-        // A course "Park": hole 1's tee is two floor pieces at z = 2, its basket 12 m north, par 3.
+        // A course "Park": hole 1's tee is two floor pieces at z = 2, its basket at z = 6.5, par 3.
         static readonly string[] Course =
         {
             "devcommands", "confirmcheats", "nocost", "course new Park",
             "spawn wood_floor_1x1 2", "@wait 0.2", "@move 0 2", "disctee 1",
-            "@move 0 10", "discbasket", "@wait 0.2", "@move 0 8", "dischole 1 3",
+            "@move 0 0", "discbasket 5 6.5", "@wait 0.2", "@move 0 4", "@look 0 20", "dischole 1 3",
         };
 
         static string[] With(params string[] more) => Course.Concat(more).ToArray();
@@ -36,13 +36,14 @@ namespace ShieldGolf.Tests
         [Fact]
         public void ARoundPlayedFromTheTeeToHoledShowsTheCard()
         {
-            string output = new HostRun().Run("--world W --player Ann", With(
+            string output = new HostRun().Run("--world W --player Ann", With(new[] {
                 // The server's restart pass runs on its first tick, 2 s after the start: throw after it.
-                "discshields", "round create", "@wait 2.5", "@move 0 2", "@look 0 0", "@equip ShieldBronzeBuckler",
-                "@press SecondaryAttack", "@hold Attack", "@wait 0.4", "@release Attack", "@wait 3.5",
-                // Pick the shield up from 2 m behind it, then tap in from the lie.
-                "@move -0.5 9.6", "@look 0 45", "@wait 0.1", "@use", "@wait 0.3",
-                "@move -0.5 11.6", "@look 12 20", "@wait 0.2", "@press Attack", "@wait 0.5"));
+                "discshields", "round create", "@wait 2.5", "@move 0 2", "@look 0 30", "@equip ShieldBronzeBuckler",
+                // A putt at the ground 2 m ahead (a tap-in shot) rests short of the basket.
+                "@press SecondaryAttack", "@wait 0.2", "@press SecondaryAttack", "@hold Attack", "@wait 0.3", "@release Attack", "@wait 5",
+                // Pick the shield up from behind it, then tap in from the lie.
+                }.Concat(HostRun.PickUpBehindTheTee())
+                .Concat(new[] { "@wait 0.3", "@move 0 4.3", "@look 0 20", "@wait 0.2", "@press Attack", "@wait 0.5" }).ToArray()));
             Assert.Contains("[chat] ShieldGolf: Ann: starts a round in", output);
             Assert.Contains("tournament: pickup Ann (local, host)", output);
             Assert.Matches(@"\[gui\] \w+ · hole 1 · stroke 1 · .* · TAP IN: click", output);
