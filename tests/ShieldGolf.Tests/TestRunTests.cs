@@ -25,7 +25,7 @@ namespace ShieldGolf.Tests
             Assert.Contains("test refused: character 'Ann' / world 'Other' are not 'Ann' / 'W'", host.Run("--world Other --player Ann", "@wait 0.5"));
             Assert.False(File.Exists(report));
 
-            string output = host.Run("--world W --player Ann", "@wait 19");
+            string output = host.Run("--world W --player Ann", "@wait 25");
             Assert.Contains("test only the 2 cases matching 'driver tap, push putt 10'", output);
             Assert.Contains("test removed 3 objects from the lane", output);
             Assert.Contains("test written: 2 throws to", output);

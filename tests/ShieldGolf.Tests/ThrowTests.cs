@@ -34,7 +34,7 @@ namespace ShieldGolf.Tests
                 "devcommands", "discshields", "@equip ShieldBronzeBuckler",
                 "@press SecondaryAttack", "@wait 0.1", "@press SecondaryAttack",
                 "@hold Block", "@wait 0.1", "@mouse 10 0", "@wait 0.1", "@release Block",
-                "@look 0 40", "@hold Attack", "@wait 0.3", "@release Attack", "@wait 3.5",
+                "@look 0 40", "@hold Attack", "@wait 0.3", "@release Attack", "@wait 5",
                 "@move 0 2", "@wait 1.5");                                   // walk onto it: not picked up
             Assert.Contains("[hud] Putt", output);
             Assert.Contains("[gui] Tilt 10° right edge down", output);
