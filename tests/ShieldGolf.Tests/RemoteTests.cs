@@ -1,4 +1,6 @@
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using ShieldGolf.Core;
 using Xunit;
 
@@ -24,6 +26,34 @@ namespace ShieldGolf.Tests
             Assert.Contains("dropped a tournament packet from Bob (Bob) claiming sender 12345", served);
             Assert.Contains("[chat] ShieldGolf: course 1. Alpha made", ann);
             Assert.Contains("server ready, 1 course(s)", host.Run("--server --world Srv --port " + port, "@wait 0.3"));
+        }
+
+        [Fact]
+        public void AnotherJoinedPlayerSeesTheThrowersPoseAndFliesTheShieldOnceItIsInTheirArea()
+        {
+            var host = new HostRun();
+            Directory.CreateDirectory(host.Config);
+            File.WriteAllText(Path.Combine(host.Config, "dorvaza.shieldgolf.cfg"), "[debug]\ntuning_log = true\n");
+            host.Run("--world Home --player Ann", "devcommands", "confirmcheats", "discshields");
+            int port = HostRun.FreePort();
+            var server = host.Start("--server --world Srv --port " + port);
+            // Bob stands 100 m downrange, beyond Ann's area, and looks at her twice a second.
+            var bob = host.Start("--connect 127.0.0.1:" + port + " --player Bob",
+                new[] { "@wait 1", "@move -10 100" }.Concat(Enumerable.Repeat(new[] { "@see", "@wait 0.5" }, 16).SelectMany(l => l)).Append("@wait 16").ToArray());
+            // Ann stands, arms facing east, aims north at Bob, and throws a full drive.
+            string ann = host.Run("--connect 127.0.0.1:" + port + " --player Ann",
+                "@look 90 0", "@equip ShieldBlackmetal", "@wait 2", "@press SecondaryAttack", "@wait 2", "@look 0 0", "@wait 2",
+                "@hold Attack", "@wait 1", "@release Attack", "@wait 12");
+            string bobs = bob();
+            server();
+
+            // Her right hand as Bob sees it holds still at rest, armed and aimed: three places each seen twice running.
+            var hand = Regex.Matches(bobs, @"\[see\] other Ann \S+ \S+ \S+ right hand (.*)").Select(m => m.Groups[1].Value).ToList();
+            Assert.True(hand.Where((h, i) => i > 0 && hand[i - 1] == h).Distinct().Count() >= 3, string.Join("\n", hand));
+            Assert.Matches(@"resumed t=[\d.]+ carry=6\d", bobs);
+            Assert.Contains("handed over t=", ann);
+            Match shown = Regex.Match(ann, @"\[hud\] (\d+) m\n");
+            Assert.True(shown.Success && int.Parse(shown.Groups[1].Value) > 80, ann);
         }
     }
 }

@@ -241,6 +241,32 @@ public class Player : Humanoid
     public static Player SpawnLocal(string playerName, Vector3 position)
     {
         position.y = StandIn.World.GroundHeight(position.x, position.z);
+        Player p = Build(playerName ?? Game.m_playerName, position);
+        p.gameObject.AddComponent<PlayerController>();
+        m_localPlayer = p;
+        ZDO zdo = p.m_nview != null ? p.m_nview.GetZDO() : null;
+        if (zdo != null)
+        {
+            zdo.Set(ZDOVars.s_playerID, p.m_playerID);
+            zdo.Set(ZDOVars.s_playerName, p.m_playerName);
+            if (ZNet.instance != null) ZNet.instance.SetCharacterID(zdo.m_uid);
+        }
+        p.OnSpawned(false);
+        return p;
+    }
+
+    /// <summary>Another peer's character, made for its ZDO as a link brings it in: named by it, posed by it.</summary>
+    internal static Player SpawnRemote(ZDO zdo)
+    {
+        ZNetView.m_initZDO = zdo;
+        Player p = Build(zdo.GetString(ZDOVars.s_playerName), zdo.GetPosition());
+        p.m_playerID = zdo.GetLong(ZDOVars.s_playerID);
+        return p;
+    }
+
+    /// <summary>A player's GameObject with its network view, body, visuals and skills, at the position.</summary>
+    private static Player Build(string playerName, Vector3 position)
+    {
         var go = new GameObject("Player");
         go.transform.position = position;
         go.layer = LayerMask.NameToLayer("character");
@@ -259,18 +285,8 @@ public class Player : Humanoid
         go.AddComponent<VisEquipment>();
         go.AddComponent<Skills>();
         Player p = go.AddComponent<Player>();
-        p.m_playerName = playerName ?? Game.m_playerName;
+        p.m_playerName = playerName;
         p.m_name = p.m_playerName;
-        go.AddComponent<PlayerController>();
-        m_localPlayer = p;
-        ZDO zdo = p.m_nview != null ? p.m_nview.GetZDO() : null;
-        if (zdo != null)
-        {
-            zdo.Set(ZDOVars.s_playerID, p.m_playerID);
-            zdo.Set(ZDOVars.s_playerName, p.m_playerName);
-            if (ZNet.instance != null) ZNet.instance.SetCharacterID(zdo.m_uid);
-        }
-        p.OnSpawned(false);
         return p;
     }
 

@@ -1,7 +1,8 @@
 // Stand-in for the game's transport between a dedicated server and the players who join it: plain, written from
 // what the mod calls and the host needs; not the real game. A TCP link on loopback (127.0.0.1 only); each message
 // is a length-prefixed ZPackage that a peer's ZRpc packed (method hash, then arguments). It carries the join,
-// routed RPCs both ways, and the ZDOs the client owns to the server.
+// routed RPCs both ways, the ZDOs each client owns to the server and on to the other clients, their removal, and
+// the server's hand-over of a ZDO's ownership to the player whose area it is in.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -78,6 +79,8 @@ namespace StandIn
         private static readonly Dictionary<ZDOID, uint> s_sent = new Dictionary<ZDOID, uint>();
         private static ZDOID s_sentCharacter = ZDOID.None;
         private static Vector3 s_sentPos;
+        /// <summary>A player's area: the radius around its character inside which it may own ZDOs.</summary>
+        private const float Area = 64f;
 
         private static void Hook() { ZRoutedRpc.s_sendToPeer = (peer, pkg) => peer.m_rpc.Invoke("RoutedRPC", pkg); }
 
@@ -125,6 +128,8 @@ namespace StandIn
                 if (!socket.IsConnected()) Drop(peer);
             }
             if (ZNet.instance != null && !ZNet.instance.IsServer()) SendOwned();
+            else if (ZNet.instance != null && s_listener != null) HandOver();
+            ZDOMan.instance?.m_destroyed.Clear();
         }
 
         private static void Receive(ZNetPeer peer, ZPackage pkg)
@@ -138,6 +143,8 @@ namespace StandIn
                 peer.m_ready = true;
                 ZNet.instance.AddPeer(peer);
                 peer.m_rpc.Invoke("PeerWelcome", ZDOMan.GetSessionID(), ZNet.instance.GetTimeSeconds());
+                // What the other clients own, so the new one sees them.
+                SendZDOs(peer, ZDOMan.instance.GetAllZDOs().FindAll(z => z.HasOwner() && !z.IsOwner()));
                 Out.Line("log", peer.m_playerName + " joined (" + peer.m_socket.GetHostName() + ")");
             }
             else if (method == s_welcome)
@@ -155,14 +162,79 @@ namespace StandIn
             {
                 ZPackage data = pkg.ReadPackage();
                 int n = data.ReadInt();
+                var taken = new List<ZDO>();
                 for (int i = 0; i < n; i++)
                 {
                     ZDOID id = data.ReadZDOID();
-                    ZDOMan.instance.CreateNewZDO(id, Vector3.zero).Deserialize(data);
+                    ZDO z = ZDOMan.instance.GetZDO(id);
+                    int at = data.GetPos();
+                    data.ReadInt();
+                    long owner = data.ReadLong();
+                    uint ownerRevision = data.ReadUInt();
+                    data.SetPos(at);
+                    // A client takes the server's word; the server drops an update from a former owner that
+                    // crossed a newer owner's (a hand-over or a claim).
+                    bool take = peer.m_server || z == null || ownerRevision > z.m_ownerRevision ||
+                        (ownerRevision == z.m_ownerRevision && owner == z.GetOwner());
+                    ZDO into = take ? z ?? ZDOMan.instance.CreateNewZDO(id, Vector3.zero) : new ZDO(id, Vector3.zero);
+                    into.Deserialize(data);
+                    if (take) taken.Add(into);
                 }
+                if (!peer.m_server) { ToClients(peer, p => SendZDOs(p, taken)); return; }
+                // What another peer owns gets its object here, bound to its ZDO.
+                foreach (ZDO z in taken)
+                    if (!z.IsOwner() && ZNetScene.instance != null && ZNetScene.instance.FindInstance(z) == null)
+                        ZNetScene.instance.CreateObject(z);
             }
-            else if (method == s_zdoGone) ZDOMan.instance.DestroyZDO(ZDOMan.instance.GetZDO(pkg.ReadZDOID()));
+            else if (method == s_zdoGone)
+            {
+                ZDOID id = pkg.ReadZDOID();
+                ZDO z = ZDOMan.instance.GetZDO(id);
+                if (z == null) return;
+                ZDOMan.instance.DestroyZDO(z);
+                if (!peer.m_server) ToClients(peer, p => p.m_rpc.Invoke("ZDODestroyed", id));
+            }
         }
+
+        /// <summary>On the server: every ready client but the one a message came from.</summary>
+        private static void ToClients(ZNetPeer from, Action<ZNetPeer> send)
+        {
+            foreach (ZNetPeer p in ZNet.instance.GetPeers())
+                if (p != from && !p.m_server && p.IsReady()) send(p);
+        }
+
+        private static void SendZDOs(ZNetPeer to, List<ZDO> zdos)
+        {
+            if (zdos.Count == 0) return;
+            var data = new ZPackage();
+            data.Write(zdos.Count);
+            foreach (ZDO z in zdos) z.Serialize(data);
+            to.m_rpc.Invoke("ZDOData", data);
+        }
+
+        /// <summary>The server's part in ownership: a ZDO whose owner has left, or that lies outside its owner's area,
+        /// passes to the nearest joined player who has it inside theirs, and every client hears of it. A character
+        /// stays with its player.</summary>
+        private static void HandOver()
+        {
+            var moved = new List<ZDO>();
+            foreach (ZDO z in ZDOMan.instance.GetAllZDOs())
+            {
+                if (!z.HasOwner() || z.IsOwner()) continue;
+                ZNetPeer owner = ZNet.instance.GetPeer(z.GetOwner());
+                if (owner != null && (z.m_uid == owner.m_characterID || Distance(owner, z) <= Area)) continue;
+                ZNetPeer nearest = null;
+                foreach (ZNetPeer p in ZNet.instance.GetPeers())
+                    if (p != owner && !p.m_server && p.m_characterID != ZDOID.None && Distance(p, z) <= Area &&
+                        (nearest == null || Distance(p, z) < Distance(nearest, z))) nearest = p;
+                if (nearest == null) continue;
+                z.SetOwner(nearest.m_uid);
+                moved.Add(z);
+            }
+            ToClients(null, p => SendZDOs(p, moved));
+        }
+
+        private static float Distance(ZNetPeer p, ZDO z) { return Vector3.Distance(p.m_refPos, z.GetPosition()); }
 
         private static void Drop(ZNetPeer peer)
         {
@@ -171,6 +243,11 @@ namespace StandIn
             if (ZNet.instance == null || ZNet.instance.GetPeer(peer.m_rpc) == null) return;
             ZNet.instance.RemovePeer(peer);
             Out.Line("log", (peer.m_server ? "the server" : peer.m_playerName) + " left");
+            // A player who left takes its character along; what else it owned waits for a new owner.
+            ZDO character = peer.m_server ? null : ZDOMan.instance.GetZDO(peer.m_characterID);
+            if (character == null) return;
+            ZDOMan.instance.DestroyZDO(character);
+            ToClients(peer, p => p.m_rpc.Invoke("ZDODestroyed", character.m_uid));
         }
 
         /// <summary>A client's part: its character and position, and every ZDO it owns that changed or went away.</summary>
@@ -186,36 +263,18 @@ namespace StandIn
                 s_sentPos = pos;
                 server.m_rpc.Invoke("RefPos", character, pos);
             }
-            var data = new ZPackage();
-            int n = 0;
-            var live = new HashSet<ZDOID>();
+            var changed = new List<ZDO>();
             foreach (ZDO z in ZDOMan.instance.GetAllZDOs())
             {
-                if (!z.IsOwner()) continue;
-                live.Add(z.m_uid);
-                if (s_sent.TryGetValue(z.m_uid, out uint rev) && rev == z.m_dataRevision) continue;
+                if (!z.IsOwner() || (s_sent.TryGetValue(z.m_uid, out uint rev) && rev == z.m_dataRevision)) continue;
                 s_sent[z.m_uid] = z.m_dataRevision;
-                z.Serialize(data);
-                n++;
+                changed.Add(z);
             }
-            if (n > 0)
-            {
-                var batch = new ZPackage();
-                batch.Write(n);
-                byte[] body = data.GetArray();
-                var all = new ZPackage(Concat(batch.GetArray(), body));
-                server.m_rpc.Invoke("ZDOData", all);
-            }
+            SendZDOs(server, changed);
+            // What passed to another owner is no longer sent; what this session destroyed goes from the others too.
             foreach (ZDOID id in new List<ZDOID>(s_sent.Keys))
-                if (!live.Contains(id)) { s_sent.Remove(id); server.m_rpc.Invoke("ZDODestroyed", id); }
-        }
-
-        private static byte[] Concat(byte[] a, byte[] b)
-        {
-            var r = new byte[a.Length + b.Length];
-            Buffer.BlockCopy(a, 0, r, 0, a.Length);
-            Buffer.BlockCopy(b, 0, r, a.Length, b.Length);
-            return r;
+                if (ZDOMan.instance.GetZDO(id) is not ZDO z || !z.IsOwner()) s_sent.Remove(id);
+            foreach (ZDOID id in ZDOMan.instance.m_destroyed) server.m_rpc.Invoke("ZDODestroyed", id);
         }
     }
 }

@@ -13,6 +13,8 @@ public class ZNetView : MonoBehaviour
 
     public bool m_persistent = true;
     private ZDO m_zdo;
+    /// <summary>Set while this view holds its body still (kinematic) because another peer moves it.</summary>
+    private bool m_held;
 
     private void Awake()
     {
@@ -47,10 +49,17 @@ public class ZNetView : MonoBehaviour
     /// <summary>Drops the ZDO (the scene's Destroy calls it before destroying the object).</summary>
     internal void ResetZDO() { m_zdo = null; }
 
-    /// <summary>Keeps pose and ZDO together: the owner writes the pose, others follow it.</summary>
+    /// <summary>Keeps pose and ZDO together: the owner writes the pose, others follow it, their body held still.</summary>
     internal void Sync()
     {
         if (m_zdo == null) return;
+        Rigidbody body = GetComponent<Rigidbody>();
+        bool follow = !m_zdo.IsOwner();
+        if (body != null && follow != m_held && (m_held || !body.isKinematic))
+        {
+            m_held = follow;
+            body.isKinematic = follow;
+        }
         if (m_zdo.IsOwner())
         {
             m_zdo.SetPosition(transform.position);
@@ -122,7 +131,8 @@ public class ZNetScene : MonoBehaviour
     public GameObject CreateObject(ZDO zdo)
     {
         GameObject prefab = GetPrefab(zdo.GetPrefab());
-        if (prefab == null) return null;
+        // Another peer's character comes in as a Player.
+        if (prefab == null) return zdo.GetPrefab() == "Player".GetStableHashCode() ? Player.SpawnRemote(zdo).gameObject : null;
         ZNetView.m_initZDO = zdo;
         GameObject go = UnityEngine.Object.Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation());
         ZNetView.m_initZDO = null;

@@ -9,6 +9,8 @@ public class ZDO
     public ZDOID m_uid;
     public int m_prefab;
     private long m_owner;
+    /// <summary>Raised by every change of owner, so a stale update from a former owner loses to the newer owner.</summary>
+    public uint m_ownerRevision;
     private Vector3 m_position;
     private Quaternion m_rotation = Quaternion.identity;
     /// <summary>Values by key hash; the value's own type is its kind (int, long, float, string, bool kept as int, Vector3, Quaternion, ZDOID, byte[]).</summary>
@@ -24,7 +26,7 @@ public class ZDO
     public long GetOwner() { return m_owner; }
     public bool HasOwner() { return m_owner != 0L; }
     public bool IsOwner() { return m_owner == ZDOMan.GetSessionID(); }
-    public void SetOwner(long uid) { m_owner = uid; m_dataRevision++; }
+    public void SetOwner(long uid) { m_owner = uid; m_ownerRevision++; m_dataRevision++; }
 
     public Vector3 GetPosition() { return m_position; }
     public void SetPosition(Vector3 p) { if (p != m_position) { m_position = p; m_dataRevision++; } }
@@ -78,7 +80,7 @@ public class ZDO
 
     public void Serialize(ZPackage pkg)
     {
-        pkg.Write(m_uid); pkg.Write(m_prefab); pkg.Write(m_owner); pkg.Write(m_position); pkg.Write(m_rotation);
+        pkg.Write(m_uid); pkg.Write(m_prefab); pkg.Write(m_owner); pkg.Write(m_ownerRevision); pkg.Write(m_position); pkg.Write(m_rotation);
         pkg.Write(m_values.Count);
         foreach (var kv in m_values)
         {
@@ -100,7 +102,7 @@ public class ZDO
     /// <summary>Reads what Serialize wrote (the id first, as ZDOMan reads it to find the object).</summary>
     public void Deserialize(ZPackage pkg)
     {
-        m_prefab = pkg.ReadInt(); m_owner = pkg.ReadLong(); m_position = pkg.ReadVector3(); m_rotation = pkg.ReadQuaternion();
+        m_prefab = pkg.ReadInt(); m_owner = pkg.ReadLong(); m_ownerRevision = pkg.ReadUInt(); m_position = pkg.ReadVector3(); m_rotation = pkg.ReadQuaternion();
         m_values.Clear();
         int n = pkg.ReadInt();
         for (int i = 0; i < n; i++)
@@ -131,6 +133,8 @@ public class ZDOMan
     private static long s_sessionID = NewSessionID();
 
     private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
+    /// <summary>The ids of the ZDOs this session destroyed while it owned them, for a link to pass on.</summary>
+    internal readonly List<ZDOID> m_destroyed = new List<ZDOID>();
     private uint m_nextUid = 1;
 
     public ZDOMan() { instance = this; }
@@ -168,6 +172,7 @@ public class ZDOMan
     public void DestroyZDO(ZDO zdo)
     {
         if (zdo == null) return;
+        if (zdo.IsOwner()) m_destroyed.Add(zdo.m_uid);
         m_objectsByID.Remove(zdo.m_uid);
         ZNetScene.instance?.OnZDODestroyed(zdo);
     }
