@@ -76,12 +76,12 @@ public class ItemDrop : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
         m_spawnTime = Time.time;
         if (m_itemData == null) return;
-        // Items of one prefab share one SharedData, as in the game.
+        // Items of one prefab share one SharedData, as in the game, and drop as that prefab (not as this copy).
         GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
         if (prefab != null)
         {
             m_itemData.m_shared = prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
-            if (m_itemData.m_dropPrefab == null) m_itemData.m_dropPrefab = prefab;
+            m_itemData.m_dropPrefab = prefab;
         }
     }
 

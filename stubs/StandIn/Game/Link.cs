@@ -173,9 +173,9 @@ namespace StandIn
                     uint ownerRevision = data.ReadUInt();
                     data.SetPos(at);
                     // A client takes the server's word; the server drops an update from a former owner that
-                    // crossed a newer owner's (a hand-over or a claim).
-                    bool take = peer.m_server || z == null || ownerRevision > z.m_ownerRevision ||
-                        (ownerRevision == z.m_ownerRevision && owner == z.GetOwner());
+                    // crossed a newer owner's (a hand-over or a claim). Neither brings back what was destroyed.
+                    bool take = !ZDOMan.instance.m_dead.Contains(id) && (peer.m_server || z == null ||
+                        ownerRevision > z.m_ownerRevision || (ownerRevision == z.m_ownerRevision && owner == z.GetOwner()));
                     ZDO into = take ? z ?? ZDOMan.instance.CreateNewZDO(id, Vector3.zero) : new ZDO(id, Vector3.zero);
                     into.Deserialize(data);
                     if (take) taken.Add(into);

@@ -135,6 +135,8 @@ public class ZDOMan
     private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
     /// <summary>The ids of the ZDOs this session destroyed while it owned them, for a link to pass on.</summary>
     internal readonly List<ZDOID> m_destroyed = new List<ZDOID>();
+    /// <summary>Every id destroyed here, so a late update from a peer does not bring it back.</summary>
+    internal readonly HashSet<ZDOID> m_dead = new HashSet<ZDOID>();
     private uint m_nextUid = 1;
 
     public ZDOMan() { instance = this; }
@@ -173,6 +175,7 @@ public class ZDOMan
     {
         if (zdo == null) return;
         if (zdo.IsOwner()) m_destroyed.Add(zdo.m_uid);
+        m_dead.Add(zdo.m_uid);
         m_objectsByID.Remove(zdo.m_uid);
         ZNetScene.instance?.OnZDODestroyed(zdo);
     }
