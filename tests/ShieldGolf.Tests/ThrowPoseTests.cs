@@ -56,16 +56,18 @@ namespace ShieldGolf.Tests
         }
 
         [Fact]
-        public void ArmedHandMovesTowardTheHandPoint()
+        public void ArmedHandMovesTowardTheHandPointAndDiscposeOffPutsItBack()
         {
             string output = new HostRun().Run("--world W --player Ann",
-                new[] { "devcommands", "discshields", "@equip ShieldBlackmetal", "@see" }.Concat(Arm.Skip(3)).Concat(new[] { "@see" }).ToArray());
+                new[] { "devcommands", "discshields", "@equip ShieldBlackmetal", "@see" }.Concat(Arm.Skip(3))
+                .Concat(new[] { "@see", "discpose off", "@wait 0.1", "@see" }).ToArray());
             var hand = Seen(output, "right hand");
             // A backhand at rest, facing +z from (0, 31, 0): 1.2 up, 0.45 ahead, 0.55 to the left.
             var point = new UnityEngine.Vector3(-0.55f, 32.2f, 0.45f);
-            Assert.Equal(2, hand.Count);
+            Assert.Equal(3, hand.Count);
             Assert.True((hand[0] - point).magnitude > 1f, "hand at rest " + hand[0]);
             Assert.True((hand[1] - point).magnitude < 0.25f, "armed hand " + hand[1]);
+            Assert.True((hand[2] - hand[0]).magnitude < 0.02f, "hand after discpose off " + hand[2]);
         }
 
         // discpose as typed: only known names with invariant numbers are set; anything else is

@@ -265,5 +265,16 @@ namespace UnityEngine
             go.transform.localPosition = spec.offset;
             return m_bones[bone] = go.transform;
         }
+
+        /// <summary>Puts the bones made so far back to the rig's rest pose, as an animator writes its bones each frame.</summary>
+        internal void Rest()
+        {
+            foreach (var kv in m_bones)
+            {
+                if (kv.Value == null) continue;
+                kv.Value.localPosition = Rig[kv.Key].offset;
+                kv.Value.localRotation = Quaternion.identity;
+            }
+        }
     }
 }

@@ -45,8 +45,8 @@ namespace StandIn
 
     /// <summary>
     /// The frame loop. Step(dt): Time advances; fixed steps (FixedUpdate, physics, WaitForFixedUpdate
-    /// coroutines); Start for new scripts; Update; coroutines (null, WaitForSeconds); the cloth's pre-simulation
-    /// event (MagicaCloth2.MagicaManager); LateUpdate; OnGUI;
+    /// coroutines); Start for new scripts; Update; coroutines (null, WaitForSeconds); animators back to their rest
+    /// pose; the cloth's pre-simulation event (MagicaCloth2.MagicaManager); LateUpdate; OnGUI;
     /// end-of-frame destroys; Hands.EndFrame. Messages are found by name (private ones and base-class
     /// ones too); an exception in one is logged as "[log] [Error] ..." and the loop goes on.
     /// Instantiate copies, as Unity serializes: public fields (and [SerializeField] ones) of the game's
@@ -88,6 +88,7 @@ namespace StandIn
             RunStarts();
             foreach (var mb in Behaviours()) if (mb.m_enabledState) Call(mb, "Update");
             Resume(false);
+            foreach (var anim in Live<Animator>()) anim.Rest();
             MagicaCloth2.MagicaManager.RaisePreSimulation();
             foreach (var mb in Behaviours()) if (mb.m_enabledState) Call(mb, "LateUpdate");
 
