@@ -38,14 +38,16 @@ namespace ShieldGolf.Tests
         {
             string output = new HostRun().Run("--world W --player Ann", With(new[] {
                 // The server's restart pass runs on its first tick, 2 s after the start: throw after it.
-                "discshields", "round create", "@wait 2.5", "@move 0 2", "@look 0 30", "@equip ShieldBronzeBuckler",
+                "discshields", "round create", "@wait 2.5", "@see", "@move 0 2", "@look 0 30", "@equip ShieldBronzeBuckler",
                 // A putt at the ground 2 m ahead (a tap-in shot) rests short of the basket.
                 "@press SecondaryAttack", "@wait 0.2", "@press SecondaryAttack", "@hold Attack", "@wait 0.3", "@release Attack", "@wait 5",
                 // Pick the shield up from behind it, then tap in from the lie.
                 }.Concat(HostRun.PickUpBehindTheTee())
-                .Concat(new[] { "@wait 0.3", "@move 0 4.3", "@look 0 20", "@wait 0.2", "@press Attack", "@wait 0.5" }).ToArray()));
+                .Concat(new[] { "@wait 0.3", "@see", "@move 0 4.3", "@look 0 20", "@wait 0.2", "@press Attack", "@wait 0.5" }).ToArray()));
             Assert.Contains("[chat] ShieldGolf: Ann: starts a round in", output);
             Assert.Contains("tournament: pickup Ann (local, host)", output);
+            Assert.Contains("[see] line shieldgolf_next_tee 10 points around (0.25, 31.05, 2.00) mean 0.56 m", output);
+            Assert.Matches(@"\[see\] line shieldgolf_lie_ring \d+ points around \(-?0\.\d+, 31\.05, [34]\.\d+\)", output);
             Assert.Matches(@"\[gui\] \w+ · hole 1 · stroke 1 · .* · TAP IN: click", output);
             Assert.Contains("[hud] IN the basket! Hole 1: 2 (par 3) -1 · total 2 (-1)", output);
             Assert.Contains("[chat] ShieldGolf: Round finished: 2 (-1) · 1st of 1", output);

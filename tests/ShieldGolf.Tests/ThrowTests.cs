@@ -1,3 +1,5 @@
+using System;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using ShieldGolf.Core;
@@ -44,6 +46,23 @@ namespace ShieldGolf.Tests
             Assert.InRange(int.Parse(hud.Groups[1].Value), 1, 4);
             Assert.Contains("[chat] Ann: threw " + hud.Groups[1].Value + " m (Shield bronze buckler)", output);
             Assert.DoesNotContain("Added Shield bronze buckler", output);
+        }
+
+        [Fact]
+        public void DiscfindDrawsThreeRingsAroundTheRestingShield()
+        {
+            string output = new HostRun().Run("--world W --player Ann",
+                "devcommands", "discshields", "@equip ShieldBronzeBuckler",
+                "@press SecondaryAttack", "@wait 0.1", "@press SecondaryAttack",
+                "@look 0 40", "@hold Attack", "@wait 0.3", "@release Attack", "@wait 5",
+                "discfind", "@wait 0.1", "@see");
+            int away = int.Parse(Regex.Match(output, @"discfind: your shield is (\d+) m away").Groups[1].Value);
+            var rings = Regex.Matches(output, @"\[see\] line shieldgolf_find_\d \d+ points around \(([-\d.]+), [-\d.]+, ([-\d.]+)\) mean ([\d.]+) m")
+                .Select(m => m.Groups.Values.Skip(1).Select(g => float.Parse(g.Value, CultureInfo.InvariantCulture)).ToArray()).ToList();
+            Assert.Equal(3, rings.Count);
+            Assert.Equal(new[] { 10f, 20f, 50f }, rings.Select(r => MathF.Round(r[2])));
+            // Each ring's centre is the shield, as far from the player at (0, 31, 0) as discfind says.
+            Assert.All(rings, r => Assert.InRange(MathF.Sqrt(r[0] * r[0] + r[1] * r[1]), away - 0.6f, away + 0.6f));
         }
 
         [Fact]

@@ -1,9 +1,12 @@
 // Stand-in for Unity's rendering, UI-base and animation types (Camera, Canvas, Renderer, LineRenderer,
 // Material, Shader, Mesh, textures, fonts, Animator): plain, written from what the mod calls; not the real
 // library. Nothing is drawn; each object holds what is set on it. Missing art is a blank placeholder.
+// StandIn.Lines tells what the player would see of the drawn lines.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using StandIn;
+using UnityEngine;
 
 namespace UnityEngine
 {
@@ -275,6 +278,32 @@ namespace UnityEngine
                 kv.Value.localPosition = Rig[kv.Key].offset;
                 kv.Value.localRotation = Quaternion.identity;
             }
+        }
+    }
+}
+
+namespace StandIn
+{
+    public static class Lines
+    {
+        /// <summary>A line per visible LineRenderer (enabled, active, with points): its object's name, its point count,
+        /// the centre of its points and their mean distance from that centre.</summary>
+        public static List<string> Seen()
+        {
+            var seen = new List<string>();
+            foreach (var lr in Engine.Live<LineRenderer>())
+            {
+                int n = lr.positionCount;
+                if (!lr.enabled || n == 0) continue;
+                Vector3 centre = Vector3.zero;
+                for (int i = 0; i < n; i++) centre += lr.GetPosition(i);
+                centre /= n;
+                float mean = 0f;
+                for (int i = 0; i < n; i++) mean += Vector3.Distance(lr.GetPosition(i), centre) / n;
+                seen.Add("line " + lr.name + " " + n + " points around " + centre.ToString("F2") + " mean " +
+                    mean.ToString("F2", CultureInfo.InvariantCulture) + " m");
+            }
+            return seen;
         }
     }
 }
