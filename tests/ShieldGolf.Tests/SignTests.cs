@@ -50,11 +50,12 @@ namespace ShieldGolf.Tests
             Assert.DoesNotContain("no button", output);
         }
 
+        // The sign is written "course" first, then rewritten "tee" through the alternate Use's text prompt.
         [Fact]
         public void TeeSignShowsItsHoleNumberAndTheHoleCard()
         {
-            string output = Play("@type tee", "@wait 0.2", "@use", "@wait 0.3");
-            InOrder(output, "] Hole 1 · par 3 · 22 m", "[gui] #1", "[gui] Hole card", "[gui] Hole 1 · par 3 · 22 m", "[gui] Back");
+            string output = Play("@type course", "@wait 0.2", "@use alt", "@type tee", "@wait 0.2", "@use", "@wait 0.3");
+            InOrder(output, "[gui] text input: Write [course]", "] Hole 1 · par 3 · 22 m", "[gui] #1", "[gui] Hole card", "[gui] Hole 1 · par 3 · 22 m", "[gui] Back");
             Assert.DoesNotContain("[gui] tee\n", output);
         }
 

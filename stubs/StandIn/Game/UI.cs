@@ -516,15 +516,15 @@ public class GameCamera : MonoBehaviour
         return hit.collider != null ? hit.collider.gameObject : null;
     }
 
-    /// <summary>The Use key: picks up the item, or uses the thing, under the crosshair.</summary>
-    public static bool UseHovered(Player player)
+    /// <summary>The Use key (alt: the alternate Use, Shift + E): picks up the item, or uses the thing, under the crosshair.</summary>
+    public static bool UseHovered(Player player, bool alt)
     {
         GameObject go = player == null ? null : GetHovered(player);
         if (go == null) return false;
         ItemDrop drop = go.GetComponentInParent<ItemDrop>();
         if (drop != null) return player.Pickup(drop.gameObject, true, true);
         Interactable i = go.GetComponentInParent<Interactable>();
-        return i != null && i.Interact(player, false, false);
+        return i != null && i.Interact(player, false, alt);
     }
 }
 
