@@ -31,17 +31,22 @@ namespace ShieldGolf.Tests
         [Fact]
         public void AnotherJoinedPlayerSeesTheThrowersPoseAndFliesTheShieldOnceItIsInTheirArea()
         {
-            var host = new HostRun();
-            Directory.CreateDirectory(host.Config);
-            File.WriteAllText(Path.Combine(host.Config, "dorvaza.shieldgolf.cfg"), "[debug]\ntuning_log = true\n");
-            host.Run("--world Home --player Ann", "devcommands", "confirmcheats", "discshields");
+            // Each player plays from a root of its own, as from a game of its own, so that starting at once they
+            // do not read each other's settings half written.
+            HostRun annHost = new HostRun(), bobHost = new HostRun();
+            foreach (HostRun h in new[] { annHost, bobHost })
+            {
+                Directory.CreateDirectory(h.Config);
+                File.WriteAllText(Path.Combine(h.Config, "dorvaza.shieldgolf.cfg"), "[debug]\ntuning_log = true\n");
+            }
+            annHost.Run("--world Home --player Ann", "devcommands", "confirmcheats", "discshields");
             int port = HostRun.FreePort();
-            var server = host.Start("--server --world Srv --port " + port);
+            var server = new HostRun().Start("--server --world Srv --port " + port);
             // Bob stands 100 m downrange, beyond Ann's area, and looks at her twice a second.
-            var bob = host.Start("--connect 127.0.0.1:" + port + " --player Bob",
+            var bob = bobHost.Start("--connect 127.0.0.1:" + port + " --player Bob",
                 new[] { "@wait 1", "@move -10 100" }.Concat(Enumerable.Repeat(new[] { "@see", "@wait 0.5" }, 16).SelectMany(l => l)).Append("@wait 16").ToArray());
             // Ann stands, arms facing east, aims north at Bob, and throws a full drive.
-            string ann = host.Run("--connect 127.0.0.1:" + port + " --player Ann",
+            string ann = annHost.Run("--connect 127.0.0.1:" + port + " --player Ann",
                 "@look 90 0", "@equip ShieldBlackmetal", "@wait 2", "@press SecondaryAttack", "@wait 2", "@look 0 0", "@wait 2",
                 "@hold Attack", "@wait 1", "@release Attack", "@wait 12");
             string bobs = bob();
