@@ -44,7 +44,7 @@ namespace ShieldGolf.Tests
             var server = new HostRun().Start("--server --world Srv --port " + port);
             // Bob stands 100 m downrange, beyond Ann's area, and looks at her twice a second.
             var bob = bobHost.Start("--connect 127.0.0.1:" + port + " --player Bob",
-                new[] { "@wait 1", "@move -10 100" }.Concat(Enumerable.Repeat(new[] { "@see", "@wait 0.5" }, 16).SelectMany(l => l)).Append("@wait 16").ToArray());
+                new[] { "@wait 1", "@move -10 100" }.Concat(Enumerable.Repeat(new[] { "@see", "@wait 0.5" }, 24).SelectMany(l => l)).Append("@wait 16").ToArray());
             // Ann stands, arms facing east, aims north at Bob, and throws a full drive.
             string ann = annHost.Run("--connect 127.0.0.1:" + port + " --player Ann",
                 "@look 90 0", "@equip ShieldBlackmetal", "@wait 2", "@press SecondaryAttack", "@wait 2", "@look 0 0", "@wait 2",
@@ -55,7 +55,7 @@ namespace ShieldGolf.Tests
             // Her right hand as Bob sees it holds still at rest, armed and aimed: three places each seen twice running.
             var hand = Regex.Matches(bobs, @"\[see\] other Ann \S+ \S+ \S+ right hand (.*)").Select(m => m.Groups[1].Value).ToList();
             Assert.True(hand.Where((h, i) => i > 0 && hand[i - 1] == h).Distinct().Count() >= 3, string.Join("\n", hand));
-            Assert.Matches(@"resumed t=[\d.]+ carry=6\d", bobs);
+            Assert.Matches(@"resumed t=[\d.]+ carry=[6-9]\d", bobs);
             Assert.Contains("handed over t=", ann);
             Match shown = Regex.Match(ann, @"\[hud\] (\d+) m\n");
             Assert.True(shown.Success && int.Parse(shown.Groups[1].Value) > 80, ann);

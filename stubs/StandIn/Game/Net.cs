@@ -120,7 +120,9 @@ public class ZNet : MonoBehaviour
     private ZDOID m_characterID = ZDOID.None;
     private List<string> m_adminList = new List<string>();
     private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
-    private double m_netTime;
+    /// <summary>The net clock runs at real time, from the start or from the time a client's server gave it.</summary>
+    private readonly System.Diagnostics.Stopwatch m_clock = System.Diagnostics.Stopwatch.StartNew();
+    private double m_netTimeBase;
     private bool m_isServer;
     private static readonly DateTime s_epoch = new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
@@ -136,8 +138,6 @@ public class ZNet : MonoBehaviour
         new ZRoutedRpc(m_isServer);
     }
 
-    private void Update() { m_netTime += Time.deltaTime; }
-
     private void OnDestroy()
     {
         if (instance == this) instance = null;
@@ -146,10 +146,10 @@ public class ZNet : MonoBehaviour
     public bool IsServer() { return m_isServer; }
     public bool IsDedicated() { return Game.m_isDedicated; }
     public string GetWorldName() { return s_world != null ? s_world.m_name : ""; }
-    public DateTime GetTime() { return s_epoch.AddSeconds(m_netTime); }
-    public double GetTimeSeconds() { return m_netTime; }
+    public DateTime GetTime() { return s_epoch.AddSeconds(GetTimeSeconds()); }
+    public double GetTimeSeconds() { return m_netTimeBase + m_clock.Elapsed.TotalSeconds; }
     /// <summary>Sets the net clock, as a client does from its server.</summary>
-    public void SetNetTime(double seconds) { m_netTime = seconds; }
+    public void SetNetTime(double seconds) { m_netTimeBase = seconds - m_clock.Elapsed.TotalSeconds; }
 
     public List<ZNetPeer> GetPeers() { return new List<ZNetPeer>(m_peers); }
     public ZNetPeer GetPeer(long uid) { foreach (var p in m_peers) if (p.m_uid == uid) return p; return null; }
