@@ -167,11 +167,7 @@ namespace StandIn
                 {
                     ZDOID id = data.ReadZDOID();
                     ZDO z = ZDOMan.instance.GetZDO(id);
-                    int at = data.GetPos();
-                    data.ReadInt();
-                    long owner = data.ReadLong();
-                    uint ownerRevision = data.ReadUInt();
-                    data.SetPos(at);
+                    ZDO.PeekOwner(data, out long owner, out uint ownerRevision);
                     // A client takes the server's word; the server drops an update from a former owner that
                     // crossed a newer owner's (a hand-over or a claim). Neither brings back what was destroyed.
                     bool take = !ZDOMan.instance.m_dead.Contains(id) && (peer.m_server || z == null ||

@@ -99,6 +99,14 @@ public class ZDO
         }
     }
 
+    /// <summary>The owner and its revision that Deserialize reads next, leaving the package where it was.</summary>
+    public static void PeekOwner(ZPackage pkg, out long owner, out uint ownerRevision)
+    {
+        int at = pkg.GetPos();
+        pkg.ReadInt(); owner = pkg.ReadLong(); ownerRevision = pkg.ReadUInt();
+        pkg.SetPos(at);
+    }
+
     /// <summary>Reads what Serialize wrote (the id first, as ZDOMan reads it to find the object).</summary>
     public void Deserialize(ZPackage pkg)
     {
