@@ -12,6 +12,8 @@ namespace ShieldGolf.Tests
     public class ThrowTests
     {
         static readonly string[] Modes = { "Backhand", "Putt", "Forehand", "Throw mode off" };
+        // The shields given, the bronze buckler held, throw mode armed and clicked on to the putt.
+        static readonly string[] PuttArmed = { "devcommands", "discshields", "@equip ShieldBronzeBuckler", "@press SecondaryAttack", "@wait 0.1", "@press SecondaryAttack" };
 
         [Fact]
         public void SecondaryAttackArmsCyclesAndLeavesThrowMode()
@@ -32,12 +34,10 @@ namespace ShieldGolf.Tests
         [Fact]
         public void APuttAimedAtTheFeetRestsThereAndShowsItsDistance()
         {
-            string output = new HostRun().Run("--world W --player Ann",
-                "devcommands", "discshields", "@equip ShieldBronzeBuckler",
-                "@press SecondaryAttack", "@wait 0.1", "@press SecondaryAttack",
+            string output = new HostRun().Run("--world W --player Ann", PuttArmed.Concat(new[] {
                 "@hold Block", "@wait 0.1", "@mouse 10 0", "@wait 0.1", "@release Block",
                 "@look 0 40", "@hold Attack", "@wait 0.3", "@release Attack", "@wait 5",
-                "@move 0 2", "@wait 1.5");                                   // walk onto it: not picked up
+                "@move 0 2", "@wait 1.5" }).ToArray());                      // walk onto it: not picked up
             Assert.Contains("[hud] Putt", output);
             Assert.Contains("[gui] Tilt 10° right edge down", output);
             Assert.Contains("[gui] hover: Shield bronze buckler [E] Pick up", output);
@@ -51,11 +51,9 @@ namespace ShieldGolf.Tests
         [Fact]
         public void DiscfindDrawsThreeRingsAroundTheRestingShield()
         {
-            string output = new HostRun().Run("--world W --player Ann",
-                "devcommands", "discshields", "@equip ShieldBronzeBuckler",
-                "@press SecondaryAttack", "@wait 0.1", "@press SecondaryAttack",
+            string output = new HostRun().Run("--world W --player Ann", PuttArmed.Concat(new[] {
                 "@look 0 40", "@hold Attack", "@wait 0.3", "@release Attack", "@wait 5",
-                "discfind", "@wait 0.1", "@see");
+                "discfind", "@wait 0.1", "@see" }).ToArray());
             int away = int.Parse(Regex.Match(output, @"discfind: your shield is (\d+) m away").Groups[1].Value);
             var rings = Regex.Matches(output, @"\[see\] line shieldgolf_find_\d \d+ points around \(([-\d.]+), [-\d.]+, ([-\d.]+)\) mean ([\d.]+) m")
                 .Select(m => m.Groups.Values.Skip(1).Select(g => float.Parse(g.Value, CultureInfo.InvariantCulture)).ToArray()).ToList();
