@@ -45,16 +45,19 @@ namespace ShieldGolf.Tests
             // Bob stands 100 m downrange, beyond Ann's area, and looks at her twice a second.
             var bob = bobHost.Start("--connect 127.0.0.1:" + port + " --player Bob",
                 new[] { "@wait 1", "@move -10 100" }.Concat(Enumerable.Repeat(new[] { "@see", "@wait 0.5" }, 24).SelectMany(l => l)).Append("@wait 16").ToArray());
-            // Ann stands, arms facing east, aims north at Bob, and throws a full drive.
+            // Ann stands, arms facing east, aims north at Bob, and throws a full drive; she looks at her hand at each.
             string ann = annHost.Run("--connect 127.0.0.1:" + port + " --player Ann",
-                "@look 90 0", "@equip ShieldBlackmetal", "@wait 2", "@press SecondaryAttack", "@wait 2", "@look 0 0", "@wait 2",
-                "@hold Attack", "@wait 1", "@release Attack", "@wait 12");
+                "@look 90 0", "@equip ShieldBlackmetal", "@wait 2", "@see", "@press SecondaryAttack", "@wait 2", "@see",
+                "@look 0 0", "@wait 2", "@see", "@hold Attack", "@wait 1", "@release Attack", "@wait 12");
             string bobs = bob();
             server();
 
-            // Her right hand as Bob sees it holds still at rest, armed and aimed: three places each seen twice running.
+            // Her right hand as Bob sees it is held where she sees it at rest, armed and aimed: each place seen twice running.
             var hand = Regex.Matches(bobs, @"\[see\] other Ann \S+ \S+ \S+ right hand (.*)").Select(m => m.Groups[1].Value).ToList();
-            Assert.True(hand.Where((h, i) => i > 0 && hand[i - 1] == h).Distinct().Count() >= 3, string.Join("\n", hand));
+            var own = Regex.Matches(ann, @"\[see\] player \S+ \S+ \S+ camera \S+ \S+ \S+ right hand (\S+ \S+ \S+)").Select(m => m.Groups[1].Value).ToList();
+            Assert.Equal(3, own.Distinct().Count());
+            foreach (string place in own)
+                Assert.True(hand.Where((h, i) => i > 0 && hand[i - 1] == h).Contains(place), place + " not held in\n" + string.Join("\n", hand));
             Assert.Matches(@"resumed t=[\d.]+ carry=[6-9]\d", bobs);
             Assert.Contains("handed over t=", ann);
             Match shown = Regex.Match(ann, @"\[hud\] (\d+) m\n");

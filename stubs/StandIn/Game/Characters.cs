@@ -369,6 +369,8 @@ public class Player : Humanoid
 
     private void FixedUpdate()
     {
+        // A character another peer owns does not move itself: it follows its ZDO (ZNetView.Sync).
+        if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) return;
         float dt = Time.fixedDeltaTime;
         if (!IsDead()) Move(dt);
         if (m_staminaRegenTimer > 0f) m_staminaRegenTimer -= dt;
