@@ -55,9 +55,10 @@ namespace ShieldGolf.Tests
             // Her right hand as Bob sees it is held where she sees it at rest, armed and aimed: each place seen twice running.
             var hand = Regex.Matches(bobs, @"\[see\] other Ann \S+ \S+ \S+ right hand (.*)").Select(m => m.Groups[1].Value).ToList();
             var own = Regex.Matches(ann, @"\[see\] player \S+ \S+ \S+ camera \S+ \S+ \S+ right hand (\S+ \S+ \S+)").Select(m => m.Groups[1].Value).ToList();
+            var held = hand.Where((h, i) => i > 0 && hand[i - 1] == h).ToList();
             Assert.Equal(3, own.Distinct().Count());
             foreach (string place in own)
-                Assert.True(hand.Where((h, i) => i > 0 && hand[i - 1] == h).Contains(place), place + " not held in\n" + string.Join("\n", hand));
+                Assert.True(held.Contains(place), place + " not held in\n" + string.Join("\n", hand));
             Assert.Matches(@"resumed t=[\d.]+ carry=[6-9]\d", bobs);
             Assert.Contains("handed over t=", ann);
             Match shown = Regex.Match(ann, @"\[hud\] (\d+) m\n");
