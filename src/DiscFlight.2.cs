@@ -639,12 +639,12 @@ public class DiscFlight : MonoBehaviour
         }
         Finished = log;
         Distance = Horizontal(transform.position - _release).magnitude;
+        if (log && !_contacted && !_landedElsewhere)
+            _carry = Distance;
         if (log && Plugin.TuningLog.Value)
         {
             var v = Horizontal(transform.position - _release);
             var lateral = Vector3.Dot(v, Vector3.Cross(Vector3.up, _line));
-            if (!_contacted && !_landedElsewhere)
-                _carry = v.magnitude;
             var d = GetComponent<ItemDrop>()?.m_itemData;
             var w = _windN > 0 ? _windSum / _windN : Vector3.zero;
             var along = _line.normalized;

@@ -886,6 +886,8 @@ namespace ShieldGolf
             }
             Finished = log;
             Distance = Horizontal(transform.position - _release).magnitude;
+            // A flight that never touched anything reports its rest distance as the carry.
+            if (log && !_contacted && !_landedElsewhere) _carry = Distance;
 
             if (log && Plugin.TuningLog.Value)
             {
@@ -893,8 +895,6 @@ namespace ShieldGolf
                 // Lateral offset is measured to the right of the line: with the line along +Z, a
                 // rest at (3,0,40) gives a lateral of 3.
                 float lateral = Vector3.Dot(rest, Vector3.Cross(Vector3.up, _line));
-                // A flight that never touched anything reports its rest distance as the carry.
-                if (!_contacted && !_landedElsewhere) _carry = rest.magnitude;
                 ItemDrop.ItemData item = GetComponent<ItemDrop>()?.m_itemData;
                 Vector3 meanWind = _windN > 0 ? _windSum / _windN : Vector3.zero;
                 Vector3 dir = _line.normalized;

@@ -940,6 +940,19 @@ namespace ShieldGolf
                 // parent's.
                 canvas.overrideSorting = true;
                 canvas.sortingOrder = SortingOrder;
+                // The prompt's own sorting is lifted past the panel's, so a round name asked for
+                // while the panel is up shows in front of it and takes its clicks.
+                if (prompt != null && prompt.m_panel != null)
+                {
+                    Canvas lifted = prompt.m_panel.GetComponent<Canvas>();
+                    if (lifted == null)
+                    {
+                        lifted = prompt.m_panel.AddComponent<Canvas>();
+                        prompt.m_panel.AddComponent<GraphicRaycaster>();
+                    }
+                    lifted.overrideSorting = true;
+                    lifted.sortingOrder = SortingOrder + 1;
+                }
                 // Without a raycaster the buttons would receive no clicks.
                 _root.AddComponent<GraphicRaycaster>();
 

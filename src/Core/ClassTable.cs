@@ -87,6 +87,9 @@ namespace ShieldGolf.Core
             IEnumerable<KeyValuePair<string, string>> lines, Dictionary<string, DiscClass> table)
         {
             var list = new List<string>();
+            // Classes already given an entry: a later line of the same name passes over the
+            // prefabs an earlier line won.
+            var taken = new HashSet<DiscClass>();
             foreach (var line in lines)
             {
                 string[] prefabs;
@@ -98,7 +101,7 @@ namespace ShieldGolf.Core
                     DiscClass cls;
                     // A prefab that an earlier class already claimed is passed over, so each entry
                     // really flies as the class it is listed under.
-                    if (table.TryGetValue(p, out cls) && cls.Name == line.Key) { list.Add(p); break; }
+                    if (table.TryGetValue(p, out cls) && cls.Name == line.Key && taken.Add(cls)) { list.Add(p); break; }
                 }
             }
             return list;

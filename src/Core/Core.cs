@@ -66,7 +66,7 @@ namespace ShieldGolf.Core
         // -------------------------------------------------------------------
 
         /// <summary>How far ahead of the lie, towards the basket, a throw may be taken from.</summary>
-        public static float LegalForward { get { return LieRadius; } }
+        public static float LegalForward { get { return Forward; } }
 
         /// <summary>
         /// This is the basket's horizontal reach from its origin. It is used to widen the legal

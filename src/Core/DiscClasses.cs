@@ -90,6 +90,9 @@ namespace ShieldGolf.Core
         public static List<string> OnePerLine(IEnumerable<KeyValuePair<string, string>> lines, Dictionary<string, DiscClass> table)
         {
             var names = new List<string>();
+            // Each line's class object, once one of its prefabs is taken; a later line of the
+            // same name skips the prefabs an earlier line won.
+            var taken = new HashSet<DiscClass>();
             foreach (var kv in lines)
             {
                 string[] prefabs;
@@ -98,7 +101,7 @@ namespace ShieldGolf.Core
                 foreach (string p in prefabs)
                 {
                     DiscClass c;
-                    if (!table.TryGetValue(p, out c) || c.Name != kv.Key) continue;
+                    if (!table.TryGetValue(p, out c) || c.Name != kv.Key || !taken.Add(c)) continue;
                     names.Add(p);
                     break;
                 }

@@ -26,7 +26,7 @@ namespace ShieldGolf.Server
         private const double SearchEverySec = 20;
 
         private static bool _installed;
-        private static bool _booted;
+        private static ZRoutedRpc _bootedOn;
         private const float ShieldZdoWaitSec = 3f;
 
         public static void Install(Harmony harmony)
@@ -60,11 +60,16 @@ namespace ShieldGolf.Server
         private static System.Collections.IEnumerator Boot(ZNet znet)
         {
             while (ZRoutedRpc.instance == null) yield return null;
-            // The flag is checked only after the wait. A second ZNet.Awake therefore cannot
-            // register the handlers twice or start a second clock, even when two boots were
-            // waiting at the same time.
-            if (_booted) yield break;
-            _booted = true;
+            // The instance is checked only after the wait. A second ZNet.Awake on the same routed
+            // RPCs therefore cannot register the handlers twice or start a second clock, even when
+            // two boots were waiting at the same time; a new world's new instance boots afresh.
+            if (_bootedOn == ZRoutedRpc.instance) yield break;
+            _bootedOn = ZRoutedRpc.instance;
+            // A new world starts from its own file: no events of the last one, a first tick that
+            // rebaselines, and a shield search in the new ZDOMan's table.
+            Events.Clear();
+            _rebaselined = false;
+            _objects = null;
             try
             {
                 State = TournamentStore.Load(out List<string> events);
