@@ -86,16 +86,16 @@ public static class BasketCommand
             if (words.Count > 0 && words[0] == "remove") { Remove(player); return; }
             // Default design when no word is given, clamped so a bad config value still names a
             // real design.
-            int design = Mathf.Clamp(Plugin.BasketDesign.Value, 1, 9);
+            int design = Mathf.Clamp(Plugin.BasketDesign.Value, 1, BasketDesigns.Count);
             float distance = Plugin.BasketDistance.Value;
             if (words.Count > 0)
             {
                 // Anything that is not a whole number from 1 to 9, including "help", lands here
                 // and prints usage instead of building.
-                if (!int.TryParse(words[0], out design) || design < 1 || design > 9)
+                if (!int.TryParse(words[0], out design) || design < 1 || design > BasketDesigns.Count)
                 {
                     args.Context.AddString(
-                        $"discbasket [design 1-{9}] [distance {MinDistance}-{MaxDistance} m] builds a basket ahead of you from ordinary pieces, " +
+                        $"discbasket [design 1-{BasketDesigns.Count}] [distance {MinDistance}-{MaxDistance} m] builds a basket ahead of you from ordinary pieces, " +
                         $"at the hammer's price: 1 iron funnel and chains, 2 flat iron tray, 3 gallows, 4 backboard, 5 wood funnel, 6 wood ring, 7 small wood ring, 8 light wood ring, 9 lowered light wood ring (no number: {Plugin.BasketDesign.Value}); " +
                         $"discbasket 2 8 is design 2, 8 m ahead; discbasket remove takes the nearest basket (within {RemoveReach} m) down and refunds it");
                     return;
@@ -217,7 +217,7 @@ public static class BasketCommand
         c = default;
         // A design outside 1 to 9 falls back to design 4. Empty names in the design's piece list
         // are skipped, so a design can leave slots unused.
-        BasketDesign def = BasketDesigns.Get(design >= 1 && design <= 9 ? design : 4);
+        BasketDesign def = BasketDesigns.Get(design >= 1 && design <= BasketDesigns.Count ? design : 4);
         string[] names = def.Pieces;
         pieces = new Dictionary<string, Piece>();
         foreach (string name in names)

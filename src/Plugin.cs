@@ -20,7 +20,7 @@ using ShieldGolf.Server;
 
 namespace ShieldGolf
 {
-    [BepInPlugin("dorvaza.shieldgolf", "ShieldGolf", "2.9.0")]
+    [BepInPlugin("dorvaza.shieldgolf", ModInfo.Name, ModInfo.Version)]
     public class Plugin : BaseUnityPlugin
     {
         public static Plugin Instance;
@@ -129,7 +129,7 @@ namespace ShieldGolf
             HashSet<string> classNames = new HashSet<string>();
             foreach (DiscClass discClass in Classes.Values)
                 classNames.Add(discClass.Name);
-            Log.LogInfo(string.Format("[shieldgolf] {0} {1}: {2} shields in {3} classes", "ShieldGolf", "2.9.0", shields, classNames.Count));
+            Log.LogInfo(string.Format("[shieldgolf] {0} {1}: {2} shields in {3} classes", ModInfo.Name, ModInfo.Version, shields, classNames.Count));
             try
             {
                 WarnIfOtherGameVersion();

@@ -690,7 +690,7 @@ namespace ShieldGolf
                 var sb = new StringBuilder();
                 // The timestamp is formatted with the invariant culture, so its layout does not
                 // depend on the system locale.
-                sb.Append("{\n  \"mod_version\": ").Append(JsonStr("2.9.0"))
+                sb.Append("{\n  \"mod_version\": ").Append(JsonStr(ModInfo.Version))
                     .Append(",\n  \"written\": ").Append(JsonStr(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)))
                     .Append(",\n  \"fixed_dt\": ").Append(JsonNum(Time.fixedDeltaTime))
                     .Append(",\n  \"gravity_y\": ").Append(JsonNum(Physics.gravity.y))

@@ -65,7 +65,7 @@ namespace ShieldGolf
             // Scoring is on only with a non-empty tournament name and a server version equal to
             // the one this client sends in its hello; any other version leaves the round off, as
             // in casual play.
-            get { return State != null && !string.IsNullOrEmpty(State.Tournament) && State.ServerVersion == "2.9.0"; }
+            get { return State != null && !string.IsNullOrEmpty(State.Tournament) && State.ServerVersion == ModInfo.Version; }
         }
 
         private static Card Mine { get { return State == null ? null : State.Mine; } }
@@ -382,7 +382,7 @@ namespace ShieldGolf
             }
 
             // The hello goes out on every local spawn and restarts the wait timer.
-            Send("SG1_Hello", (IPacketWriter w) => { new HelloMsg { Version = "2.9.0" }.Write(w); });
+            Send("SG1_Hello", (IPacketWriter w) => { new HelloMsg { Version = ModInfo.Version }.Write(w); });
             _helloAt = Time.time;
         }
 

@@ -167,12 +167,12 @@ namespace ShieldGolf.Core
             }
 
             // ---- the crown: two of the piece's own boxes crossed at the pole's top
-            float up     = AlongX(p.CrownBox);
+            float crownYaw     = AlongX(p.CrownBox);
             // The crown's top meets the pole's top.
             float crownY = poleTop - p.CrownBox.Size.Y / 2;
-            parts.Add(Place(p.Crown, p.CrownBox, new V3(0, crownY, 0), up));
+            parts.Add(Place(p.Crown, p.CrownBox, new V3(0, crownY, 0), crownYaw));
             // The second crown is the same piece turned 90 degrees, making a cross over the pole.
-            parts.Add(Place(p.Crown, p.CrownBox, new V3(0, crownY, 0), up + 90));
+            parts.Add(Place(p.Crown, p.CrownBox, new V3(0, crownY, 0), crownYaw + 90));
 
             return parts;
         }
@@ -203,20 +203,20 @@ namespace ShieldGolf.Core
             AddFunnel(parts, p.Roof, p.RoofEdges, funnelLow);
 
             // ---- top: two crossed crowns in the middle, plus four round the square's edges
-            float up   = AlongX(p.CrownBox);
+            float crownYaw   = AlongX(p.CrownBox);
             // Half the crown's long side, less half its thickness, so the side crowns' outer faces
             // line up with the cross's ends. A 3 m by 0.2 m crown gives 1.5 - 0.1 = 1.4.
             float halfDiag = p.CrownBox.Size.X >= p.CrownBox.Size.Z
                 ? p.CrownBox.Size.X / 2 : p.CrownBox.Size.Z / 2;
             halfDiag -= Thickness(p.CrownBox) / 2;
-            parts.Add(Place(p.Crown, p.CrownBox, new V3(0, crownY, 0), up));
-            parts.Add(Place(p.Crown, p.CrownBox, new V3(0, crownY, 0), up + 90));
+            parts.Add(Place(p.Crown, p.CrownBox, new V3(0, crownY, 0), crownYaw));
+            parts.Add(Place(p.Crown, p.CrownBox, new V3(0, crownY, 0), crownYaw + 90));
             // The four side crowns lie parallel to the cross's arms, and together they frame a
             // square of side 2 * halfDiag.
-            parts.Add(Place(p.Crown, p.CrownBox, new V3(0, crownY, halfDiag), up));
-            parts.Add(Place(p.Crown, p.CrownBox, new V3(0, crownY, -halfDiag), up));
-            parts.Add(Place(p.Crown, p.CrownBox, new V3(halfDiag, crownY, 0), up + 90));
-            parts.Add(Place(p.Crown, p.CrownBox, new V3(-halfDiag, crownY, 0), up + 90));
+            parts.Add(Place(p.Crown, p.CrownBox, new V3(0, crownY, halfDiag), crownYaw));
+            parts.Add(Place(p.Crown, p.CrownBox, new V3(0, crownY, -halfDiag), crownYaw));
+            parts.Add(Place(p.Crown, p.CrownBox, new V3(halfDiag, crownY, 0), crownYaw + 90));
+            parts.Add(Place(p.Crown, p.CrownBox, new V3(-halfDiag, crownY, 0), crownYaw + 90));
 
             // ---- the rim square at the funnel's outer edge
             if (!string.IsNullOrEmpty(p.Rim))
@@ -392,15 +392,15 @@ namespace ShieldGolf.Core
             // the beam on top of the wall
             float beamT = Thickness(p.BeamBox);
             float beamH = p.BeamBox.Size.Y;
-            float up    = AlongX(p.BeamBox);
+            float beamYaw    = AlongX(p.BeamBox);
             // The top beam's outer face is flush with the roof edge, and its bottom rests on the
             // top row.
-            parts.Add(Place(p.Beam, p.BeamBox, new V3(0, topWallY + beamH / 2, roofHalf - beamT / 2), up));
+            parts.Add(Place(p.Beam, p.BeamBox, new V3(0, topWallY + beamH / 2, roofHalf - beamT / 2), beamYaw));
             // two along the sides, lowered by the roofs' slope over the beam's thickness
             float sideRaise = beamT * (flatTop - funnelLow) / roofHalf;
             // The side beams run along Z at the roof edges, turned 90 degrees from the top beam.
-            parts.Add(Place(p.Beam, p.BeamBox, new V3( roofHalf - beamT / 2, flatTop - sideRaise + beamH / 2, 0), up + 90));
-            parts.Add(Place(p.Beam, p.BeamBox, new V3(-roofHalf + beamT / 2, flatTop - sideRaise + beamH / 2, 0), up + 90));
+            parts.Add(Place(p.Beam, p.BeamBox, new V3( roofHalf - beamT / 2, flatTop - sideRaise + beamH / 2, 0), beamYaw + 90));
+            parts.Add(Place(p.Beam, p.BeamBox, new V3(-roofHalf + beamT / 2, flatTop - sideRaise + beamH / 2, 0), beamYaw + 90));
             return parts;
         }
 
@@ -467,34 +467,34 @@ namespace ShieldGolf.Core
             float poleOff = Thickness(p.PoleBox) / 2;
             // A positive SlantAxis.Y picks the slanted layout for the pole height, the crowns and
             // the chains.
-            bool daisy    = p.SlantAxis.Y > 0;
+            bool slanted    = p.SlantAxis.Y > 0;
 
-            float halfBeams = 0;
+            float chainTopR = 0;
             float hangY;
             float poleTop;
-            if (daisy)
+            if (slanted)
             {
                 // The cosine and sine of the slant's angle from vertical.
                 float cos = p.SlantAxis.Y / p.SlantAxis.Length;
                 float sin = (float) Math.Sqrt(Math.Max(0, 1 - cos * cos));
                 // The chains' upper ends are set out by the pole's half thickness plus half a
                 // chain's thickness, and leaned sideways by two thirds of the slant times its
-                // sine. halfBeams is their horizontal distance from the pole's axis.
+                // sine. chainTopR is their horizontal distance from the pole's axis.
                 float hx  = poleOff + Thickness(p.LongHangerBox) / 2;
                 float len = 2 * p.SlantLength / 3;
-                halfBeams = (float) Math.Sqrt(hx * hx + (len * sin) * (len * sin));
+                chainTopR = (float) Math.Sqrt(hx * hx + (len * sin) * (len * sin));
                 // Two thirds of the slant above the tray, matching the third below that
                 // RingTrayLowFor puts under it.
                 hangY     = trayLow + len * cos;
                 // The pole stops 0.3 m above the crowns' top, or at its full height if that is
                 // lower.
-                poleTop   = Math.Min(poleH - Sink, hangY + capH + 0.3f);
+                poleTop   = Math.Min(poleH - Sink, hangY + capH + RingCap);
             }
             else if (bandOverRim.HasValue)
             {
                 // the crowns at a set height over the rim; the pole no taller than it needs to be
                 hangY    = RingRimTop(p, trayLow, slopeDeg, sideLen) + bandOverRim.Value - capH;
-                poleTop  = Math.Min(poleH - Sink, hangY + capH + 0.3f);
+                poleTop  = Math.Min(poleH - Sink, hangY + capH + RingCap);
             }
             else
             {
@@ -503,16 +503,16 @@ namespace ShieldGolf.Core
             }
             parts.Add(Place(p.Pole, p.PoleBox, new V3(0, poleTop - poleH / 2, 0), 0));
 
-            float A   = RingApothem(sideLen);                // to the middle of an edge
-            double k  = slopeDeg * Math.PI / 180;
+            float apothem = RingApothem(sideLen);              // to the middle of an edge
+            double slopeRad = slopeDeg * Math.PI / 180;
             // The slope's height where it meets the beams at the apothem.
-            float rim = trayLow + A * (float) Math.Tan(k);   // the rim's top here
+            float rim = trayLow + apothem * (float) Math.Tan(slopeRad); // the rim's top here
             float tw  = p.TileBox.Size.X;
             float td  = p.TileBox.Size.Z;
             float th  = p.TileBox.Size.Y;
 
             // the slope: overlapping bands around the ring, a row of tiles across each
-            float band = td * (float) Math.Cos(k);
+            float band = td * (float) Math.Cos(slopeRad);
             for (int oct = 0; oct < 8; oct++)
             {
                 float yaw = 45 * oct;
@@ -520,20 +520,20 @@ namespace ShieldGolf.Core
                 V3 around  = RotateY(new V3(1, 0, 0), yaw);
                 // Band centres step out from half a band while a band's inner edge is still inside
                 // the apothem.
-                for (float r = band / 2; r - band / 2 < A; r += band)
+                for (float r = band / 2; r - band / 2 < apothem; r += band)
                 {
                     // The last band is pulled in so its outer edge reaches no further than the
                     // beams' outer face.
-                    float reach = Math.Min(r, A + Thickness(p.BeamBox) - band / 2);
+                    float reach = Math.Min(r, apothem + Thickness(p.BeamBox) - band / 2);
                     // Half the width of this eighth of the octagon at the band's outer edge,
                     // capped at the apothem.
-                    float half  = (float) (Math.Min(reach + band / 2, A) * Tan22);
+                    float half  = (float) (Math.Min(reach + band / 2, apothem) * Tan22);
                     // Enough tiles to span that width, at least one, with the same epsilon
                     // rounding as the walls.
                     int n       = Math.Max(1, (int) Math.Ceiling(2 * half / tw - 1e-3));
                     // Each band sits on the slope at its own distance out; its tiles hang half
                     // their height below it.
-                    float y0    = trayLow + reach * (float) Math.Tan(k);
+                    float y0    = trayLow + reach * (float) Math.Tan(slopeRad);
                     for (int t = 0; t < n; t++)
                     {
                         float across = (t - (n - 1) / 2f) * tw;
@@ -548,7 +548,7 @@ namespace ShieldGolf.Core
             float beamSpan = Math.Max(p.BeamBox.Size.X, p.BeamBox.Size.Z);
             float beamT    = Thickness(p.BeamBox);
             float beamH    = p.BeamBox.Size.Y;
-            float up       = AlongX(p.BeamBox);
+            float beamYaw       = AlongX(p.BeamBox);
             // Beams per edge, at least one. The end beams' ends meet the edge's ends. A 2 m side
             // with 1.5 m beams gives 2 beams, a 0.5 m step and centres at ±0.25.
             int perSide    = Math.Max(1, (int) Math.Ceiling(sideLen / beamSpan - 1e-3));
@@ -566,28 +566,28 @@ namespace ShieldGolf.Core
                         float dense = step < beamSpan - 1e-3f ? t * 0.02f : 0;
                         // Beams stand just outside the apothem, their inner face on it, in two
                         // layers over the rim height.
-                        V3 pos = outDir * (A + beamT / 2 + dense) + around * along
+                        V3 pos = outDir * (apothem + beamT / 2 + dense) + around * along
                                + new V3(0, rim + (layer + 0.5f) * beamH, 0);
-                        parts.Add(Place(p.Beam, p.BeamBox, pos, up + yaw));
+                        parts.Add(Place(p.Beam, p.BeamBox, pos, beamYaw + yaw));
                     }
                 }
 
             // the crowns: an inner ring at the hanging height, a wider one on top of it, turned half a step
-            float crownRi = Math.Max(p.CrownBox.Size.X, p.CrownBox.Size.Z);
+            float crownLen = Math.Max(p.CrownBox.Size.X, p.CrownBox.Size.Z);
             float crownT  = Thickness(p.CrownBox);
-            float crownUp = AlongX(p.CrownBox);
+            float crownYaw = AlongX(p.CrownBox);
             // Crowns are centred half their height under hangY, so their top is at the hanging
             // height.
             float crownY  = hangY - capH / 2;
             // The inner ring's crowns reach in past the pole by a little.
-            float innerR  = crownRi / 2 + poleOff / 2;
-            float outerR  = innerR + crownRi / 2;
-            if (daisy)
+            float innerR  = crownLen / 2 + poleOff / 2;
+            float outerR  = innerR + crownLen / 2;
+            if (slanted)
             {
                 // For slanted pieces the outer radius is chosen so that topR below comes to
-                // exactly halfBeams. That puts the top ring over the chains' upper ends.
-                outerR = halfBeams / (float) Math.Cos(22.5 * Math.PI / 180);
-                innerR = outerR - crownRi / 2;
+                // exactly chainTopR. That puts the top ring over the chains' upper ends.
+                outerR = chainTopR / (float) Math.Cos(22.5 * Math.PI / 180);
+                innerR = outerR - crownLen / 2;
             }
             float topY    = crownY + capH;
             // The top ring's apothem: its crowns lie along the edges of an octagon at this
@@ -599,13 +599,13 @@ namespace ShieldGolf.Core
                 V3 outDir = RotateY(new V3(0, 0, 1), yaw);
                 // The inner crowns are offset half a step and turned a further 90 degrees, so they
                 // point outward rather than along the ring.
-                parts.Add(Place(p.Crown, p.CrownBox, outDir * innerR + new V3(0, crownY, 0), crownUp + yaw + 90));
+                parts.Add(Place(p.Crown, p.CrownBox, outDir * innerR + new V3(0, crownY, 0), crownYaw + yaw + 90));
             }
             for (int oct = 0; oct < 8; oct++)
             {
                 float yaw = 45 * oct;
                 V3 outDir = RotateY(new V3(0, 0, 1), yaw);
-                parts.Add(Place(p.Crown, p.CrownBox, outDir * topR + new V3(0, topY, 0), crownUp + yaw));
+                parts.Add(Place(p.Crown, p.CrownBox, outDir * topR + new V3(0, topY, 0), crownYaw + yaw));
             }
 
             // the chains: sixteen ways round, or eight
@@ -615,13 +615,13 @@ namespace ShieldGolf.Core
             // Half a chain's thickness past the pole's surface: the distance from the pole's axis
             // that each chain passes at.
             float chainIn  = poleOff + lhT / 2;
-            float chainLen = daisy ? p.SlantLength : p.LongHangerBox.Size.Y;
+            float chainLen = slanted ? p.SlantLength : p.LongHangerBox.Size.Y;
             // For slanted pieces the pitch is the slant's angle from vertical; for upright ones it
             // is leanDeg.
-            double pitch   = daisy ? Math.Acos(Math.Min(1, p.SlantAxis.Y / p.SlantAxis.Length)) : leanDeg * Math.PI / 180;
+            double pitch   = slanted ? Math.Acos(Math.Min(1, p.SlantAxis.Y / p.SlantAxis.Length)) : leanDeg * Math.PI / 180;
             float sinP     = (float) Math.Sin(pitch), cosP = (float) Math.Cos(pitch);
             // The slant's heading from above, taken off each chain's yaw below.
-            float slantYaw = daisy ? (float) (Math.Atan2(p.SlantAxis.X, p.SlantAxis.Z) * 180 / Math.PI) : 0;
+            float slantYaw = slanted ? (float) (Math.Atan2(p.SlantAxis.X, p.SlantAxis.Z) * 180 / Math.PI) : 0;
             float lowest   = float.MaxValue;                 // to prove a chain reaches no lower than the tray
             for (int octc = 0; octc < 16; octc++)
             {
@@ -631,7 +631,7 @@ namespace ShieldGolf.Core
                 V3 outDir = RotateY(new V3(0, 0, 1), yaw);
                 V3 around = RotateY(new V3(1, 0, 0), yaw);
                 V3 a, b, dir;
-                if (daisy)
+                if (slanted)
                 {
                     // along the slant, a third of it below the tray's height
                     V3 run  = around * sinP + new V3(0, cosP, 0);
@@ -660,7 +660,7 @@ namespace ShieldGolf.Core
                 // The chain's yaw faces back along dir; it is centred at the midpoint of its two
                 // ends.
                 float yawOut = (float) (Math.Atan2(-dir.X, -dir.Z) * 180 / Math.PI);
-                if (daisy)
+                if (slanted)
                     parts.Add(Place(p.LongHanger, p.LongHangerBox, mid, yawOut - slantYaw));
                 else
                     parts.Add(PlaceTilted(p.LongHanger, p.LongHangerBox, mid, yawOut, leanDeg));
@@ -669,7 +669,7 @@ namespace ShieldGolf.Core
                 lowest = Math.Min(lowest, b.Y);
             }
 
-            if (!daisy && lowest <= trayLow)
+            if (!slanted && lowest <= trayLow)
                 throw new ArgumentException(string.Format(
                     "chains reach {0} m, down into the tray at {1} m", lowest, trayLow));
             return parts;

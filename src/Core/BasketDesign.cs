@@ -126,10 +126,10 @@ namespace ShieldGolf.Core
                 Pole = "wood_pole_log_4", Roof = "wood_roof_icorner", Crown = "wood_beam",
                 Hanger = "wood_pole2", Rim = "wood_wall_log_4x0.5", Low = 0.6f,
             },
-            Ring(6, "wood ring", "wood_beam", "wood_pole_log_4", 45, null, 2, 16, 0f),
-            Ring(7, "small wood ring", "wood_beam_1", "wood_pole_log", 30, 2, 1.5f, 16, 0f),
-            Ring(8, "light wood ring", "wood_beam", "wood_log_67", 30, 2, 1.5f, 8, 0.3f),
-            Ring(9, "lowered light wood ring", "wood_beam", "wood_log_67", 30, 2, 1.5f, 8, 1),
+            Ring(6, "wood ring", "wood_beam", "wood_pole_log_4", 45, null, BasketLayout.RingSide, 16, 0f),
+            Ring(7, "small wood ring", "wood_beam_1", "wood_pole_log", 30, 2, BasketLayout.SmallRingSide, 16, 0f),
+            Ring(8, "light wood ring", "wood_beam", "wood_log_67", 30, 2, BasketLayout.SmallRingSide, 8, BasketLayout.LightRingSink),
+            Ring(9, "lowered light wood ring", "wood_beam", "wood_log_67", 30, 2, BasketLayout.SmallRingSide, 8, BasketLayout.LoweredLightRingSink),
         };
     }
 }

@@ -141,9 +141,9 @@ namespace ShieldGolf.Core
             new KeyValuePair<string, string>("mid", "ShieldWood: 5, 6, -1, 0"),
             new KeyValuePair<string, string>("mid", "ShieldBanded: 5, 5, 0, 2"),
             new KeyValuePair<string, string>("fairway", "ShieldSilver: 7, 7, -1, 1"),
-            new KeyValuePair<string, string>("driver", "ShieldBlackmetal: 11, 6, -1, 2"),
-            new KeyValuePair<string, string>("driver", "ShieldFlametal: 14, 5, -1, 3"),
-            new KeyValuePair<string, string>("driver", "ShieldGold: 13, 5, 0, 3.5"),
+            new KeyValuePair<string, string>(DiscClass.DriverName, "ShieldBlackmetal: 11, 6, -1, 2"),
+            new KeyValuePair<string, string>(DiscClass.DriverName, "ShieldFlametal: 14, 5, -1, 3"),
+            new KeyValuePair<string, string>(DiscClass.DriverName, "ShieldGold: 13, 5, 0, 3.5"),
             new KeyValuePair<string, string>("ultimate", "ShieldRoots: 2, 7, -1, 1, 27.3"),
         };
     }

@@ -165,14 +165,14 @@ namespace ShieldGolf.Core
             var blocking = f.Block || f.BlockHold;
             // A new block press resets the timer and the mouse total that decide the flattening
             // tap.
-            if (blocking && !_blockDown) { _blockDown = true; _blockTime = 0f; _blockDx = 0f; }
+            if (blocking && !_blockDown) { _blockDown = true; _blockTime = 0f; _blockMouseDeg = 0f; }
             else if (blocking) { _blockTime += f.Dt; }
             else if (_blockDown)
             {
                 _blockDown = false;
                 // Only a short, nearly still press flattens; releasing after a longer hold keeps
                 // the tilt and nose that were set.
-                if (_blockTime <= _s.TapMaxSec && _blockDx < _s.TapMaxMouseDeg)
+                if (_blockTime <= _s.TapMaxSec && _blockMouseDeg < _s.TapMaxMouseDeg)
                 { TiltDeg = 0f; NoseDeg = 0f; }
             }
             // Blocked input cancels the wind-up without throwing.
@@ -212,7 +212,7 @@ namespace ShieldGolf.Core
             NoseDeg = Math.Max(-_s.MaxNoseDeg, Math.Min(_s.MaxNoseDeg, NoseDeg + dy * _s.NosePerMouseDeg));
             // Both axes count toward the tap test, so a short press with real mouse movement in it
             // is tilting, not a tap.
-            _blockDx += Math.Abs(dx) + Math.Abs(dy);
+            _blockMouseDeg += Math.Abs(dx) + Math.Abs(dy);
             return true;
         }
 
@@ -221,7 +221,7 @@ namespace ShieldGolf.Core
             Armed = false; TiltDeg = 0f; NoseDeg = 0f; _winding = false; _hold = 0f; _blockDown = false;
         }
 
-        float _blockTime, _blockDx, _hold;
+        float _blockTime, _blockMouseDeg, _hold;
         bool _blockDown, _winding;
     }
 

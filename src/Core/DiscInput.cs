@@ -62,7 +62,7 @@ namespace ShieldGolf.Core
 
         bool _blockDown;
         float _blockTime;
-        float _blockDx;                // mouse movement this press: under TapMaxMouseDeg is still.
+        float _blockMouseDeg;          // mouse movement this press: under TapMaxMouseDeg is still.
         bool _winding;
         float _hold;                   // seconds the attack button has been held this wind-up
         bool _midDown;                 // middle (forehand toggle) button state, for the hold
@@ -143,16 +143,16 @@ namespace ShieldGolf.Core
 
             // Tilt mode: holding the block button takes the shield into the blocking pose; mouse movement while it
             // is held tilts it and nudges its nose (OnMouseLook). A short, still press flattens both.
-            bool pullDown = f.Block || f.BlockHold;
+            bool blockHeld = f.Block || f.BlockHold;
             // The press frame starts the timer at 0, so a tap is measured from the next frame on.
-            if (pullDown && !_blockDown) { _blockDown = true; _blockTime = 0; _blockDx = 0; }
-            else if (pullDown) _blockTime += f.Dt;
+            if (blockHeld && !_blockDown) { _blockDown = true; _blockTime = 0; _blockMouseDeg = 0; }
+            else if (blockHeld) _blockTime += f.Dt;
             else if (_blockDown)
             {
                 _blockDown = false;
                 // Both must hold: with the defaults (0.25 s, 1.5°), a 0.2 s press with 1° of
                 // movement flattens, while a 0.3 s press or 2° of movement keeps the aim.
-                if (_blockTime <= _s.TapMaxSec && _blockDx < _s.TapMaxMouseDeg)
+                if (_blockTime <= _s.TapMaxSec && _blockMouseDeg < _s.TapMaxMouseDeg)
                 { TiltDeg = 0f; NoseDeg = 0f; }
             }
 
@@ -190,7 +190,7 @@ namespace ShieldGolf.Core
             NoseDeg = Math.Max(-_s.MaxNoseDeg, Math.Min(_s.MaxNoseDeg, NoseDeg + dy * _s.NosePerMouseDeg));
             // Both axes add to the press's movement, so vertical movement alone can also keep a
             // press from being a flattening tap.
-            _blockDx += Math.Abs(dx) + Math.Abs(dy);
+            _blockMouseDeg += Math.Abs(dx) + Math.Abs(dy);
             return true;
         }
 

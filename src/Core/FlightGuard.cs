@@ -18,7 +18,7 @@ namespace ShieldGolf.Core
         }
 
         // Correction so the net pull is 9.81 m/s² downward, whatever gravity the world runs at.
-        public static float GravityCorrection(float worldGravityY) { return -worldGravityY - 9.81f; }
+        public static float GravityCorrection(float worldGravityY) { return -worldGravityY - FlightModel.Gravity; }
 
         // Whether a disc at height y is below the liquid level.
         public static bool HitWater(float y, float liquidLevel) { return y < liquidLevel; }

@@ -109,10 +109,10 @@ namespace ShieldGolf.Core
             var right = V3.Cross(V3.Up, frame);
             // Path angle in degrees from the velocity's vertical part; clamped because rounding
             // can take |u.Y| just past 1.
-            var est = (float)(System.Math.Asin(System.Math.Max(-1f, System.Math.Min(1f, u.Y))) * 180.0 / System.Math.PI);
-            attitudeRad *= DescentHold(est, k);
-            var rollSpin = V3.Up * (float)System.Math.Cos(attitudeRad) - frame * (float)System.Math.Sin(attitudeRad);
-            return rollSpin * (float)System.Math.Cos(tiltRad) + right * (float)System.Math.Sin(tiltRad);
+            var pathDeg = (float)(System.Math.Asin(System.Math.Max(-1f, System.Math.Min(1f, u.Y))) * 180.0 / System.Math.PI);
+            attitudeRad *= DescentHold(pathDeg, k);
+            var pitched = V3.Up * (float)System.Math.Cos(attitudeRad) - frame * (float)System.Math.Sin(attitudeRad);
+            return pitched * (float)System.Math.Cos(tiltRad) + right * (float)System.Math.Sin(tiltRad);
         }
 
         // The tilt about the current heading: the angle whose sine is the
@@ -188,7 +188,7 @@ namespace ShieldGolf.Core
                 // sin(2a) to zero flat-on at 90.
                 var clStall = lift0 + liftSlope * stall * sign;
                 cl = abs <= System.Math.PI / 4.0 ? clStall
-                    : clStall * (float)System.Math.Sin((double)2f * abs);
+                    : clStall * (float)System.Math.Sin(2f * abs);
                 var dStall = drag0 + k.DragAoa * stall * stall;
                 // Drag rises from its stall value to 1.9 at 90 degrees, continuous at the stall.
                 cd = dStall + (1.9f - dStall) * (float)((System.Math.Sin(abs) - System.Math.Sin(stall))
@@ -261,21 +261,19 @@ namespace ShieldGolf.Core
                 var b = new DiscBody { Mass = mass, Stability = stability,
                     Spin = Spin(speed, skill01, false, k, Dia(d)) * spinFactor };
                 var p = Rad(pitchDeg);
-                // pos holds the velocity here and prev the position; the names are swapped but
-                // used consistently.
-                var pos = new V3((float)System.Math.Cos(p) * speed, (float)System.Math.Sin(p) * speed, 0f);
-                var prev = V3.Zero;
-                var str = new V3(1f, 0f, 0f);
+                var vel = new V3((float)System.Math.Cos(p) * speed, (float)System.Math.Sin(p) * speed, 0f);
+                var pos = V3.Zero;
+                var line = new V3(1f, 0f, 0f);
                 var dx = -1f;
-                var ly = 0f;
+                var lastY = 0f;
                 const float dt = 0.005f;
                 for (var t = 0f; t < 5f; t += dt)
                 {
-                    float tr;
-                    var a = AeroAccel(pos, d, b, 0f, att, V3.Zero, k, out tr, str) + new V3(0f, -Gravity, 0f);
-                    pos = pos + a * dt; ly = prev.Y; prev = prev + pos * dt;
+                    float tiltRate;
+                    var a = AeroAccel(vel, d, b, 0f, att, V3.Zero, k, out tiltRate, line) + new V3(0f, -Gravity, 0f);
+                    vel = vel + a * dt; lastY = pos.Y; pos = pos + vel * dt;
                     // Counted only on the way down, as the path crosses the target height dy.
-                    if (pos.Y < 0f && ly > dy && prev.Y <= dy) { dx = prev.X; break; }
+                    if (vel.Y < 0f && lastY > dy && pos.Y <= dy) { dx = pos.X; break; }
                 }
                 // No crossing found within 5 s: the speed is returned as it stands.
                 if (dx <= 0.01f) return speed;

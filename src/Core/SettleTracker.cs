@@ -13,7 +13,7 @@ namespace ShieldGolf.Core
     {
         readonly double _stillSec;
         readonly float _stillMetres;
-        bool _any;
+        bool _hasAnchor;
         V3 _anchor;
         double _anchorTime;
 
@@ -35,9 +35,9 @@ namespace ShieldGolf.Core
             // Distance is measured from the anchor, not from the last frame, so slow creep adds
             // up. At 0.05 m per frame the anchor holds for two frames and moves on the third, at
             // 0.15 m.
-            if (!_any || (pos - _anchor).Length > _stillMetres)
+            if (!_hasAnchor || (pos - _anchor).Length > _stillMetres)
             {
-                _any = true;
+                _hasAnchor = true;
                 _anchor = pos;
                 _anchorTime = now;
             }

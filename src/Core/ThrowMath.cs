@@ -45,16 +45,16 @@ namespace ShieldGolf.Core
         {
             // The distance is floored at 0.05 m so the angle and the speed formula stay finite
             // right at the point.
-            dFlat = (float)Math.Max(dFlat, MinPower);
-            float atan = (float)(Math.Atan2(dy, dFlat) * 180.0 / Math.PI);
+            dFlat = Math.Max(dFlat, MinPower);
+            float sightDeg = (float)(Math.Atan2(dy, dFlat) * 180.0 / Math.PI);
             // The start pitch is the sight-line angle plus half the minimum loft, kept between
             // minLoftDeg and 80°.
-            pitchDeg = Math.Min(80f, Math.Max(minLoftDeg, atan + minLoftDeg / 2f));
+            pitchDeg = Math.Min(80f, Math.Max(minLoftDeg, sightDeg + minLoftDeg / 2f));
             for (;;)
             {
-                double pr = pitchDeg * Math.PI / 180.0;
-                double cos = Math.Cos(pr);
-                double above = dFlat * Math.Tan(pr) - dy;
+                double pitchRad = pitchDeg * Math.PI / 180.0;
+                double cos = Math.Cos(pitchRad);
+                double above = dFlat * Math.Tan(pitchRad) - dy;
                 if (above > 0.05 || pitchDeg >= 85.0f)
                 {
                     // This is the projectile speed that puts the arc through the point, from y =
@@ -74,7 +74,7 @@ namespace ShieldGolf.Core
         /// below), plus the putter's offset degrees.</summary>
         public static float PuttPitch(float dx, float dy, float dz, float offsetDeg)
         {
-            float flat = (float)Math.Sqrt((double)(dx * dx + dz * dz));
+            float flat = (float)Math.Sqrt(dx * dx + dz * dz);
             // Below 0.1 mm of flat distance the angle becomes ±90°, and a dy of zero counts as up.
             double line = flat < 0.0001f
                 ? (dy >= 0f ? Math.PI / 2.0 : -Math.PI / 2.0)

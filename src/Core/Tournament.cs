@@ -178,7 +178,7 @@ namespace ShieldGolf.Core
                 return Invariant.F("no course {0}", course);
             if (number < 1) return "hole numbers start at 1";
             if (par < 1) return "par must be at least 1";
-            if (design < 1 || design > 9) return Invariant.F("no basket design {0}", design);
+            if (design < 1 || design > BasketDesigns.Count) return Invariant.F("no basket design {0}", design);
             Hole h = HoleAt(Courses[course - 1], number);
             h.Par = par;
             h.BasketId = basketId;

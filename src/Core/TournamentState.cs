@@ -192,7 +192,7 @@ namespace ShieldGolf.Core
                 if (h.par < 1) return Invariant.F("{0}: hole {1} has par {2}", at, h.number, h.par);
                 if (!IsVector(h.origin)) return Invariant.F("{0}: hole {1}'s origin is not three numbers", at, h.number);
                 if (h.hasTee && h.tee == null) return Invariant.F("{0}: hole {1} has no tee box", at, h.number);
-                if (h.hasBasket && (h.design < 1 || h.design > 9))
+                if (h.hasBasket && (h.design < 1 || h.design > BasketDesigns.Count))
                     return Invariant.F("{0}: hole {1} has basket design {2}", at, h.number, h.design);
                 if (h.hasBasket && h.@catch == null) return Invariant.F("{0}: hole {1} has no catch", at, h.number);
             }

@@ -153,10 +153,10 @@ namespace ShieldGolf.Server
             try
             {
                 List<string> events;
-                bool loaded;
-                // loaded comes back false when nothing was read from the file; the save below then
-                // writes the starting state so the file exists.
-                State = TournamentStore.Load(out events, out loaded);
+                bool refused;
+                // refused comes back true only when the old shared file could not be read and was
+                // put aside; otherwise the save below writes the state so the file exists.
+                State = TournamentStore.Load(out events, out refused);
                 Events.AddRange(events);
 
                 var handlers = Handlers();
@@ -180,7 +180,7 @@ namespace ShieldGolf.Server
                     holes + " holes, " + State.Open().Count + " open tournament(s), " +
                     State.Playing().Count + " rounds in play");
 
-                if (!loaded) TournamentStore.Save(State, Events);
+                if (!refused) TournamentStore.Save(State, Events);
             }
             catch (Exception e) { Plugin.Log.LogError("[ShieldGolf] tournament: boot failed: " + e); yield break; }
 
@@ -246,7 +246,7 @@ namespace ShieldGolf.Server
         {
             // Built fresh for each peer: the holes and card depend on which round that player is
             // in.
-            var msg = new StateMsg { ServerVersion = "2.9.0" };
+            var msg = new StateMsg { ServerVersion = ModInfo.Version };
             var round = State.RoundOf(peer.UserId);
             // A player in a round sees that round's holes; anyone else sees the first course's
             // holes, and with no courses the list stays empty.
@@ -535,7 +535,7 @@ namespace ShieldGolf.Server
         /// <summary>Judge a throw once the server knows which shield it was and who threw it. The
         /// ZDO is usually already here when the RPC lands; a few frames if it is not. A shield that
         /// never arrives, or arrives without this player's thrower id, was not theirs: dropped.</summary>
-        private static IEnumerator JudgeThrow(Seat peer, string shieldId, ZDOID id, Vector3 at, long mine)
+        private static IEnumerator JudgeThrow(Seat peer, string shieldId, ZDOID id, Vector3 at, long playerId)
         {
             // Also handed to the sampler as the throw's start time.
             double started = Now;
@@ -548,10 +548,10 @@ namespace ShieldGolf.Server
             // A missing ZDO or missing thrower field reads as 0, and a mismatch with the player id
             // taken at the RPC drops the throw without touching State.
             long thrower = zdo?.GetLong(ShieldZdo.ThrowerHash, 0) ?? 0;
-            if (zdo == null || thrower != mine)
+            if (zdo == null || thrower != playerId)
             {
                 Log("throw " + Who(peer) + " shield " + shieldId + ": not their shield (thrower " +
-                    thrower + ", player " + mine + ")" +
+                    thrower + ", player " + playerId + ")" +
                     (zdo == null ? ", no ZDO after " + ShieldZdoWaitSec + " s" : ""));
                 yield break;
             }
@@ -561,7 +561,7 @@ namespace ShieldGolf.Server
                 string user = peer.UserId;
                 // The position is where the player stood when the RPC arrived, not where they
                 // stand after the wait.
-                var verdicts = State.Throw(user, peer.Name, at.ToV3(), shieldId, Now, mine);
+                var verdicts = State.Throw(user, peer.Name, at.ToV3(), shieldId, Now, playerId);
                 string shown = "";
                 foreach (var v in verdicts) shown += v.Kind + " ";
                 // LastGap is read right after Throw, so the log shows the gap that throw produced.
@@ -570,10 +570,10 @@ namespace ShieldGolf.Server
 
                 // Only a Started or Stroke verdict means the throw counted in play; such a throw
                 // is followed by the sampler in normal mode.
-                bool started2 = false;
+                bool inPlay = false;
                 foreach (var v in verdicts)
-                    if (v.Kind == VerdictKind.Started || v.Kind == VerdictKind.Stroke) started2 = true;
-                if (started2)
+                    if (v.Kind == VerdictKind.Started || v.Kind == VerdictKind.Stroke) inPlay = true;
+                if (inPlay)
                     ZNet.instance.StartCoroutine(ShieldSampler.Run(user, shieldId, id, started, at, false));
                 // Otherwise the throw is sampled only while calibrating.
                 else if (Calibrating)
@@ -770,11 +770,11 @@ namespace ShieldGolf.Server
             {
                 // The code is a four-digit number from 1000 to 9999, since the upper bound of Next
                 // is exclusive; a non-null safety text refuses the request.
-                string safety = State.RequestClose(user, cmd.Name, peer.IsAdmin, new System.Random().Next(1000, 10000), Now, out string code);
+                string safety = State.RequestClose(user, cmd.Name, peer.IsAdmin, new System.Random().Next(1000, 10000), Now, out string prompt);
                 if (safety != null) { Say(peer.Uid, safety); return; }
                 // The code is shown centered to the requester only, to be typed back as the second
                 // command.
-                Say(peer.Uid, code, true);
+                Say(peer.Uid, prompt, true);
                 return;
             }
 
@@ -842,7 +842,7 @@ namespace ShieldGolf.Server
             if (!m.HasBasket) return "hole: no basket came with the command";
             var b = m.Basket;
             // Only basket designs 1 to 9 are accepted, before any course is chosen or created.
-            if (b.Design < 1 || b.Design > 9)
+            if (b.Design < 1 || b.Design > BasketDesigns.Count)
                 return "hole: no design " + b.Design;
 
             int course;
@@ -1064,19 +1064,19 @@ namespace ShieldGolf.Server
             {
                 var peer = Seat.OfUser(card.UserId);
 
-                V3? at = null;
+                V3? playerAt = null;
                 // Stays 1 unless the character is found dead or out of health, or has respawned
                 // during an open hole.
-                float room = 1f;   // 0 while the player is dead or has respawned
+                float health = 1f;   // 0 while the player is dead or has respawned
                 if (peer != null && peer.Character != ZDOID.None)
                 {
                     var z = ZDOMan.instance.GetZDO(peer.Character);
                     if (z != null)
                     {
-                        at = z.GetPosition().ToV3();
+                        playerAt = z.GetPosition().ToV3();
                         // A missing health value reads as 1, so only a dead flag or a stored
                         // health at or below zero sets it.
-                        if (z.GetBool(ZDOVars.s_dead, false) || z.GetFloat(ZDOVars.s_health, 1f) <= 0f) room = 0f;
+                        if (z.GetBool(ZDOVars.s_dead, false) || z.GetFloat(ZDOVars.s_health, 1f) <= 0f) health = 0f;
                     }
                 }
 
@@ -1107,9 +1107,9 @@ namespace ShieldGolf.Server
                 if (peer != null && peer.Character != ZDOID.None)
                 {
                     // A character id different from the last tick means a respawn; during an open
-                    // hole it counts as no room to play on.
+                    // hole it counts as no health to play on.
                     if (_characters.TryGetValue(peer.Uid, out var was) && was != peer.Character && card.HoleOpen)
-                        room = 0f;
+                        health = 0f;
                     // Recorded every tick, so a respawn is seen only on the first tick after it.
                     _characters[peer.Uid] = peer.Character;
                 }
@@ -1117,7 +1117,7 @@ namespace ShieldGolf.Server
                 // The lie before Watch, compared after it; a move of 0.01 or less with no verdicts
                 // is neither saved nor broadcast.
                 var before = card.Lie;
-                var verdicts = State.Watch(card.UserId, shieldAt, at, room, Now);
+                var verdicts = State.Watch(card.UserId, shieldAt, playerAt, health, Now);
                 // Verdicts are applied to the seat, which may be null when the player is offline.
                 if (verdicts.Count > 0) Apply(verdicts, peer);
                 else if (card.HasLie && (card.Lie - before).Length > 0.01f)
@@ -1164,7 +1164,7 @@ namespace ShieldGolf.Server
             // Null when the id does not parse or its ZDO is not loaded on the server.
             if (!ShieldZdo.TryParseId(shield, out var id)) return null;
             var z = ZDOMan.instance.GetZDO(id);
-            return z != null ? (V3?)z.GetPosition().ToV3() : null;
+            return z != null ? z.GetPosition().ToV3() : null;
         }
     }
 }

@@ -126,7 +126,7 @@ namespace ShieldGolf.Server
                     // the released file (no phase, no rounds): keep the holes, drop the play
                     TournamentServer.Warn(file + " is schema 1: keeping its holes, dropping its rounds");
                     state = new TournamentState {
-                        schema = 2,
+                        schema = TournamentState.Schema,
                         holes  = root["holes"]?.ToObject<List<HoleState>>() ?? new List<HoleState>()
                     };
                 } else {

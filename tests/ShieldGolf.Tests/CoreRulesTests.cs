@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ShieldGolf.Tests
 {
-    // The pure rules that the scored-round and throw jobs rest on, through Core as the server and
+    // The pure rules that scored rounds and throws rest on, through Core as the server and
     // the client call it.
     public class CoreRulesTests
     {
