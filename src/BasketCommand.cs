@@ -45,7 +45,7 @@ public static class BasketCommand
     /// ZDO keys stamped on every spawned piece: the shared basket id, the design number, and
     /// whether it was built for free.
     /// </summary>
-    private const string BasketLink = "shieldgolf_basket";
+    private const string BasketIdKey = "shieldgolf_basket";
     private const string BasketDesignKey = "shieldgolf_design";
     private const string BasketFreeKey = "shieldgolf_free";
 
@@ -341,7 +341,7 @@ public static class BasketCommand
             ZDO zdo = copy.GetComponent<ZNetView>()?.GetZDO();
             if (zdo != null)
             {
-                zdo.Set(BasketLink, id);
+                zdo.Set(BasketIdKey, id);
                 zdo.Set(BasketDesignKey, design);
                 if (free)
                 {
@@ -655,7 +655,7 @@ public static class BasketCommand
     internal static long BasketId(Piece piece)
     {
         ZDO zdo = piece == null ? null : piece.GetComponent<ZNetView>()?.GetZDO();
-        return zdo == null ? 0L : zdo.GetLong(BasketLink, 0L);
+        return zdo == null ? 0L : zdo.GetLong(BasketIdKey, 0L);
     }
 
     internal static int RemoveBasket(long id, Vector3 at, Piece skip, float radius = BasketSpan)
@@ -669,7 +669,7 @@ public static class BasketCommand
             if (piece == skip) continue;
             ZNetView view = piece.GetComponent<ZNetView>();
             ZDO zdo = view == null ? null : view.GetZDO();
-            if (zdo == null || zdo.GetLong(BasketLink, 0L) != id) continue;
+            if (zdo == null || zdo.GetLong(BasketIdKey, 0L) != id) continue;
             // Ownership is claimed before dropping and destroying, so the ZDO belongs to this
             // client when the destroy is issued.
             view.ClaimOwnership();

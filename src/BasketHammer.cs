@@ -31,8 +31,8 @@ namespace ShieldGolf
             }
             var hammer = ObjectDB.instance.GetItemPrefab("Hammer");
             // Any missing link in this chain gives null, and the check below then returns.
-            var mine = hammer == null ? null : hammer.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_buildPieces;
-            if (mine == null || (StandIns.Count > 0 && StandIns.All(mine.m_pieces.Contains)))
+            var table = hammer == null ? null : hammer.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_buildPieces;
+            if (table == null || (StandIns.Count > 0 && StandIns.All(table.m_pieces.Contains)))
             {
                 return;
             }
@@ -50,11 +50,11 @@ namespace ShieldGolf
                     Plugin.Log.LogWarning("[shieldgolf] hammer: no disc basket could be laid out, none in the Misc tab");
                     return;
                 }
-                foreach (var p_ in StandIns)
+                foreach (var standIn in StandIns)
                 {
-                    if (!mine.m_pieces.Contains(p_))
+                    if (!table.m_pieces.Contains(standIn))
                     {
-                        mine.m_pieces.Add(p_);
+                        table.m_pieces.Add(standIn);
                     }
                 }
                 // Invoked with no arguments. If reflection did not find the method, UpdateKnown is

@@ -615,7 +615,7 @@ public class DiscFlight : MonoBehaviour
 
     /// <summary>Always safe to call: restores the model and the body whether
     /// the disc landed or the flight was cut short.</summary>
-    void End(bool log)
+    void End(bool finished)
     {
         if (!Begun) return;
         // A flight cut off mid-roll still gets a roll end time and place.
@@ -637,11 +637,11 @@ public class DiscFlight : MonoBehaviour
             _body.collisionDetectionMode = _origMode;
             _body.freezeRotation = _origFreeze;
         }
-        Finished = log;
+        Finished = finished;
         Distance = Horizontal(transform.position - _release).magnitude;
-        if (log && !_contacted && !_landedElsewhere)
+        if (finished && !_contacted && !_landedElsewhere)
             _carry = Distance;
-        if (log && Plugin.TuningLog.Value)
+        if (finished && Plugin.TuningLog.Value)
         {
             var v = Horizontal(transform.position - _release);
             var lateral = Vector3.Dot(v, Vector3.Cross(Vector3.up, _line));

@@ -420,9 +420,8 @@ namespace ShieldGolf
             // A glance off anything that isn't terrain keeps the disc flying.
             if (!isTerrain && collision.contactCount > 0 && _glances < MaxGlances)
             {
-                Vector3 bodyVel = _lastVel;
                 ContactPoint hit = collision.GetContact(0);
-                LandingOutcome wall = Landing.Hit(UnityV3.ToV3(bodyVel), UnityV3.ToV3(hit.normal));
+                LandingOutcome wall = Landing.Hit(UnityV3.ToV3(_lastVel), UnityV3.ToV3(hit.normal));
                 if (wall.Kind == LandingKind.Glance)
                 {
                     _glances++;
@@ -447,7 +446,7 @@ namespace ShieldGolf
             _impact = new Impact { Time = _t, TiltDeg = _tilt * Mathf.Rad2Deg, Position = transform.position, VelocityIn = _lastVel, Normal = collision.contactCount > 0 ? collision.GetContact(0).normal : Vector3.up, VelocityOut = _body.linearVelocity, Kind = _landing };
             // Terrain costs 1 durability and any other surface 3, the same values as
             // WearPerLanding and WearPerHit.
-            Contact(isTerrain ? 1f : 3f);
+            Contact(isTerrain ? WearPerLanding : WearPerHit);
 
             // Only ground contact can settle; anything else ends the flight at the point of impact.
             if (!isTerrain || collision.contactCount == 0) return;
@@ -861,7 +860,7 @@ namespace ShieldGolf
         /// ignore, and restores the body settings. Finished and Distance are set before listeners
         /// run.
         /// </summary>
-        void End(bool log)
+        void End(bool finished)
         {
             if (!Begun) return;
             bool rolling = _phase == FlightPhase.Rolling;
@@ -884,12 +883,12 @@ namespace ShieldGolf
                 _body.collisionDetectionMode = _origMode;
                 _body.freezeRotation = _origFreeze;
             }
-            Finished = log;
+            Finished = finished;
             Distance = Horizontal(transform.position - _release).magnitude;
             // A flight that never touched anything reports its rest distance as the carry.
-            if (log && !_contacted && !_landedElsewhere) _carry = Distance;
+            if (finished && !_contacted && !_landedElsewhere) _carry = Distance;
 
-            if (log && Plugin.TuningLog.Value)
+            if (finished && Plugin.TuningLog.Value)
             {
                 Vector3 rest = Horizontal(transform.position - _release);
                 // Lateral offset is measured to the right of the line: with the line along +Z, a

@@ -216,12 +216,12 @@ namespace ShieldGolf
         /// </summary>
         public static Vector3 ReleasePoint(Player p, Vector3 flat, bool forehand, bool putt = false)
         {
-            Vector3 side = DiscVisual.HeldPoint(p, flat.normalized, forehand);
+            Vector3 held = DiscVisual.HeldPoint(p, flat.normalized, forehand);
             // With forehand false the held point sits HeldSide (0.55 m) to the left, so this shift
             // puts a putt on the player's centre line.
             if (putt)
-                side += Vector3.Cross(Vector3.up, flat.normalized) * 0.55f;
-            return side + flat.normalized * 0.3f;
+                held += Vector3.Cross(Vector3.up, flat.normalized) * DiscVisual.HeldSide;
+            return held + flat.normalized * 0.3f;
         }
 
         /// <summary>
@@ -314,7 +314,7 @@ namespace ShieldGolf
             if (zdo != null)
             {
                 // The drop's ZDO stores the thrower's player ID.
-                zdo.Set("shieldgolf_thrower", p.GetPlayerID());
+                zdo.Set(ShieldZdo.ThrowerHash, p.GetPlayerID());
                 // Only the local player's own throws are reported to the tournament client, keyed
                 // by the drop's ZDO id.
                 if (p == Player.m_localPlayer)

@@ -377,7 +377,7 @@ namespace ShieldGolf
             PoseBody();
             if (_player == null)
                 return;
-            ShieldGolf.Core.AimPose p = _pose;
+            ShieldGolf.Core.AimPose pose = _pose;
 
             VisEquipment vis = VisField(_player);
             GameObject item = vis != null ? LeftInstance(vis) : null;
@@ -395,7 +395,7 @@ namespace ShieldGolf
             Transform t = _instance.transform;
             // On disarm the rest transform is restored once, and the instance is then left to the
             // animator.
-            if (!p.Armed)
+            if (!pose.Armed)
             {
                 if (_posed)
                 {
@@ -415,12 +415,12 @@ namespace ShieldGolf
             }
 
             // For remote players the yaw is the eased one.
-            var dir = Quaternion.Euler(0f, p.YawDeg, 0f) * Vector3.forward;
-            Vector3 pos = HeldPoint(_player, dir, p.Forehand);
-            pos -= dir * (PullBackMetres * p.Windup); // held centered, drawn back: the wind-up
+            var dir = Quaternion.Euler(0f, pose.YawDeg, 0f) * Vector3.forward;
+            Vector3 pos = HeldPoint(_player, dir, pose.Forehand);
+            pos -= dir * (PullBackMetres * pose.Windup); // held centered, drawn back: the wind-up
 
             // The throw pose's own shield point wins when it has one.
-            Vector3? actual = _throwPose.ShieldPoint(p);
+            Vector3? actual = _throwPose.ShieldPoint(pose);
             if (actual.HasValue)
                 pos = actual.Value;
             float roll = 0f;
@@ -430,7 +430,7 @@ namespace ShieldGolf
             t.position = pos;
             // The face correction is multiplied on the right, so it acts in the item's own frame
             // after the held tilt and nose.
-            t.rotation = DiscFlight.HeldRotation(dir, p.TiltDeg + roll, p.NoseDeg + nose) * _faceFix;
+            t.rotation = DiscFlight.HeldRotation(dir, pose.TiltDeg + roll, pose.NoseDeg + nose) * _faceFix;
         }
 
         /// <summary>

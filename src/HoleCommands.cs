@@ -113,16 +113,16 @@ namespace ShieldGolf
 			if (!ServerOrSay(p, args)) return;
 
 			// The floor under you: the nearest floor pieces in reach.
-			List<Piece> mine = new List<Piece>();
+			List<Piece> floor = new List<Piece>();
 			// Pieces are kept only if their prefab name contains "floor", then sorted by distance
 			// from the feet and cut to TeeMaxPieces; 20 floor pieces within 3 m become the nearest
 			// 16.
-			Piece.GetAllPiecesInRadius(p.transform.position, TeeReach, mine);
-			mine.RemoveAll(x => !Utils.GetPrefabName(x.gameObject).Contains("floor"));
-			mine.Sort((a, b) => Vector3.Distance(a.transform.position, p.transform.position)
+			Piece.GetAllPiecesInRadius(p.transform.position, TeeReach, floor);
+			floor.RemoveAll(x => !Utils.GetPrefabName(x.gameObject).Contains("floor"));
+			floor.Sort((a, b) => Vector3.Distance(a.transform.position, p.transform.position)
 				.CompareTo(Vector3.Distance(b.transform.position, p.transform.position)));
-			if (mine.Count > TeeMaxPieces) mine.RemoveRange(TeeMaxPieces, mine.Count - TeeMaxPieces);
-			if (mine.Count == 0)
+			if (floor.Count > TeeMaxPieces) floor.RemoveRange(TeeMaxPieces, floor.Count - TeeMaxPieces);
+			if (floor.Count == 0)
 			{
 				args.Context.AddString("disctee: stand on floor pieces (stone or wood floor) and try again");
 				return;
@@ -131,7 +131,7 @@ namespace ShieldGolf
 			// The extent is measured on each piece's own collider, or a one-metre box where it has none.
 			TeeBox box = new TeeBox { MinX = float.MaxValue, MaxX = float.MinValue, MinZ = float.MaxValue, MaxZ = float.MinValue,
 				Y = p.transform.position.y };
-			foreach (Piece x in mine)
+			foreach (Piece x in floor)
 			{
 				Collider c = x.GetComponentInChildren<Collider>();
 				// With no collider, the piece counts as a box reaching 0.5 m each way from its
@@ -146,7 +146,7 @@ namespace ShieldGolf
 			// The reported size is the box's extent; two pieces spanning x from 0 to 4 and z from
 			// 0 to 2 give "4.0 by 2.0 m".
 			args.Context.AddString(Invariant.F("disctee: hole {0}'s tee is {1} floor piece{2}, {3:0.0} by {4:0.0} m; sent to the server",
-				cmd.Number, mine.Count, mine.Count == 1 ? "" : "s", box.MaxX - box.MinX, box.MaxZ - box.MinZ));
+				cmd.Number, floor.Count, floor.Count == 1 ? "" : "s", box.MaxX - box.MinX, box.MaxZ - box.MinZ));
 		}
 
 		static void Hole(Player p, List<string> words, Terminal.ConsoleEventArgs args)
@@ -159,20 +159,20 @@ namespace ShieldGolf
 			// If TryAimPoint finds nothing, the search centres on the player, so the basket must
 			// lie within HoleReach of the player's position.
 			if (!DiscThrow.TryAimPoint(p.GetLookDir(), out aim)) aim = p.transform.position;   // nothing in sight: nearest to you
-			Piece flag = BasketCommand.NearestBasketPiece(aim, HoleReach);
-			if (flag == null) { args.Context.AddString(string.Format("dischole: look at a basket (none within {0} m of the crosshair)", HoleReach)); return; }
+			Piece basketPiece = BasketCommand.NearestBasketPiece(aim, HoleReach);
+			if (basketPiece == null) { args.Context.AddString(string.Format("dischole: look at a basket (none within {0} m of the crosshair)", HoleReach)); return; }
 
 			// Each step depends on the one before it: the id, then the pieces within 6 m, then the
 			// design (0 means unknown), then the prefabs for that design, then the pole's frame.
 			// Any failure replies and stops before sending.
-			long id = BasketCommand.BasketId(flag);
-			List<Piece> parts = BasketCommand.PiecesOf(id, flag.transform.position, 6f);
+			long id = BasketCommand.BasketId(basketPiece);
+			List<Piece> parts = BasketCommand.PiecesOf(id, basketPiece.transform.position);
 			int design = BasketCommand.DesignOf(parts);
 			if (design == 0) { args.Context.AddString("dischole: cannot tell this basket's design from its pieces"); return; }
-			Vector3 origin; Quaternion rot; Dictionary<string, Piece> prefabs; List<BasketPart> dl; Catch spec; string missing;
-			if (!BasketCommand.TryResolve(design, out prefabs, out dl, out spec, out missing))
+			Vector3 origin; Quaternion rot; Dictionary<string, Piece> prefabs; List<BasketPart> layout; Catch spec; string missing;
+			if (!BasketCommand.TryResolve(design, out prefabs, out layout, out spec, out missing))
 			{ args.Context.AddString("dischole: no building piece called " + missing); return; }
-			if (!BasketCommand.TryFrame(parts, dl, out origin, out rot)) { args.Context.AddString("dischole: the basket's pole is not loaded"); return; }
+			if (!BasketCommand.TryFrame(parts, layout, out origin, out rot)) { args.Context.AddString("dischole: the basket's pole is not loaded"); return; }
 
 			// Yaw is the rotation's y Euler angle in degrees, and Catch is the spec that
 			// TryResolve returned for this design.

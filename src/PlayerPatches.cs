@@ -98,7 +98,7 @@ namespace ShieldGolf
                     // InputBlocked is set when ZInput reads the attack button as down while the
                     // game's own attackHold is false. Dt is the fixed step length, because
                     // SetControls is handled per physics step here.
-                    var m = new ControlsFrame
+                    var frame = new ControlsFrame
                     {
                         // Only a disc shield, and never while dead.
                         ShieldAlone = cls != null && !__instance.IsDead(),
@@ -117,12 +117,12 @@ namespace ShieldGolf
 
                     // The secondary button is the mode key while a disc shield is held,
                     // so it never reaches the game.
-                    if (m.ShieldAlone) { secondaryAttack = false; secondaryAttackHold = false; }
+                    if (frame.ShieldAlone) { secondaryAttack = false; secondaryAttackHold = false; }
 
                     // A false return leaves the frame to the game, with only the secondary flags
                     // already cleared. request has a value only on the frame a throw or putt goes
                     // out.
-                    if (!Input.OnControls(m, out ThrowRequest? request)) return;
+                    if (!Input.OnControls(frame, out ThrowRequest? request)) return;
 
                     // TournamentClient is told whether DiscInput refused a throw on this claimed
                     // frame.

@@ -75,7 +75,7 @@ namespace ShieldGolf
 
             if (Headless.IsServer)
             {
-                Log.LogInfo("[shieldgolf] ShieldGolf 2.9.0: dedicated server, scored-round plugin " + (TournamentEnabled.Value ? "on" : "off"));
+                Log.LogInfo("[shieldgolf] " + ModInfo.Name + " " + ModInfo.Version + ": dedicated server, scored-round plugin " + (TournamentEnabled.Value ? "on" : "off"));
                 try
                 {
                     // A failure while reading the version only logs a warning, so startup carries
@@ -156,7 +156,7 @@ namespace ShieldGolf
         {
             string version = Version.GetVersionString(false);
             if (!ModInfo.IsBuiltFor(version))
-                Log.LogWarning("[shieldgolf] ShieldGolf 2.9.0 was built for Valheim 1.0.21, this is " + version + ": throws were not checked on this version");
+                Log.LogWarning("[shieldgolf] " + ModInfo.Name + " " + ModInfo.Version + " was built for Valheim " + ModInfo.BuiltFor + ", this is " + version + ": throws were not checked on this version");
         }
 
         private void OnGUI()

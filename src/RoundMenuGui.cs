@@ -178,7 +178,7 @@ namespace ShieldGolf
         {
             string text = null;
             // A missing entry gets an age past CardFreshSec, so it counts as stale.
-            float age = 6f;
+            float age = CardFreshSec + 1f;
             for (int i = 0; i < _cardCache.Count; i++)
             {
                 if (SamePlace(pos, _cardCache[i].Pos))
@@ -573,9 +573,9 @@ namespace ShieldGolf
                 // already in a round.
                 if (label != null)
                 {
-                    // Labels longer than NewRoundLabel get the wide button: "New round" (9
+                    // Labels longer than WideLabelLength get the wide button: "New round" (9
                     // characters) uses ButtonWidth, "Leave — abandons your round" (27) uses 308.
-                    MakeButton(row.transform, label, onClick, label.Length > NewRoundLabel ? ButtonWide : ButtonWidth);
+                    MakeButton(row.transform, label, onClick, label.Length > WideLabelLength ? ButtonWide : ButtonWidth);
                 }
                 return row;
             };
@@ -630,11 +630,11 @@ namespace ShieldGolf
                     rows.Add(Line("Open rounds", Heading));
                     foreach (MenuRound r in m.Open)
                     {
-                        string event_ = r.Name;
+                        string roundName = r.Name;
                         List<string> people = new List<string>();
                         foreach (MenuPlayer f in r.Players) { people.Add(f.Name); }
                         rows.Add(Row(r.Name + " · " + r.Creator + " · " + string.Join(", ", people.ToArray()),
-                            free ? "Join" : null, () => Click("join " + event_)));
+                            free ? "Join" : null, () => Click("join " + roundName)));
                     }
                     if (m.OpenMore > 0) { rows.Add(Line(More(m.OpenMore), Dim)); }
                 }
@@ -1016,11 +1016,11 @@ namespace ShieldGolf
                 // Fill replaces every child of this object; title, status and Back row sit outside
                 // it and stay.
                 _body = New("body", panel.transform);
-                var bodyRow = _body.AddComponent<VerticalLayoutGroup>();
-                bodyRow.spacing = 6f;
-                bodyRow.childControlHeight = bodyRow.childControlWidth = true;
-                bodyRow.childForceExpandWidth = true;
-                bodyRow.childForceExpandHeight = false;
+                var bodyLayout = _body.AddComponent<VerticalLayoutGroup>();
+                bodyLayout.spacing = 6f;
+                bodyLayout.childControlHeight = bodyLayout.childControlWidth = true;
+                bodyLayout.childForceExpandWidth = true;
+                bodyLayout.childForceExpandHeight = false;
 
                 // The status line, empty until a click is answered.
                 GameObject status = MakeText(panel.transform, "", 16f, Heading);
@@ -1058,7 +1058,7 @@ namespace ShieldGolf
         /// <summary>
         /// Compared with a label's length in characters in Row.
         /// </summary>
-        private const float NewRoundLabel = 12f;
+        private const float WideLabelLength = 12f;
 
         /// <summary>When that ask's answer has not come, say so rather than leaving '…'.</summary>
         private const float AskWaitSec = 5f;

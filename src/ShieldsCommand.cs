@@ -23,7 +23,7 @@ namespace ShieldGolf
 
                 new Terminal.ConsoleCommand("discshields",
                     "- ShieldGolf: puts one shield of each disc class (putter, mid, fairway, driver) into your inventory, marked as cheated items. Needs devcommands in a world you host.",
-                    (Terminal.ConsoleEvent)(args => Run(args)));
+                    args => Run(args));
             }
         }
 

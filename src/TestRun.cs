@@ -500,7 +500,7 @@ namespace ShieldGolf
             Quaternion rot = size.x >= size.z ? Quaternion.LookRotation(Vector3.Cross(along, Vector3.up)) : Quaternion.LookRotation(along);
             float length = Mathf.Max(size.x, size.z);
             float thickness = Mathf.Min(size.x, size.z);
-            Vector3 basePos = _start + _dir * 12f;
+            Vector3 basePos = _start + _dir * TestPlan.ObstacleDistance;
             if (glance)
             {
                 Vector3 face = Vector3.Cross(Vector3.up, along);
@@ -534,7 +534,7 @@ namespace ShieldGolf
             // The reported height subtracts the sunk 0.5 m, so with size.y = 2 three rows stand
             // 5.5 m above the ground.
             Log(Invariant.F("{0} wall: {1} x {2} {3} at {4} m, {5:0.0} m long, {6:0.00} m thick, {7:0.0} m high",
-                new object[] { glance ? "glance" : "head-on", count, WallRows, WallPrefab, 12f, length * count, thickness, size.y * WallRows - 0.5f }));
+                new object[] { glance ? "glance" : "head-on", count, WallRows, WallPrefab, TestPlan.ObstacleDistance, length * count, thickness, size.y * WallRows - 0.5f }));
             return pieces;
         }
 
@@ -787,7 +787,7 @@ namespace ShieldGolf
         private static string JsonNum(float v)
         {
             if (float.IsNaN(v) || float.IsInfinity(v)) return "null";
-            return Math.Round((double)v, 3).ToString("R", CultureInfo.InvariantCulture);
+            return Math.Round(v, 3).ToString("R", CultureInfo.InvariantCulture);
         }
 
         private static string JsonStr(string s)
@@ -1209,7 +1209,7 @@ namespace ShieldGolf
                     int index = Mathf.Clamp(Mathf.RoundToInt(_cmp.SimTime / dt), 0, _sim.Count - 1);
                     V3 vel = (at - before) * (1f / dt);
                     float tilt = FlightModel.HeadingTilt(vel, _sim[index].TiltDeg * Mathf.Deg2Rad, Rel.AttitudeRad, new V3(0f, 0f, 1f), Plugin.Flight);
-                    _simKind = ContactKinds.From(Landing.Outcome(vel, tilt, new V3(0f, 1f, 0f), Rel.Disc.Spin).Kind);
+                    _simKind = ContactKinds.From(Landing.Outcome(vel, tilt, V3.Up, Rel.Disc.Spin).Kind);
                 }
 
                 // Ground slope comes from the contact normal: a normal with y = 1 gives 0°, and y
@@ -1239,7 +1239,7 @@ namespace ShieldGolf
                 {
                     // The roll prediction starts from the rules' outgoing velocity in the lane
                     // frame, with a tilt of 80° carrying the sign of the contact tilt.
-                    _rollPred = TestPlan.Roll(DirFrame(hit.VelocityOut), Mathf.Sign(hit.TiltDeg) * 80f * Mathf.Deg2Rad, 6f, 1f, dt);
+                    _rollPred = TestPlan.Roll(DirFrame(hit.VelocityOut), Mathf.Sign(hit.TiltDeg) * DiscFlight.RollEdgeDeg * Mathf.Deg2Rad, FlightRules.MaxRollSec, FlightRules.RollStopSpeed, dt);
                     _rollEnd = Frame(Rec.RollEndPos) - _landingFrame;
                     Track prev = default(Track);
                     bool havePrev = false;
@@ -1257,8 +1257,8 @@ namespace ShieldGolf
                 // Expected wear is 3 per glance plus the landing. The landing costs nothing with
                 // no contact or on water, 3 for a hit and 1 otherwise, so two glances and a skip
                 // give 7.
-                _wearExpected = Rec.Glances * 3f
-                    + (!Rec.Contacted || Rec.Landing == ContactKind.Water ? 0f : Rec.Landing == ContactKind.Hit ? 3f : 1f);
+                _wearExpected = Rec.Glances * DiscFlight.WearPerHit
+                    + (!Rec.Contacted || Rec.Landing == ContactKind.Water ? 0f : Rec.Landing == ContactKind.Hit ? DiscFlight.WearPerHit : DiscFlight.WearPerLanding);
                 // NaN when the drop was gone before its durability could be read.
                 _wear = DurabilityBefore - DurabilityAfter;
             }

@@ -207,11 +207,11 @@ namespace ShieldGolf
                 float e = 1f - (1f - p) * (1f - p);
                 var fr = Vector2.Lerp(from, new Vector2(PoseParams[side + "_fthrough"], PoseParams[side + "_rthrough"]), e);
                 // The pose fades out over the last 30% of the follow-through.
-                float feetK = (p < 0.7f ? 1f : 1f - (p - 0.7f) / 0.3f) * _whipWeight;
+                float weight = (p < 0.7f ? 1f : 1f - (p - 0.7f) / 0.3f) * _whipWeight;
                 // The twist fraction moves from the release wind-up to -0.4, so the chest swings
-                // past neutral the other way. feetK weights hips, feet, twist and hand together;
+                // past neutral the other way. weight weights hips, feet, twist and hand together;
                 // at p 0.85 it is 0.5 × _whipWeight.
-                Pose(yaw, fr, side, Mathf.Lerp(_whipFrom, -0.4f, e), feetK);
+                Pose(yaw, fr, side, Mathf.Lerp(_whipFrom, -0.4f, e), weight);
                 Record();
                 return;
             }
@@ -251,7 +251,7 @@ namespace ShieldGolf
         {
             // The hips turn into the stance first, so the feet are placed relative to that
             // turn. Feet are placed only while standing still.
-            float stA = -PoseParams[side + "_stance"] * weight;
+            float stanceDeg = -PoseParams[side + "_stance"] * weight;
             // Standing still means a speed under 0.5. Among the defaults, only putt_feet enables
             // feet.
             bool feet = PoseParams[side + "_feet"] > 0.5f && _rFoot != null && _lFoot != null
@@ -259,17 +259,17 @@ namespace ShieldGolf
             // Foot heights are read before the hips turn, and Leg keeps each foot at that height.
             float rY = feet ? _rFoot.position.y : 0f, lY = feet ? _lFoot.position.y : 0f;
 
-            // Rotating about world up by premultiplying turns the hips in world space. Because stA
+            // Rotating about world up by premultiplying turns the hips in world space. Because stanceDeg
             // is negated, a positive stance turns them to the left: bh_stance 80 at full weight is
             // 80° left.
-            if (_hips != null && Mathf.Abs(stA) > 0.01f) _hips.rotation = Quaternion.AngleAxis(stA, Vector3.up) * _hips.rotation;
+            if (_hips != null && Mathf.Abs(stanceDeg) > 0.01f) _hips.rotation = Quaternion.AngleAxis(stanceDeg, Vector3.up) * _hips.rotation;
 
             if (feet)       // each foot measured after that turn
             {
                 // Forward includes the stance turn, so the feet line up with the turned hips. A
                 // putt puts the right foot 0.22 ahead and the left 0.18 behind, each 0.14 out to
                 // its own side.
-                Vector3 forward = Quaternion.Euler(0f, yaw + stA, 0f) * Vector3.forward;
+                Vector3 forward = Quaternion.Euler(0f, yaw + stanceDeg, 0f) * Vector3.forward;
                 Vector3 right = Vector3.Cross(Vector3.up, forward);
                 Vector3 pos = _player.transform.position;
                 Leg(_rThigh, _rShin, _rFoot, pos + forward * PoseParams[side + "_rfoot_f"] + right * PoseParams[side + "_feet_r"], rY, forward, weight);
@@ -341,7 +341,7 @@ namespace ShieldGolf
             // A failed search is not retried for this ThrowPose.
             if (_looked) return _hand != null;
             _looked = true;
-            _anim = AnimatorField((Character)_player);
+            _anim = AnimatorField(_player);
             if (_anim != null && _anim.isHuman)
             {
                 _upper = _anim.GetBoneTransform(HumanBodyBones.RightUpperArm);

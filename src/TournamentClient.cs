@@ -171,8 +171,7 @@ namespace ShieldGolf
 
         public static void SendAdmin(string text)
         {
-            AdminMsg m = new AdminMsg { Text = text };
-            Send("SG1_Admin", (IPacketWriter w) => { m.Write(w); });
+            Send("SG1_Admin", (IPacketWriter w) => { new AdminMsg { Text = text }.Write(w); });
         }
 
         // trust is pinned to the server's peer id, not a mutable flag

@@ -72,7 +72,7 @@ namespace ShieldGolf.Core
                         return new AdminCommand { Kind = AdminKind.Tee, Number = n };
                     return new AdminCommand { Kind = AdminKind.Tee, Error = "tee needs a hole number: tee 1" };
                 case "hole":
-                    int par = 3;
+                    int par = Tournament.DefaultPar;
                     // par is only overwritten when a third word is present. "hole 4" gives par 3
                     // and "hole 4 5" gives par 5, while a non-number third word is an error. Words
                     // after the par are ignored.

@@ -38,7 +38,7 @@ namespace ShieldGolf.Core
             if (!me.HoleOpen)
                 return round + " · hole " + num + " · from the tee" + total;
             const string how = " · beside the basket, your lie";
-            string q = round + " · hole " + num + " · stroke " + me.Strokes;
+            string line = round + " · hole " + num + " · stroke " + me.Strokes;
             // Lie guidance shows only when the card has a lie and the player holds their own
             // shield.
             if (me.HasLie && holdsOwnShield)
@@ -47,14 +47,14 @@ namespace ShieldGolf.Core
                 // "24". Outside the lie area, more than 20 m away switches to the walk-back
                 // wording.
                 float dist = V3.DistXz(player, me.Lie);
-                if (Tournament.InLieArea(me, player, Tournament.LockRadius(me), me.LieOnBasket ? float.MaxValue : 0.5f))
-                    q += me.LieOnBasket ? how : " · on your lie";
+                if (Tournament.InLieArea(me, player, Tournament.LockRadius(me), me.LieOnBasket ? float.MaxValue : Tournament.Forward))
+                    line += me.LieOnBasket ? how : " · on your lie";
                 else
-                    q += dist > 20f
+                    line += dist > 20f
                         ? string.Format(" · hole {0} is not finished: walk back to your lie, {1} m", num, dist.ToString("0", System.Globalization.CultureInfo.InvariantCulture))
                         : " · walk to your lie, " + dist.ToString("0", System.Globalization.CultureInfo.InvariantCulture) + " m";
             }
-            return q + total;
+            return line + total;
         }
     }
 }

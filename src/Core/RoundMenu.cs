@@ -370,22 +370,22 @@ namespace ShieldGolf.Core
                 Course course = t.Courses[s.Course - 1];
                 // The hole is looked up again by the number stored in the spot. When there is no
                 // entry under that key, the row is left out.
-                Hole avatar;
-                if (!course.Holes.TryGetValue(s.Hole, out avatar))
+                Hole hole;
+                if (!course.Holes.TryGetValue(s.Hole, out hole))
                 {
                     continue;
                 }
                 MenuHole row = new MenuHole();
                 row.Course = s.Course;
                 row.CourseName = course.Name;
-                row.Hole = avatar.Number;
-                row.Par = avatar.Par;
+                row.Hole = hole.Number;
+                row.Par = hole.Par;
                 row.Metres = -1;
-                if (avatar.HasBasket)
+                if (hole.HasBasket)
                 {
                     // Horizontal length from the tee box centre to the basket, rounded. Example:
                     // centre (0, 0) and basket (30, 40) give 50.
-                    row.Metres = Metres(V3.DistXz(Centre(avatar.Tee), avatar.Origin));
+                    row.Metres = Metres(V3.DistXz(Centre(hole.Tee), hole.Origin));
                 }
                 row.Line = CardLine(row, many);
                 view.TeeHoles.Add(row);

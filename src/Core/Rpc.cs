@@ -63,7 +63,7 @@ namespace ShieldGolf.Core
         /// <summary>
         /// A hole built without a par counts as par 3.
         /// </summary>
-        public int    Par = 3;
+        public int    Par = Tournament.DefaultPar;
         public long   BasketId;
         public V3     Origin;
         public float  YawDeg;

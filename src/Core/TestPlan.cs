@@ -101,7 +101,7 @@ namespace ShieldGolf.Core
 
         public static System.Collections.Generic.List<TestCase> Cases()
         {
-            var N = new System.Collections.Generic.List<TestCase>();
+            var cases = new System.Collections.Generic.List<TestCase>();
             // Each table line is parsed for its names. Every name gets a full-power case at
             // blocking 100, one at blocking 0 and a half-power one, labelled with the line's key
             // and the name.
@@ -109,35 +109,35 @@ namespace ShieldGolf.Core
             {
                 string[] names;
                 ClassTable.ParseLine(kv.Key, kv.Value, out names);
-                foreach (string g in names)
+                foreach (string shield in names)
                 {
                     string tag = kv.Key;
-                    string label = tag + " " + g;
-                    N.Add(Case(label + " full B100", tag, 1f, 100, null, 0f, 0f, false, false, 2, 1f, default(V3), Obstacle.None, false, ContactKind.None, g));
-                    N.Add(Case(label + " full B0",   tag, 1f, 0, null, 0f, 0f, false, false, 2, 1f, default(V3), Obstacle.None, false, ContactKind.None, g));
-                    N.Add(Case(label + " half B100", tag, 0.5f, 100, null, 0f, 0f, false, false, 2, 1f, default(V3), Obstacle.None, false, ContactKind.None, g));
+                    string label = tag + " " + shield;
+                    cases.Add(Case(label + " full B100", tag, 1f, 100, null, 0f, 0f, false, false, 2, 1f, default(V3), Obstacle.None, false, ContactKind.None, shield));
+                    cases.Add(Case(label + " full B0",   tag, 1f, 0, null, 0f, 0f, false, false, 2, 1f, default(V3), Obstacle.None, false, ContactKind.None, shield));
+                    cases.Add(Case(label + " half B100", tag, 0.5f, 100, null, 0f, 0f, false, false, 2, 1f, default(V3), Obstacle.None, false, ContactKind.None, shield));
                 }
             }
-            N.Add(Case("driver tap", "driver", 0.05f));
+            cases.Add(Case("driver tap", "driver", 0.05f));
             // A fresh settings object supplies the putt defaults, so the putt cases follow
             // whatever PuttLoftOffsetDeg and PuttMaxPower are set to. Their loft is one degree
             // under that offset.
             var ds = new DiscInputSettings();
-            N.Add(Case("putter push putt 10 m", "putter", 0.165f, 100, ds.PuttLoftOffsetDeg - 1f, 0f, 0f, false, true));
-            N.Add(Case("putter push putt full", "putter", ds.PuttMaxPower, 100, ds.PuttLoftOffsetDeg - 1f, 0f, 0f, false, true));
-            N.Add(Case("mid hyzer -20",   "mid", 1f, 100, null, -20f));
-            N.Add(Case("mid anhyzer +20", "mid", 1f, 100, null,  20f));
-            N.Add(Case("mid nose +10",    "mid", 1f, 100, null, 0f, 10f));
-            N.Add(Case("mid nose -10",    "mid", 1f, 100, null, 0f, -10f));
-            N.Add(Case("driver forehand",   "driver", 1f, 100, null, 0f, 0f, true));
-            N.Add(Case("driver quality 1",  "driver", 1f, 100, null, 0f, 0f, false, false, 1));
-            N.Add(Case("driver quality 3",  "driver", 1f, 100, null, 0f, 0f, false, false, 3));
+            cases.Add(Case("putter push putt 10 m", "putter", 0.165f, 100, ds.PuttLoftOffsetDeg - 1f, 0f, 0f, false, true));
+            cases.Add(Case("putter push putt full", "putter", ds.PuttMaxPower, 100, ds.PuttLoftOffsetDeg - 1f, 0f, 0f, false, true));
+            cases.Add(Case("mid hyzer -20",   "mid", 1f, 100, null, -20f));
+            cases.Add(Case("mid anhyzer +20", "mid", 1f, 100, null,  20f));
+            cases.Add(Case("mid nose +10",    "mid", 1f, 100, null, 0f, 10f));
+            cases.Add(Case("mid nose -10",    "mid", 1f, 100, null, 0f, -10f));
+            cases.Add(Case("driver forehand",   "driver", 1f, 100, null, 0f, 0f, true));
+            cases.Add(Case("driver quality 1",  "driver", 1f, 100, null, 0f, 0f, false, false, 1));
+            cases.Add(Case("driver quality 3",  "driver", 1f, 100, null, 0f, 0f, false, false, 3));
             // The only case outside the landing list with an expected contact: at 20° loft the
             // driver is expected to reach Ground.
-            N.Add(Case("driver loft 20",    "driver", 1f, 100, 20f, 0f, 0f, false, false, 2, 1f, default(V3), Obstacle.None, false, ContactKind.Ground));
-            N.AddRange(WindCases());
-            N.AddRange(LandingCases());
-            return N;
+            cases.Add(Case("driver loft 20",    "driver", 1f, 100, 20f, 0f, 0f, false, false, 2, 1f, default(V3), Obstacle.None, false, ContactKind.Ground));
+            cases.AddRange(WindCases());
+            cases.AddRange(LandingCases());
+            return cases;
         }
 
         /// <summary>
@@ -147,13 +147,13 @@ namespace ShieldGolf.Core
         /// </summary>
         public static System.Collections.Generic.List<TestCase> WindCases()
         {
-            var N = new System.Collections.Generic.List<TestCase>();
-            N.Add(Case("driver headwind 4.5", "driver", 1f, 100, null, 0f, 0f, false, false, 2, 1f, wind: new V3(0f, 0f, -4.5f)));
-            N.Add(Case("driver tailwind 4.5", "driver", 1f, 100, null, 0f, 0f, false, false, 2, 1f, wind: new V3(0f, 0f, 4.5f)));
-            N.Add(Case("driver wind to the right 4.5", "driver", 1f, 100, null, 0f, 0f, false, false, 2, 1f, wind: new V3(4.5f, 0f, 0f)));
-            N.Add(Case("driver wind to the left 4.5", "driver", 1f, 100, null, 0f, 0f, false, false, 2, 1f, wind: new V3(-4.5f, 0f, 0f)));
-            N.Add(Case("putter wind to the right 3", "putter", 1f, 100, null, 0f, 0f, false, false, 2, 1f, wind: new V3(3f, 0f, 0f)));
-            return N;
+            var cases = new System.Collections.Generic.List<TestCase>();
+            cases.Add(Case("driver headwind 4.5", "driver", 1f, 100, null, 0f, 0f, false, false, 2, 1f, wind: new V3(0f, 0f, -4.5f)));
+            cases.Add(Case("driver tailwind 4.5", "driver", 1f, 100, null, 0f, 0f, false, false, 2, 1f, wind: new V3(0f, 0f, 4.5f)));
+            cases.Add(Case("driver wind to the right 4.5", "driver", 1f, 100, null, 0f, 0f, false, false, 2, 1f, wind: new V3(4.5f, 0f, 0f)));
+            cases.Add(Case("driver wind to the left 4.5", "driver", 1f, 100, null, 0f, 0f, false, false, 2, 1f, wind: new V3(-4.5f, 0f, 0f)));
+            cases.Add(Case("putter wind to the right 3", "putter", 1f, 100, null, 0f, 0f, false, false, 2, 1f, wind: new V3(3f, 0f, 0f)));
+            return cases;
         }
 
         /// <summary>
@@ -163,16 +163,16 @@ namespace ShieldGolf.Core
         /// </summary>
         public static System.Collections.Generic.List<TestCase> LandingCases()
         {
-            var N = new System.Collections.Generic.List<TestCase>();
-            N.Add(Case("mid skip loft 0", "mid", 1f, 100, 0f, 0f, 0f, false, false, 2, 1f, default(V3), Obstacle.None, false, ContactKind.Skip));
-            N.Add(Case("putter skip half loft 0", "putter", 0.5f, 100, 0f, 0f, 0f, false, false, 2, 1f, default(V3), Obstacle.None, false, ContactKind.Skip));
-            N.Add(Case("driver anhyzer skip", "driver", 1f, 100, 10f, 35f, -10f, false, false, 1, 1f, default(V3), Obstacle.None, false, ContactKind.Skip));
-            N.Add(Case("driver roller", "driver", 1f, 100, 8f, 45f, -10f, false, false, 1, 0.5f, default(V3), Obstacle.None, false, ContactKind.Roll));
-            N.Add(Case("mid forehand roller", "mid", 1f, 100, 14f, -45f, -10f, true, false, 1, 0.5f, default(V3), Obstacle.None, false, ContactKind.Roll));
-            N.Add(Case("putter glance off a wall", "putter", 1f, 100, 0f, 0f, 0f, false, false, 2, 1f, default(V3), Obstacle.Glance, false, ContactKind.Glance));
-            N.Add(Case("putter into a wall", "putter", 1f, 100, 0f, 0f, 0f, false, false, 2, 1f, default(V3), Obstacle.Wall, false, ContactKind.Hit));
-            N.Add(Case("putter into water", "putter", 0.5f, 100, null, 0f, 0f, false, false, 2, 1f, default(V3), Obstacle.None, true, ContactKind.Water));
-            return N;
+            var cases = new System.Collections.Generic.List<TestCase>();
+            cases.Add(Case("mid skip loft 0", "mid", 1f, 100, 0f, 0f, 0f, false, false, 2, 1f, default(V3), Obstacle.None, false, ContactKind.Skip));
+            cases.Add(Case("putter skip half loft 0", "putter", 0.5f, 100, 0f, 0f, 0f, false, false, 2, 1f, default(V3), Obstacle.None, false, ContactKind.Skip));
+            cases.Add(Case("driver anhyzer skip", "driver", 1f, 100, 10f, 35f, -10f, false, false, 1, 1f, default(V3), Obstacle.None, false, ContactKind.Skip));
+            cases.Add(Case("driver roller", "driver", 1f, 100, 8f, 45f, -10f, false, false, 1, 0.5f, default(V3), Obstacle.None, false, ContactKind.Roll));
+            cases.Add(Case("mid forehand roller", "mid", 1f, 100, 14f, -45f, -10f, true, false, 1, 0.5f, default(V3), Obstacle.None, false, ContactKind.Roll));
+            cases.Add(Case("putter glance off a wall", "putter", 1f, 100, 0f, 0f, 0f, false, false, 2, 1f, default(V3), Obstacle.Glance, false, ContactKind.Glance));
+            cases.Add(Case("putter into a wall", "putter", 1f, 100, 0f, 0f, 0f, false, false, 2, 1f, default(V3), Obstacle.Wall, false, ContactKind.Hit));
+            cases.Add(Case("putter into water", "putter", 0.5f, 100, null, 0f, 0f, false, false, 2, 1f, default(V3), Obstacle.None, true, ContactKind.Water));
+            return cases;
         }
 
         // Flat open ground: the kind Landing.Outcome gives at the end of the simulated
@@ -252,7 +252,7 @@ namespace ShieldGolf.Core
             float att = start.Attitude;
             float t = start.T;
             V3 line = start.Line ?? new V3(v.X, 0f, v.Z);
-            var N = new System.Collections.Generic.List<FlightSample>();
+            var samples = new System.Collections.Generic.List<FlightSample>();
             // Samples fall due at start.T and then every `every` seconds, and the half-step
             // tolerance in the check absorbs float drift. With every 0.1 and dt 0.005, one sample
             // is taken each 20 steps.
@@ -265,7 +265,7 @@ namespace ShieldGolf.Core
             {
                 if (t >= next - dt / 2f)
                 {
-                    N.Add(new FlightSample
+                    samples.Add(new FlightSample
                     {
                         T = t, Pos = p,
                         TiltDeg = tilt * 180f / (float)System.Math.PI,
@@ -279,14 +279,14 @@ namespace ShieldGolf.Core
                 // clamped. Velocity is updated before position, and time is rebuilt from the step
                 // count so it does not drift.
                 V3 a = FlightModel.AeroAccel(v, d, body, tilt, att, l.Wind, k, out ramp, line)
-                    + new V3(0f, -9.81f, 0f);
+                    + new V3(0f, -FlightModel.Gravity, 0f);
                 tilt = FlightModel.ClampTilt(tilt + ramp * FlightModel.RollRamp(t, k) * dt);
                 v = v + a * dt;
                 p = p + v * dt;
                 steps++;
                 t = start.T + steps * dt;
             }
-            return N;
+            return samples;
         }
 
         // Measured-vs-simulated up to the contact time: how far apart the two paths ever get
@@ -328,7 +328,7 @@ namespace ShieldGolf.Core
                 {
                     float u = (a.Pos.Y - landingY) / (a.Pos.Y - b.Pos.Y);
                     V3 hit = a.Pos + (b.Pos - a.Pos) * u;
-                    f.SimCarry = (float)System.Math.Sqrt((double)(hit.X * hit.X + hit.Z * hit.Z));
+                    f.SimCarry = (float)System.Math.Sqrt(hit.X * hit.X + hit.Z * hit.Z);
                     f.SimLateral = hit.X;
                     f.SimTime = a.T + (b.T - a.T) * u;
                     break;

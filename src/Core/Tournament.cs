@@ -594,7 +594,7 @@ namespace ShieldGolf.Core
             var due = new List<string>();
             foreach (var entry in _pendingClose)
                 if (now - entry.Value.At > CloseCodeSec) due.Add(entry.Key);
-            foreach (string key2 in due) _pendingClose.Remove(key2);
+            foreach (string expired in due) _pendingClose.Remove(expired);
             _pendingClose[userId] = new PendingClose { Round = round.Name, Code = code, At = now };
             prompt = Invariant.F("Close {0}? Rounds in play are abandoned. Confirm with: round close {1}",
                 round.Name, code);
@@ -943,7 +943,7 @@ namespace ShieldGolf.Core
             card.Scores.Add(card.Strokes);
             bool last = card.HoleIndex + 1 >= card.Holes.Count;
             v.Add(new Verdict(VerdictKind.Card, card.UserId,
-                "IN the basket! " + Scorecard.Line(hole.Number, card.Strokes, hole.Par))
+                Scorecard.InLine + Scorecard.Line(hole.Number, card.Strokes, hole.Par))
             {
                 Card = new HoleCard
                 {
@@ -1116,7 +1116,7 @@ namespace ShieldGolf.Core
                     // more than 15 seconds later, it is marked lost, and NoShield then stops
                     // further checks.
                     if (card.ShieldGoneSince <= 0) card.ShieldGoneSince = now;
-                    else if (now - card.ShieldGoneSince > 15)
+                    else if (now - card.ShieldGoneSince > LostGraceSec)
                         MarkLost(card, v);
                     return v;
                 }

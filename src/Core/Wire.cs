@@ -114,7 +114,7 @@ namespace ShieldGolf.Core
         /// <summary>
         /// The protocol version, written first in every message.
         /// </summary>
-        public const int Version = 5;
+        public const int Version = ModInfo.Protocol;
 
         /// <summary>
         /// This must be the first write of every message, because Check reads the first int as the
