@@ -209,7 +209,7 @@ namespace ShieldGolf
                 // The pose fades out over the last 30% of the follow-through.
                 float weight = (p < 0.7f ? 1f : 1f - (p - 0.7f) / 0.3f) * _whipWeight;
                 // The twist fraction moves from the release wind-up to -0.4, so the chest swings
-                // past neutral the other way. weight weights hips, feet, twist and hand together;
+                // past neutral the other way. The weight scales hips, feet, twist and hand together;
                 // at p 0.85 it is 0.5 × _whipWeight.
                 Pose(yaw, fr, side, Mathf.Lerp(_whipFrom, -0.4f, e), weight);
                 Record();
@@ -259,8 +259,8 @@ namespace ShieldGolf
             // Foot heights are read before the hips turn, and Leg keeps each foot at that height.
             float rY = feet ? _rFoot.position.y : 0f, lY = feet ? _lFoot.position.y : 0f;
 
-            // Rotating about world up by premultiplying turns the hips in world space. Because stanceDeg
-            // is negated, a positive stance turns them to the left: bh_stance 80 at full weight is
+            // Rotating about world up by premultiplying turns the hips in world space. Because
+            // stanceDeg is negated, a positive stance turns them to the left: bh_stance 80 at full weight is
             // 80° left.
             if (_hips != null && Mathf.Abs(stanceDeg) > 0.01f) _hips.rotation = Quaternion.AngleAxis(stanceDeg, Vector3.up) * _hips.rotation;
 

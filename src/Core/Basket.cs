@@ -167,7 +167,7 @@ namespace ShieldGolf.Core
             }
 
             // ---- the crown: two of the piece's own boxes crossed at the pole's top
-            float crownYaw     = AlongX(p.CrownBox);
+            float crownYaw = AlongX(p.CrownBox);
             // The crown's top meets the pole's top.
             float crownY = poleTop - p.CrownBox.Size.Y / 2;
             parts.Add(Place(p.Crown, p.CrownBox, new V3(0, crownY, 0), crownYaw));
@@ -203,7 +203,7 @@ namespace ShieldGolf.Core
             AddFunnel(parts, p.Roof, p.RoofEdges, funnelLow);
 
             // ---- top: two crossed crowns in the middle, plus four round the square's edges
-            float crownYaw   = AlongX(p.CrownBox);
+            float crownYaw = AlongX(p.CrownBox);
             // Half the crown's long side, less half its thickness, so the side crowns' outer faces
             // line up with the cross's ends. A 3 m by 0.2 m crown gives 1.5 - 0.1 = 1.4.
             float halfDiag = p.CrownBox.Size.X >= p.CrownBox.Size.Z
@@ -392,7 +392,7 @@ namespace ShieldGolf.Core
             // the beam on top of the wall
             float beamT = Thickness(p.BeamBox);
             float beamH = p.BeamBox.Size.Y;
-            float beamYaw    = AlongX(p.BeamBox);
+            float beamYaw = AlongX(p.BeamBox);
             // The top beam's outer face is flush with the roof edge, and its bottom rests on the
             // top row.
             parts.Add(Place(p.Beam, p.BeamBox, new V3(0, topWallY + beamH / 2, roofHalf - beamT / 2), beamYaw));
@@ -467,7 +467,7 @@ namespace ShieldGolf.Core
             float poleOff = Thickness(p.PoleBox) / 2;
             // A positive SlantAxis.Y picks the slanted layout for the pole height, the crowns and
             // the chains.
-            bool slanted    = p.SlantAxis.Y > 0;
+            bool slanted  = p.SlantAxis.Y > 0;
 
             float chainTopR = 0;
             float hangY;
@@ -548,7 +548,7 @@ namespace ShieldGolf.Core
             float beamSpan = Math.Max(p.BeamBox.Size.X, p.BeamBox.Size.Z);
             float beamT    = Thickness(p.BeamBox);
             float beamH    = p.BeamBox.Size.Y;
-            float beamYaw       = AlongX(p.BeamBox);
+            float beamYaw  = AlongX(p.BeamBox);
             // Beams per edge, at least one. The end beams' ends meet the edge's ends. A 2 m side
             // with 1.5 m beams gives 2 beams, a 0.5 m step and centres at ±0.25.
             int perSide    = Math.Max(1, (int) Math.Ceiling(sideLen / beamSpan - 1e-3));

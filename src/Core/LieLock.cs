@@ -47,7 +47,7 @@ namespace ShieldGolf.Core
                 // "24". Outside the lie area, more than 20 m away switches to the walk-back
                 // wording.
                 float dist = V3.DistXz(player, me.Lie);
-                if (Tournament.InLieArea(me, player, Tournament.LockRadius(me), me.LieOnBasket ? float.MaxValue : Tournament.Forward))
+                if (Tournament.InLieArea(me, player, Tournament.LockRadius(me), Tournament.ForwardLimit(me)))
                     line += me.LieOnBasket ? how : " · on your lie";
                 else
                     line += dist > 20f
